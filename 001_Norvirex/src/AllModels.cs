@@ -126,7 +126,7 @@ public sealed class ExpensesModel : Observable
             try
             {
                 var d = await app.api.expenses(from, to);
-                expenses = d.Expenses; totals = d.Totals; notify();
+                expenses = d.items; totals = d.totals; notify();
             }
             catch (ApiException e) { error = e.message; notify(); }
             catch { }
@@ -142,7 +142,7 @@ public sealed class ExpensesModel : Observable
         notify();
         Job.launch(async () =>
         {
-            try { all = (await app.api.expenses(null, null)).Expenses; notify(); }
+            try { all = (await app.api.expenses(null, null)).items; notify(); }
             catch (ApiException e) { allError = e.message; notify(); }
             catch { }
         });

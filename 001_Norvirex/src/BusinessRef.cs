@@ -1,4 +1,4 @@
-using VList = CodeSys.VList<Norvirex.BusinessMenuRow>;
+using VList = Norvirex.VList<Norvirex.BusinessMenuRow>;
 
 namespace Norvirex;
 

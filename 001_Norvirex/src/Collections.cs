@@ -6,6 +6,7 @@ using System.Linq;
 namespace Norvirex;
 
 /// An immutable list compared by its contents: every change returns a new list.
+[System.Runtime.CompilerServices.CollectionBuilder(typeof(VListExt), nameof(VListExt.create))]
 public sealed class VList<T> : IReadOnlyList<T>, IEquatable<VList<T>>
 {
     readonly T[] items;
@@ -232,5 +233,6 @@ public sealed class VMap<K, V> : IReadOnlyDictionary<K, V>, IEquatable<VMap<K, V
 public static class VListExt
 {
     public static VList<T> toVList<T>(this IEnumerable<T> l) => new(l);
+    public static VList<T> create<T>(ReadOnlySpan<T> items) => new(items.ToArray());
     public static VSet<T> toVSet<T>(this IEnumerable<T> l) => new(l);
 }

@@ -2,11 +2,6 @@ using System.Globalization;
 
 namespace Norvirex;
 
-/// <summary>
-/// Each mode rounds by magnitude, except floor and ceiling, which round toward negative and
-/// positive infinity.
-/// </summary>
-public enum DecimalRounding { halfUp, halfEven, down, up, floor, ceiling }
 public static class DecimalExt
 {
     /// <summary>

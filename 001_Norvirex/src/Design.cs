@@ -66,7 +66,7 @@ public sealed record Design
         hasLogo = j.@bool("hasLogo"),
         hasSignature = j.@bool("hasSignature"),
         updatedAt = j.str("updatedAt"),
-        texts = j.objs("texts").Select(DocText.of).ToVList(),
+        texts = j.objs("texts").Select(DocText.of).toVList(),
         logoClean = (j["logoClean"] as JBool)?.value ?? true,
         hasLogoOrig = j.@bool("hasLogoOrig"),
         bankParts = BankParts.of(j.obj("bankParts")),

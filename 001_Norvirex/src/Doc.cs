@@ -141,6 +141,9 @@ public sealed record Doc
     /// המספר המוצג: המספר השמור מראש (numberText), ואם אין – המספר, ואם אין – "טיוטה".
     public string shownNumber => numberText ?? number?.ToString() ?? "טיוטה";
 
+    /// הסכום המוצג, במטבע המסמך: לקבלה אין סכום מסמך (total הוא 0), והסכום שלה הוא מה ששולם.
+    public decimal shownTotal => type == "receipt" ? paidTotal : total;
+
     /// <summary>
     /// ILS amounts pass through unchanged; any other currency is multiplied by currencyRate. For
     /// example, 100 at rate 3.7 gives 370. The rate defaults to 1, so a missing rate leaves the

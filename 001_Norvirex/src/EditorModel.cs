@@ -1539,7 +1539,8 @@ public sealed class EditorModel: Observable
             else closeLine();
             return;
         }
-        if (lineFrom(lineBuf) is not (Line line, var bad))
+        var (line, bad) = lineFrom(lineBuf);
+        if (line is null)
         {
             lineError = bad;
             return;

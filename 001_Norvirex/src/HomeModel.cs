@@ -29,7 +29,7 @@ public sealed class HomeModel : Observable
         clientList = c; clients = c?.Count(x => x.isActive);
         // only with expenses.view: the widget is hidden without it
         recentExp = app.can("expenses.view")
-            ? app.api.peekV<(VList<Expense> items, ExpenseTotals totals)>(a => a.expenses(items: 8))?.Item1
+            ? app.api.peekV<(VList<Expense> items, ExpenseTotals totals)>(a => a.expenses(limit: 8))?.Item1
             : null;
         // the default window the figures are computed over; gated like
         // /expenses itself
@@ -57,7 +57,7 @@ public sealed class HomeModel : Observable
 
     // the recent-activity panel, started with the rest; null on failure
     async Task<VList<Expense>> recentExpOrNil() =>
-        app.can("expenses.view") ? await orNull(async () => (await app.api.expenses(items: 8)).items) : null;
+        app.can("expenses.view") ? await orNull(async () => (await app.api.expenses(limit: 8)).items) : null;
 
     public void load() => Job.launch(async () =>
     {

@@ -213,7 +213,7 @@ public sealed class Http
             return new HttpFile(
                 response.bytes,
                 G.dispositionName(response.disposition),
-                contentType: response.type?.Split(';').FirstOrDefault()?.Trim(),
+                mime: response.type?.Split(';').FirstOrDefault()?.Trim(),
                 emailed: response.emailed,
                 failed: response.failed,
                 zipLeft: response.zipLeft);

@@ -1,5 +1,3 @@
-using Norvirex.Lang;
-using static Norvirex.Lang.Runtime;
 
 namespace Norvirex;
 

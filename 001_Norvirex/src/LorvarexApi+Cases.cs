@@ -1,5 +1,3 @@
-using Foundation;
-using Json;
 
 namespace Norvirex;
 

@@ -1,6 +1,4 @@
 using System.Text;
-using Json;
-using Foundation;
 
 namespace Norvirex;
 

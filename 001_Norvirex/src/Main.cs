@@ -19,7 +19,7 @@ public static class MainThread
     {
         T r = default!;
         // `r` is read only after the posted action has completed, so it holds f's result.
-        await run(() => r = f());
+        await run(() => { r = f(); });
         return r;
     }
 }
@@ -68,11 +68,11 @@ public sealed class Job
     public static Job start(Func<Task> work) => new Job(work);
 
     // fire-and-forget: the work runs after the caller returns, and any failure, cancellation included, is swallowed
-    public static void launch(Func<Task> work)
+    public static Task launch(Func<Task> work)
     {
         // The token is None, so Cancel.check() inside launched work never throws through this
         // wrapper.
-        _ = Cancel.run(CancellationToken.None, async () =>
+        return Cancel.run(CancellationToken.None, async () =>
         {
             await Task.Yield();
             try { await work(); }
@@ -80,7 +80,7 @@ public sealed class Job
         });
     }
 
-    public static void launch(Action work) => launch(() => { work(); return Task.CompletedTask; });
+    public static Task launch(Action work) => launch(() => { work(); return Task.CompletedTask; });
 
     /// <summary>
     /// Cancel() can throw from registered callbacks; that exception is swallowed here.

@@ -1,4 +1,3 @@
-using static Norvirex.JsonExt;
 
 namespace Norvirex;
 

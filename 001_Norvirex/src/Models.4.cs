@@ -4,45 +4,6 @@ using System.Text.Json.Serialization;
 namespace Norvirex;
 
 /// <summary>
-/// ניהול שכר — מה ש&quot;נכנס לשורשרת&quot; והיד ניהל
-/// </summary>
-public sealed record PayrollMonth {
-    public PayrollOffice office { get; set; } = null!;
-    public string month { get; set; } = "";
-    public Dictionary<string, string> amounts { get; set; } = new();
-    public Dictionary<string, string> prior { get; set; } = new();
-    public string taxAddress { get; set; } = "";
-    public List<string> unsure { get; set; } = new();
-    public List<PayrollCheck> checks { get; set; } = new();
-    public bool existing { get; set; }
-    public string readError { get; set; } = "";
-    public string contentHash { get; set; } = "";
-    public List<PayrollFile> uploads { get; set; } = new();
-    public string savedAt { get; set; } = "";
-    public string key { get; set; } = "";
-    public string employerTaxId { get; set; } = "";
-    public string deductionsFile { get; set; } = "";
-    public List<string> miss { get; set; } = new();
-}
-
-/// <summary>
-/// שכר ממתין — הכרטיס טרם נשמר
-/// </summary>
-public sealed record PayrollUpload {
-    public string kind { get; set; } = "";
-    public bool existing { get; set; }
-    public string month { get; set; } = "";
-    public Dictionary<string, string> amounts { get; set; } = new();
-    public List<string> unsure { get; set; } = new();
-    public List<PayrollCheck> checks { get; set; } = new();
-    public bool read { get; set; }
-    public string readError { get; set; } = "";
-    public string employerTaxId { get; set; } = "";
-    public string deductionsFile { get; set; } = "";
-    public PayrollFile file { get; set; } = null!;
-}
-
-/// <summary>
 /// שכר בעריכה — מצב היד לפני השמירה
 /// </summary>
 public sealed record PayrollEdit {

@@ -133,6 +133,12 @@ public static class StringExt
         s.Split(delimiter, StringSplitOptions.None).ToList();
 
     /// <summary>
+    /// Empty pieces are dropped, so "" gives an empty set and "a,,b" gives {a, b}.
+    /// </summary>
+    public static HashSet<String> commaSet(this String s) =>
+        s.Split(',', StringSplitOptions.RemoveEmptyEntries).ToHashSet();
+
+    /// <summary>
     /// "\r\n" has to be folded before the lone "\r", otherwise each Windows line break would become
     /// two breaks and an empty line. A trailing newline leaves a final empty element.
     /// </summary>

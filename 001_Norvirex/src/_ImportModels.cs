@@ -44,9 +44,9 @@ public sealed record ImportSource(
         source: x.text("source"),
         name: x.text("name"),
         kind: x.text("kind"),
-        fields: x.objs("fields").Select(ImportField.of).ToVList(),
+        fields: x.objs("fields").Select(ImportField.of).toVList(),
         upload: x.text("upload"),
-        hint: x.text("hint"))).ToVList();
+        hint: x.text("hint"))).toVList();
 }
 
 /// <summary>
@@ -111,7 +111,7 @@ public sealed record ImportResult(VMap<string, KindOutcome> byKind,
         // Numbering entries keep the server's order. A missing next becomes 0 rather than dropping
         // the entry.
         return new ImportResult(new VMap<string, KindOutcome>(kinds),
-            j.objs("numbering").Select(x => (type: x.text("type"), next: x.@long("next") ?? 0)).ToVList());
+            j.objs("numbering").Select(x => (type: x.text("type"), next: x.@long("next") ?? 0)).toVList());
     }
 }
 
@@ -192,5 +192,5 @@ public sealed record ImportBatch
     /// <summary>מפרש את רשימת האצוות מתשובת השרת.</summary>
     /// <param name="j">ה-JSON של התשובה.</param>
     /// <returns>רשימה מסודרת, בלי השמטת פריטים תקינים.</returns>
-    public static VList<ImportBatch> list(JObj j) => j.objs("imports").Select(of).ToVList();
+    public static VList<ImportBatch> list(JObj j) => j.objs("imports").Select(of).toVList();
 }
