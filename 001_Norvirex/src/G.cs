@@ -437,4 +437,258 @@ public static class G
     public static byte[] readPicked(string path) => File.ReadAllBytes(path);
 
     public static string backupZipName(string path) => Path.GetFileName(path);
+
+    // ---- what the screens ask ----
+
+    public static readonly IReadOnlyList<string> MONTHS = ["ינו׳", "פבר׳", "מרץ", "אפר׳", "מאי", "יוני", "יולי", "אוג׳", "ספט׳", "אוק׳", "נוב׳", "דצמ׳"];
+
+    /// <summary>"מרץ 2025".</summary>
+    public static string monthLabel(YearMonth ym) => $"{MONTHS_LONG[ym.monthValue - 1]} {ym.year}";
+
+    /// <summary>A payroll month, "2025-03", as "מרץ 2025"; text that is not a month stays as it is.</summary>
+    public static string payrollMonthName(string month) => YearMonth.parseOrNull(month) is { } ym ? monthLabel(ym) : month;
+
+    /// <summary>The calendar month before this one, first day to last.</summary>
+    public static (LocalDate from, LocalDate to) lastMonthRange()
+    {
+        var m = YearMonth.from(today()).minusMonths(1);
+        return (m.atDay(1), m.atEndOfMonth());
+    }
+
+    /// <summary>
+    /// The first month of the VAT period before the current one: periods of two months start in an
+    /// odd month, so in April (March–April) the period before starts in January.
+    /// </summary>
+    public static YearMonth previousPeriod(int months)
+    {
+        var now = YearMonth.from(today());
+        return now.minusMonths((now.monthValue - 1) % months + months);
+    }
+
+    public static string periodLabel(YearMonth start, int months) => ReportMonth.report(start, months == 2);
+
+    /// <summary>The local time of an instant, "14:30"; "" when it does not parse.</summary>
+    public static string hhmm(string instant) =>
+        parseInstant(instant) is { } t ? TimeZoneInfo.ConvertTime(t, TimeZoneInfo.Local).ToString("HH:mm", CultureInfo.InvariantCulture) : "";
+
+    /// <summary>"05/03/2025 14:30"; text that is not a time comes back as it is.</summary>
+    public static string heDateTime(string instant) => heDateOf(instant) is { } d ? d + " " + hhmm(instant) : instant;
+
+    /// <summary>"היום 14:30", "אתמול 14:30", or the date further back.</summary>
+    public static string mailWhen(string instant)
+    {
+        if (parseInstant(instant) is not { } t) return instant;
+        var days = LocalDate.daysBetween(LocalDate.of(t), today());
+        return days == 0 ? I18n.t("היום") + " " + hhmm(instant) : days == 1 ? I18n.t("אתמול") + " " + hhmm(instant) : heDate(LocalDate.of(t));
+    }
+
+    /// <summary>An amount in whole units, "₪1,235", rounded half away from zero.</summary>
+    public static string money0(decimal v, string currency = "ILS") => money(Math.Round(v, MidpointRounding.AwayFromZero), currency)[..^3];
+
+    /// <summary>A number with no trailing zeros: 12.50 is "12.5", 25.00 is "25".</summary>
+    public static string plain(decimal v) => v.stripTrailingZeros().toPlainString();
+
+    /// <summary>An amount split at its decimal point, so the point can be drawn small: "₪1,234.50" is ("₪1,234", ".", "50").</summary>
+    public static (string whole, string sep, string part)? agorotSplit(string text) =>
+        text.LastIndexOf('.') is var i and >= 0 ? (text[..i], ".", text[(i + 1)..]) : null;
+
+    /// <summary>The avatar letter: the name's first letter or digit, upper case; "" for none.</summary>
+    public static string firstLetter(string name) =>
+        name.FirstOrDefault(char.IsLetterOrDigit) is var c and not '\0' ? char.ToUpperInvariant(c).ToString() : "";
+
+    /// <summary>The words of a search, bare (see searchBare); none for a blank one.</summary>
+    public static List<string> searchQs(string query) => [.. searchBare(query).Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries)];
+
+    /// <summary>Every word of the search is found in one of the texts, any case; a blank search finds all.</summary>
+    static bool hitAll(string query, params string?[] texts) =>
+        searchQs(query).All(q => texts.Any(t => t != null && searchBare(t).Contains(q, StringComparison.CurrentCultureIgnoreCase)));
+
+    /// <summary>Catalog items whose name, SKU or description holds the search.</summary>
+    public static List<Item> matching(IEnumerable<Item> items, string query) => [.. items.Where(it => hitAll(query, it.name, it.sku, it.description))];
+
+    /// <summary>Active clients whose name or tax number holds the search, by name; keep stays even when archived.</summary>
+    public static List<Client> visibleClients(IEnumerable<Client> clients, string query, string? keep = null) =>
+        byName(clients.Where(c => (c.isActive || c.id == keep) && hitAll(query, c.name, c.taxId)));
+
+    public static bool docSearchHit(Doc d, string query) =>
+        searchQs(query).Count > 0 && hitAll(query, d.shownNumber, d.clientName, I18n.t(d.typeName), d.title);
+
+    /// <summary>Suppliers by what was spent with them, the most first, then by name.</summary>
+    public static List<Supplier> supplierOrder(IEnumerable<Supplier> suppliers) =>
+        [.. suppliers.OrderByDescending(s => s.net).ThenBy(s => s.name, StringComparer.CurrentCulture)];
+
+    /// <summary>"3 חשבוניות מהמייל": what came in the mail and waits for a check or for its details.</summary>
+    public static string mailTitle(int toCheck, int waiting) =>
+        toCheck + waiting == 1 ? I18n.t("חשבונית אחת מהמייל") : I18n.t("{0} חשבוניות מהמייל").Replace("{0}", $"{toCheck + waiting}");
+
+    /// <summary>What the second sign-in step asks for: a recovery code, the app's code, or the code sent by mail.</summary>
+    public static string mfaStepHint(string method, bool recovery, string? to) =>
+        recovery ? "כותבים את אחד מקודי השחזור שנשמרו כשהאימות הופעל."
+        : method == "totp" ? "כותבים את הקוד שמופיע באפליקציית האימות."
+        : to is { Length: > 0 } ? I18n.t("שלחנו קוד ל-{0}. הקוד תקף לעשר דקות.").Replace("{0}", "\u2068" + to + "\u2069")
+        : "שלחנו קוד לדוא״ל שלכם. הקוד תקף לעשר דקות.";
+
+    /// <summary>The role and tax number under a business's name in the picker.</summary>
+    public static string businessPickDesc(BusinessRef b) => string.Join(" · ", new[] { b.roleName, b.taxId }.Where(x => x.isNotBlank()));
+
+    /// <summary>A company's number (5…) is a ח.פ., a nonprofit's (58…) a מספר עמותה; any other a dealer's number.</summary>
+    public static string taxIdLabelFor(string taxId) =>
+        taxId.StartsWith("58") ? "מספר עמותה" : taxId.StartsWith('5') ? "ח.פ." : "מספר עוסק";
+
+    /// <summary>Payment terms to pick from, the client's own days added when they are not among them.</summary>
+    public static List<(int days, string label)> termsOptions(int current) =>
+        [.. new[] { 0, 7, 14, 30, 45, 60, 90 }.Append(current).Distinct().Order()
+            .Select(d => (d, d == 0 ? I18n.t("מיידי") : I18n.t("{0} ימים").Replace("{0}", $"{d}")))];
+
+    /// <summary>The next number of a series as it will print: prefix, then the number padded to its digits.</summary>
+    public static string seriesPreview(Series s) => s.prefix + s.nextNumber.ToString(CultureInfo.InvariantCulture).PadLeft(s.digits, '0');
+
+    public static string numberingSub(Series s) => s.resetYearly ? "מתחיל מחדש בכל שנה" : "מספור רציף";
+
+    /// <summary>Yearly restart may be turned on only before the series has issued anything; off, always.</summary>
+    public static bool resetYearlyAllowed(Series s, bool on) => !on || s.issuedCount == 0;
+
+    /// <summary>"צ׳ק 1234": the method, and with detail the cheque number, the card's last digits or the reference.</summary>
+    public static string payLabel(Payment p, bool detail)
+    {
+        var name = p.methodName.ifBlank(p.methodKey);
+        var more = !detail ? "" : p.chequeNumber.isNotBlank() ? p.chequeNumber : p.cardLast4.isNotBlank() ? "••" + p.cardLast4 : p.reference;
+        return more.isBlank() ? name : name + " " + more;
+    }
+
+    public static readonly (string t, string n)[] CLIENT_KINDS = [.. ENTITY_TYPES, ("private", "אדם פרטי")];
+
+    public static readonly (string value, string label)[] RP_FORMATS = [("pdf", "PDF"), ("xlsx", "Excel"), ("csv", "CSV")];
+
+    /// <summary>The documents the income report counts.</summary>
+    public static readonly (string t, string n)[] RP_INCOME_TYPES =
+        [("tax_invoice", "חשבוניות מס"), ("tax_receipt", "חשבוניות מס קבלה"), ("receipt", "קבלות"), ("credit_invoice", "חשבוניות זיכוי")];
+
+    /// <summary>The kinds of business form 6111 asks for.</summary>
+    public static readonly (int code, string name)[] YE_KINDS = [(1, "תעשייה"), (2, "מסחר"), (3, "שירותים")];
+
+    public static readonly (string group, (string label, string value)[] items)[] TITLE_SUGGESTIONS =
+    [
+        ("שירות", [("ריטיינר חודשי", "ריטיינר לחודש"), ("שעות עבודה", "שעות עבודה לפי דיווח"), ("ייעוץ", "שירותי ייעוץ")]),
+        ("מכירה", [("מוצרים", "מכירת מוצרים"), ("הזמנה", "אספקה לפי הזמנה")]),
+    ];
+
+    // ---- document rules ----
+
+    /// <summary>Documents that ask to be paid, and so run late.</summary>
+    public static readonly IReadOnlyCollection<string> PAYABLE_TYPES = ["tax_invoice", "proforma"];
+
+    /// <summary>What each type may be followed by: a quote becomes an order, a proforma or an invoice.</summary>
+    public static readonly IReadOnlyDictionary<string, List<string>> FOLLOW_TYPES = new Dictionary<string, List<string>>
+    {
+        ["quote"] = ["order", "proforma", "tax_invoice", "tax_receipt"],
+        ["order"] = ["proforma", "tax_invoice", "tax_receipt"],
+        ["proforma"] = ["tax_invoice", "tax_receipt"],
+    };
+
+    public static readonly (string key, string label)[] STATUS_FILTER = [("open", "פתוח"), ("paid", "שולם"), ("issued", "הופק"), ("cancelled", "בוטל")];
+
+    /// <summary>An exempt dealer issues no tax documents.</summary>
+    public static bool paturBlocked(string? entityType, string type) =>
+        entityType == "osek_patur" && type is "tax_invoice" or "tax_receipt" or "credit_invoice";
+
+    public static bool showsDueOnPaper(string type) => PAYABLE_TYPES.Contains(type);
+
+    /// <summary>Days past the date the document is due (its issue date when it has none); 0 when not past.</summary>
+    public static int daysLate(Doc d, LocalDate? on = null) =>
+        parseIso(d.dueDate ?? d.issueDate) is { } due ? (int)Math.Max(0, LocalDate.daysBetween(due, on ?? today())) : 0;
+
+    /// <summary>Oldest due first.</summary>
+    public static List<Doc> dueOrder(IEnumerable<Doc> docs) => [.. docs.OrderBy(d => d.dueDate ?? d.issueDate ?? "", StringComparer.Ordinal)];
+
+    /// <summary>What the documents still owe, in shekels, and how much of it is late.</summary>
+    public static (decimal totalOpen, decimal late) dueTotals(IReadOnlyList<Doc> open, LocalDate on) =>
+        (open.Sum(d => d.ils(openBalance(d))), open.Where(d => daysLate(d, on) > 0).Sum(d => d.ils(openBalance(d))));
+
+    static string statusKey(Doc d) =>
+        d.isDraft ? "draft" : d.status is "cancelled" or "void" ? "cancelled" : d.status != "issued" ? d.status
+        : isOpen(d) ? "open" : PAYABLE_TYPES.Contains(d.type) ? "paid" : "issued";
+
+    /// <summary>The document's status as the lists show it: open documents read "פתוח", red once late.</summary>
+    public static StatusLabel statusOf(Doc d) => statusKey(d) switch
+    {
+        "draft" => new("טיוטה", Tone.plain),
+        "open" => new("פתוח", daysLate(d) > 0 ? Tone.crit : Tone.warn),
+        "paid" => new("שולם", Tone.good),
+        "cancelled" => new("בוטל", Tone.plain),
+        _ => new("הופק", Tone.info),
+    };
+
+    /// <summary>The periods the documents list filters by; "range" is a range of dates picked elsewhere.</summary>
+    public static IReadOnlyList<(string key, string label)> docPeriods() =>
+        [("", "כל התקופות"), ("month", "החודש"), ("lastMonth", "החודש הקודם"), ("year", "השנה"), ("lastYear", "השנה הקודמת"), ("range", "טווח תאריכים")];
+
+    /// <summary>The days a period of docPeriods covers; null for all, or for a range not chosen here.</summary>
+    public static (LocalDate from, LocalDate to)? docPeriodRange(string key)
+    {
+        var m = YearMonth.from(today());
+        var y = LocalDate.of(m.year, 1, 1);
+        return key switch
+        {
+            "month" => (m.atDay(1), m.atEndOfMonth()),
+            "lastMonth" => lastMonthRange(),
+            "year" => (y, y.plusYears(1).minusDays(1)),
+            "lastYear" => (y.minusYears(1), y.minusDays(1)),
+            _ => null,
+        };
+    }
+
+    /// <summary>The documents that pass every filter set; an empty set or blank value lets all through.</summary>
+    public static List<Doc> filterDocs(IEnumerable<Doc> docs, IReadOnlySet<string> types, IReadOnlySet<string> statuses, string query,
+        (LocalDate from, LocalDate to)? range, string method, decimal? min, decimal? max) =>
+        [.. docs.Where(d => (types.Count == 0 || types.Contains(d.type))
+            && (statuses.Count == 0 || statuses.Contains(statusKey(d)))
+            && (query.isBlank() || docSearchHit(d, query))
+            && (range is not { } r || parseIso(d.issueDate) is { } day && day >= r.from && day <= r.to)
+            && (method.Length == 0 || d.paymentMethods.Contains(method))
+            && (min is not { } lo || d.shownTotal >= lo) && (max is not { } hi || d.shownTotal <= hi))];
+
+    /// <summary>Several documents credited together: issued tax invoices, not yet credited, of one client and currency.</summary>
+    public static bool creditable(IReadOnlyList<Doc> docs) =>
+        docs.Count > 0 && docs[0].clientId != null && docs.All(d => d.status == "issued" && d.cancelDocId == null
+            && d.type is "tax_invoice" or "tax_receipt" && d.clientId == docs[0].clientId && d.currency == docs[0].currency);
+
+    public static bool canFollow(Doc d) => d.status == "issued" && FOLLOW_TYPES.ContainsKey(d.type);
+
+    /// <summary>A tax invoice for a receipt: an issued receipt of this program with something not yet invoiced.</summary>
+    public static bool canInvoiceReceipt(Doc d, string? entityType) =>
+        d.type == "receipt" && d.status == "issued" && !d.isMinusReceipt && !d.isImported
+        && (d.uninvoiced ?? 0) > 0 && !paturBlocked(entityType, "tax_invoice");
+
+    /// <summary>
+    /// A new draft's body from a document: its client, currency, rate, language, title and notes,
+    /// with the lines and payments given. basedOn links it to the document it comes from; the
+    /// brand goes along while the business still shows that name.
+    /// </summary>
+    static JObj draftOf(DocDetail f, string type, Business? b, IEnumerable<Line> lines, IEnumerable<Payment> pays, string? basedOn) =>
+        JsonText.obj(("type", type), ("clientId", f.doc.clientId), ("currency", f.doc.currency),
+            ("currencyRate", f.doc.currencyRate), ("title", f.doc.title), ("notes", f.doc.notes), ("lang", f.doc.lang),
+            ("roundAgorot", f.doc.roundAgorot), ("basedOnId", basedOn),
+            ("brandId", b?.nameOf(f.doc.brandId) is { hidden: false } ? f.doc.brandId : null),
+            ("lines", lines.Select(l => l.toJson()).ToList()), ("payments", pays.Select(p => p.toJson()).ToList()));
+
+    /// <summary>A credit invoice for the whole document.</summary>
+    public static JObj creditDraft(DocDetail f, Business? b) => draftOf(f, "credit_invoice", b, f.lines, [], f.doc.id);
+
+    public static JObj duplicateDraft(DocDetail f, Business? b) => draftOf(f, f.doc.type, b, f.lines, f.payments, null);
+
+    /// <summary>A document of the given type from this one's lines, such as an invoice from a quote.</summary>
+    public static JObj followDraft(DocDetail f, string type, Business? b) => draftOf(f, type, b, f.lines, [], f.doc.id);
+
+    /// <summary>
+    /// A tax invoice for what the receipt's payments paid, with VAT inside, up to what the receipt
+    /// has not had invoiced yet; with no payments picked, all of that.
+    /// </summary>
+    public static JObj receiptInvoiceDraft(DocDetail f, IReadOnlyList<Payment> pays)
+    {
+        var left = f.doc.uninvoiced ?? 0m;
+        var amount = pays.Count == 0 ? left : Math.Min(pays.Sum(p => p.amount ?? 0m), left);
+        var line = new Line { description = I18n.t("לפי קבלה") + " " + f.doc.shownNumber, grossUnitPrice = amount };
+        return draftOf(f, "tax_invoice", null, [line], [], f.doc.id);
+    }
 }

@@ -4,7 +4,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Norvirex.Core;
 
 public static class SimpleTable {
     /// Minimal universal table — a head row over a rounded block of rows. Pass

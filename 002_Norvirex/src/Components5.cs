@@ -4,7 +4,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Norvirex.Core;
 
 /// the iOS Settings card primitives — rounded inset rows, never a line table.
 public static class MAzBox {

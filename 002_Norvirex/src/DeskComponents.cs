@@ -3,7 +3,6 @@ namespace Norvirex;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
-using Norvirex.Core;
 
 // Small shared widgets for the desk. The renderer multiplies the desk's px font
 // sizes by 0.85 — `DeskText.T` reverses that so porting `T(s, size: 17)` keeps its
@@ -21,8 +20,9 @@ public sealed class DeskCol<R> {
 }
 
 public static class DeskText {
-    public static TextBlock T(string s, double size, int weight = 400, IBrush? fg = null, int lines = 1) =>
-        Ui.TV(s, size / 0.85, weight, fg, lines);
+    // size 13 is a table cell's (ListsBits.Cell); paint is fg, maxLines is lines.
+    public static TextBlock T(string s, double size = 13, int weight = 400, IBrush? fg = null, int lines = 1, IBrush? paint = null, int? maxLines = null) =>
+        Ui.TV(s, size / 0.85, weight, fg ?? paint, maxLines ?? lines);
 
     /// white on a selected row, else the given brush (or the main ink)
     public static IBrush ink(bool selected, IBrush? c = null) => selected ? Brushes.White : c ?? W.c.ink1;

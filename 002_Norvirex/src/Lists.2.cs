@@ -147,8 +147,8 @@ public sealed class MItems : Decorator
                 cell = (it, _) => ListsBits.Cell(G.money(it.grossUnitPrice ?? it.unitPrice), mono: true, end: true) },
         };
         return new MDeskTable<Item>("items", cols, list, it => it.id, sel, selectionChanged,
-            activate: (it, _) => openSheet(it),
-            acts: its => its.Count == 1 ? [new RowAct("itemedit", "עריכה", Icons.Edit, () => openSheet(its[0]))] : []);
+            open: (it, _) => openSheet(it),
+            menu: its => its.Count == 1 ? [new RowAct("itemedit", "עריכה", Icons.Edit, () => openSheet(its[0]))] : []);
     }
 
     private void openSheet(Item? it)
@@ -342,9 +342,9 @@ public sealed class MReceipts : Decorator
                 cell = (r, _) => ListsBits.Cell(G.money(r.Item2.amount, r.Item2.currency), mono: true, end: true) },
         };
         return new MDeskTable<(string, PaymentRow)>("receipts", cols, rows, r => r.Item1, sel, selectionChanged,
-            activate: (r, newTab) => { if (newTab) router.newTab(MScreen.doc(r.Item2.documentId)); else router.push(MScreen.doc(r.Item2.documentId)); },
-            groupOf: r => StringExt.take(r.Item2.paidDate, 7),
-            groupLabel: k => YearMonth.parseOrNull(k) is { } ym ? I18n.t(G.monthLabel(ym)) : ""
+            open: (r, newTab) => { if (newTab) router.newTab(MScreen.doc(r.Item2.documentId)); else router.push(MScreen.doc(r.Item2.documentId)); },
+            group: r => StringExt.take(r.Item2.paidDate, 7),
+            groupName: k => YearMonth.parseOrNull(k) is { } ym ? I18n.t(G.monthLabel(ym)) : ""
         );
     }
 

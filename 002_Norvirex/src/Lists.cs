@@ -37,7 +37,8 @@ internal static class ListsBits {
 
 	public static TextBlock Big(string s) => Text(s, 22, 700, null, 1, true, true);
 
-	public static TextBlock Cell(string s, IBrush? fg = null, bool num = false, bool ltr = false) => Text(s, 13, 400, fg, 1, num, ltr);
+	// on is fg, mono is num, end (an amount at the column's end) is ltr; rtl keeps the text's own direction.
+	public static TextBlock Cell(string s, IBrush? fg = null, bool num = false, bool ltr = false, IBrush? on = null, bool mono = false, bool end = false, bool rtl = false) => Text(s, 13, 400, fg ?? on, 1, num || mono, (ltr || end) && !rtl);
 
 	public static Control KV(string k, string v) {
 		var t = Ext.With<TextBlock>(DeskText.T(I18n.t(k), 12, weight: 400, fg: W.c.inkMuted, lines: 1), delegate (TextBlock t) {
@@ -61,7 +62,7 @@ internal static class ListsBits {
 
 	public static TextBlock BarLine(string s) => DeskText.T(I18n.t(s), 12, 400, W.c.inkMuted, 1);
 
-	public static Control Waiting(string? error, System.Action retry) {
+	public static Control Waiting(string? error, System.Action? retry = null) {
 		// A null error shows the loading spinner; any error shows the centered error with retry.
 		var text = (error != null) ? error : null;
 		Control result;

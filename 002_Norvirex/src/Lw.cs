@@ -358,8 +358,10 @@ static class Lw
 	}
 
 	// A one line text entry with its label and placeholder translated.
-	public static MField field(string label, string text, System.Action<string> set, string placeholder = "", bool ltr = false, bool amount = false)
+	// number: digits, entered left to right; last: the form's last field (a desktop keyboard has no next/done key to set).
+	public static MField field(string label, string text, System.Action<string> set, string placeholder = "", bool ltr = false, bool amount = false, bool number = false, bool last = false)
 	{
+		ltr |= number;
 		// Empty label or placeholder are not looked up for translation; the label becomes null.
 		var f = new MField(label.Length == 0 ? null : I18n.t(label), text, placeholder.Length == 0 ? "" : I18n.t(placeholder), false, ltr, amount);
 		f.changed += v => set(v);

@@ -41,7 +41,7 @@ internal sealed class LwIssueSheet : Decorator
 
     private static Control docCard(string title, string tag, Lw.Tone tone, IEnumerable<(string, string)> lines, decimal total, string foot)
     {
-        var col = Ui.VS(5, content: new Control[] { Ui.Fill<Grid>(Ui.Row(8, Ui.TV(title, 14.9, bold: true), Ui.Spring(), Lw.chip(tag, tone))) });
+        var col = Ui.VS(5, children: new Control[] { Ui.Fill<Grid>(Ui.Row(8, Ui.TV(title, 14.9, bold: true), Ui.Spring(), Lw.chip(tag, tone))) });
         foreach (var (a, b) in lines)
             col.Children.Add(Ui.Fill<Grid>(Ui.Row(8, Ui.TV(a, 13.2, color: W.c.ink2), Ui.Spring(), MAmount.Make(b, 13.2, color: W.c.ink2))));
         col.Children.Add(Ui.Fill<Grid>(Ui.Row(8, Ui.T("סה״כ", 14.3), Ui.Spring(), MAmount.Make(G.money(total), 14.9, bold: true))));
@@ -133,7 +133,7 @@ internal sealed class LwIssueSheet : Decorator
             col.Children.Add(Ui.Fill<MField>(Lw.field("סכום הפיצוי שהתקבל (לשכר באחוזים)", comp, s => comp = s, "", true, true)));
         if (mode != "demand")
             col.Children.Add(Lw.two(
-                Lw.select("אמצעי תשלום", method, LawWords.METHODS.Select(m => (m.key, I18n.t(m.he))).ToList(), s => method = s),
+                Lw.select("אמצעי תשלום", method, LawWords.METHODS.Select(m => (m.id, I18n.t(m.text))).ToList(), s => method = s),
                 new MDateField("תאריך", date, onChanged: d => date = d)));
         if (mode == "paid")
             col.Children.Add(Ui.Fill<MField>(Lw.field("ניכוי מס במקור (₪, אם נוכה)", wh, s => wh = s, "", true, true)));

@@ -158,7 +158,7 @@ static class LwSheets
       var bytes = await File.ReadAllBytesAsync(file);
       // A file over 20 MB is silently skipped. The expense stays saved without its voucher.
       if (bytes.Length > 20 * 1024 * 1024) return saved;
-      await app.api.caseFileAdd(x.id, Path.GetFileName(file), G.mimeOf(Path.GetFileName(file)), bytes, expenseId: saved.expenseId);
+      await app.api.caseFileAdd(x.id, Path.GetFileName(file), Http.mimeOf(Path.GetFileName(file)), bytes, expense: saved.expenseId);
       // The case is fetched again so the returned reply includes the new attachment.
       return await app.api.lcase(x.id);
     }
@@ -253,7 +253,7 @@ static class LwSheets
       if (bytes.Length > 20 * 1024 * 1024) { error = I18n.t("הקובץ גדול מ-20MB"); body?.Redraw(); return; }
       try
       {
-        agreement = await app.api.caseFileAdd(x.id, Path.GetFileName(f), G.mimeOf(Path.GetFileName(f)), bytes, category: "agreement");
+        agreement = await app.api.caseFileAdd(x.id, Path.GetFileName(f), Http.mimeOf(Path.GetFileName(f)), bytes, role: "agreement");
         try { if (onCase != null) onCase(await app.api.lcase(x.id)); } catch { }
         app.toast("הקובץ צורף");
       }
@@ -460,7 +460,7 @@ static class LwSheets
       if (bytes.Length > 20 * 1024 * 1024) { error = I18n.t("הקובץ גדול מ-20MB"); body!.Redraw(); return; }
       try
       {
-        agreement = await app.api.caseFileAdd(x.id, Path.GetFileName(f), G.mimeOf(Path.GetFileName(f)), bytes, category: "agreement");
+        agreement = await app.api.caseFileAdd(x.id, Path.GetFileName(f), Http.mimeOf(Path.GetFileName(f)), bytes, role: "agreement");
         try { onCase(await app.api.lcase(x.id)); } catch { }
         app.toast("הקובץ צורף");
       }

@@ -190,7 +190,7 @@ public sealed class MAlerts : Panel {
             var sub = string.Join(" · ", new[] { a.address, info }.Where(t => t.Length > 0));
             var rid = a.rentalId;
             // A lease ending or ended gets a renew button: it opens this rental's card with the renewal ready.
-            var renew = !late && app.can("documents.draft") ? new MBtn("חידוש", ended ? MBtnKind.Filled : MBtnKind.Accent, fit: true, onClick: () => {
+            var renew = !late && app.can("documents.draft") ? new MBtn("חידוש", ended ? MBtnKind.grey : MBtnKind.blue, onClick: () => {
                 MRentalStore.shared.renewNext = rid;   // the card, and the list under it, open the wizard on this one
                 MTenants.openRentalCard(router, app.rentals?.rentals, rid, "");
                 onClose();

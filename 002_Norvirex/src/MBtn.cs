@@ -36,7 +36,15 @@ public sealed class MBtn : Border {
 
 	public MBtn(string title, MBtnKind kind = MBtnKind.grey, bool small = false,
 			IconDef? icon = null, bool busy = false, bool disabled = false, bool wide = false,
-			Action? action = null, bool tall = false) {
+			Action? action = null, bool tall = false,
+			Action? onClick = null, Action? click = null, Action? onTap = null, Action? send = null,
+			bool full = false, bool block = false, bool fill = false, bool stretch = false, bool total = false,
+			bool act = false, bool compact = false, bool loading = false, bool chev = false, bool enter = false) {
+		// The other names callers use: the action, full width (wide), compact (small) and loading (busy).
+		action ??= onClick ?? click ?? onTap ?? send;
+		wide |= full || block || fill || stretch || total || act;
+		small |= compact;
+		busy |= loading;
 		// Any action left null becomes a no-op, so the click and key handlers can call it without
 		// a null check.
 		this.kind = kind;
@@ -52,6 +60,7 @@ public sealed class MBtn : Border {
 			row.Children.Add(new IconView(icon, small ? 15 : 17, fg));
 		label = Ui.T(title, small ? 13 : tall ? 14.9 : 14, 600, fg);
 		row.Children.Add(label);
+		if (chev) row.Children.Add(new IconView(Icons.Chevron, small ? 13 : 15, fg));
 		Child = row;
 		// The resting fill is captured once, so hover and exit always return to this brush even if
 		// the palette changes later.
@@ -95,6 +104,14 @@ public sealed class MBtn : Border {
 				this.action();
 			}
 		};
+		// enter: Enter anywhere in the window presses the button, as a dialog's default button.
+		if (enter) {
+			EventHandler<KeyEventArgs> onEnter = (_, e) => {
+				if (e.Key == Key.Enter && !e.Handled && !this.disabled && !this.busy) { e.Handled = true; this.action(); }
+			};
+			AttachedToVisualTree += (_, e) => (e.Root as InputElement)?.AddHandler(KeyDownEvent, onEnter);
+			DetachedFromVisualTree += (_, e) => (e.Root as InputElement)?.RemoveHandler(KeyDownEvent, onEnter);
+		}
 		// Routing the constructor flags through the setters means the spinner, opacity and cursor
 		// are set in one place.
 		Busy = busy;
@@ -206,10 +223,10 @@ public static class Hover {
 /// tone: ink2 / good / warning / destructive / seriesInk.
 
 public static class MPill {
-	public static Border Make(string text, Tone tone = Tone.secondary) {
-		var fg = tone switch { Tone.good => W.c.good, Tone.warning => W.c.warning,
-			Tone.destructive => W.c.critical,
-			Tone.seriesInk => W.c.seriesInk, _ => W.c.ink2 };
+	public static Border Make(string text, Tone tone = Tone.plain) {
+		var fg = tone switch { Tone.good => W.c.good, Tone.warn => W.c.warning,
+			Tone.crit => W.c.critical,
+			Tone.info => W.c.seriesInk, _ => W.c.ink2 };
 		var t = Ui.T(text, 13.2, 400, fg);
 		// 20pt line — the track stays 20pt whatever the script metrics
 		t.Height = t.LineHeight = 20;

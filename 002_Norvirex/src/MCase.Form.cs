@@ -98,6 +98,8 @@ public sealed class MCaseForm : Decorator {
     }
 
     private Control build() {
+        // The conflicts box lives across redraws; it leaves the last build's column before joining this one.
+        (conflictsBox.Parent as Panel)?.Children.Remove(conflictsBox);
         var fields = new List<(string Value, string Label)> { ("", I18n.t("בחירה")) };
         fields.AddRange(LawWords.FIELDS.Select(f => (f, I18n.t(f))));
         // A stored field outside the known list is added as its own option, so an older value
@@ -117,7 +119,7 @@ public sealed class MCaseForm : Decorator {
         var clientCard = MCard.Make(22, MCardHead.Make(I18n.t("הלקוח")),
             Ui.Fill(Lw.select("לקוח *", input.clientId, clientOptions, v => { input.clientId = v; checkSoon(); })));
         var feeHost = Ui.VS(12, children: new Control[] {
-            Lw.choice(LawWords.KINDS.Select(k => (k.Code, I18n.t(k.Label))), input.feeKind, k => {
+            Lw.choice(LawWords.KINDS.Select(k => (k.id, I18n.t(k.text))), input.feeKind, k => {
                 input.feeKind = k;
                 // Switching to milestones with none adds one empty row, so there is always a row
                 // to fill in.

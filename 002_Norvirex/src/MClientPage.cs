@@ -345,7 +345,7 @@ public sealed class MClientPage : Panel {
                         cdRow(64, MPill.Make(status.text, status.tone), cdText(d.shownNumber),
                             cdText(G.heDate(d.issueDate)), cdText(I18n.t(d.typeName)),
                             cdText(d.title.Length>0 ? d.title : d.items.FirstOrDefault() ?? "", W.c.ink2),
-                            AgorotAmount.Make(G.money(d.shownTotal, d.currency), 14.9, 400)))
+                            MAmount.Make(G.money(d.shownTotal, d.currency), 14.9, 400)))
                         .With(x => x.Margin = new Thickness(10, top, 10, bottom));
                 },
                     () => router.push(MScreen.doc(d.id)),
@@ -529,7 +529,7 @@ public sealed class MClientPage : Panel {
         if (canSend) btns.Add(MPickBar.Button("זיכוי", MPickBar.Kind.go, () => creditFor(chosen)));
         // Download becomes a borderless secondary button when a receipt or credit button is
         // present. Otherwise it is the default style.
-        if (app.can("documents.send")) btns.Add(MPickBar.Button("הורדה", rcpt is not null || canSend ? MPickBar.Kind.noBorder : MPickBar.Kind.def, () => download(chosen)));
+        if (app.can("documents.send")) btns.Add(MPickBar.Button("הורדה", rcpt is not null || canSend ? MPickBar.Kind.quiet : MPickBar.Kind.plain, () => download(chosen)));
         btns.Add(MPickBar.Button("ביטול הבחירה", MPickBar.Kind.quiet, pickClear));
         barHost.Children.Add(MPickBar.Make(chosen.Count == 1 ? I18n.t("נבחר מסמך אחד") : I18n.t("נבחרו {0} מסמכים").Replace("{0}", $"{chosen.Count}"),
             btns.ToArray()));

@@ -6,7 +6,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
-using static W;
+using static Norvirex.W;
 
 namespace Norvirex;
 
@@ -84,7 +84,7 @@ public sealed class MCpaMine : Panel
         var right = Ui.VS(12, HorizontalAlignment.Center,
             Ui.Fill(s.accountants.isEmpty && s.invitations.isEmpty ? inviteForm() : list(s)),
             Ui.T("רואה החשבון לא משלם, ולא צריך עסק משלו ב-Norvirex.", 13.2, 400, c.inkMuted, align: Avalonia.Media.TextAlignment.Start));
-        var card = MAzBox.Make("מה רואה החשבון יכול", null, Icons.BxEye, MTint.violet.soft, MTint.violet.ink, null, null, yesNo());
+        var card = MAzBox.Make("מה רואה החשבון יכול", null, Icons.BxEye, MTint.violet.wash, MTint.violet.ink, null, null, yesNo());
         right.VerticalAlignment = card.VerticalAlignment = VerticalAlignment.Top;
 
         // Two equal columns with a 14-unit gap between them: the list or form sits on one side and
@@ -114,7 +114,7 @@ public sealed class MCpaMine : Panel
         var col = Ui.VS(18, HorizontalAlignment.Left, Ui.Fill(nm), Ui.Fill(em),
                     new MBtn("שליחת הזמנה", MBtnKind.blue, busy: busy == "send", onClick: send));
         col.Margin = new Thickness(16, 8, 16, 16);
-        return MAzBox.Make("הזמנת רואה החשבון", null, Icons.BxCalc, MTint.blue.soft, MTint.blue.ink, null, null, Ui.Fill(col));
+        return MAzBox.Make("הזמנת רואה החשבון", null, Icons.BxCalc, MTint.blue.wash, MTint.blue.ink, null, null, Ui.Fill(col));
     }
 
     private static Control avatar(string name, string email, double size = 40)
@@ -148,7 +148,7 @@ public sealed class MCpaMine : Panel
             var id = "i:" + v.id;
             rows.Add(row(v.fullName, v.email, null, "ממתין לאישור", () => { opened = id; sheets.Redraw(); }));
         }
-        return MAzBox.Make("רואה החשבון", null, Icons.BxCalc, MTint.blue.soft, MTint.blue.ink, null, null, rows.ToArray());
+        return MAzBox.Make("רואה החשבון", null, Icons.BxCalc, MTint.blue.wash, MTint.blue.ink, null, null, rows.ToArray());
     }
 
     private static Control row(string name, string email, string? sub2, string? chip, System.Action action)

@@ -15,9 +15,10 @@ public sealed class MDateField : Panel
     /// The shown text is fixed at construction; picking a date only calls set, and the caller must
     /// rebuild the field to show the new date.
     /// </summary>
-    public MDateField(string label, LocalDate? date, LocalDate? min,
-                      Action<LocalDate> set, IBrush bg = null)
+    public MDateField(string label, LocalDate? date, LocalDate? min = null,
+                      Action<LocalDate> set = null, IBrush bg = null, Action<LocalDate> onChange = null, Action<LocalDate> onChanged = null)
     {
+        set ??= onChange ?? onChanged;   // the names some callers give set
         // dd/mm/yyyy with tabular digits.
         var text = Ui.TV(date == null ? "dd/mm/yyyy" : G.heDate(date),
             15.4, 400, date == null ? W.c.inkMuted : W.c.ink1);

@@ -34,37 +34,10 @@ public static class ExpenseIcons {
     }
 
     /// <summary>
-    /// 满填图标：先填充 Paths 与 Fills，再以笔触描 StrokeGeometry、填描 FillGeometry；
+    /// 满填图标：IconView 先填充 Paths 与 Fills，再以笔触描 StrokeGeometry、填描 FillGeometry；
     /// Solid 时只填充 FillGeometry。
     /// </summary>
-    private sealed class Filled : Control {
-        private readonly IconDef def; private readonly double size; private readonly IBrush tint;
-        private Geometry[]? parts;
-        public Filled(IconDef def, double size, IBrush tint) {
-            // Layout flow is fixed left to right, so only Mirror and rtl decide flipping. Hit
-            // testing is off, so clicks reach the tile behind it.
-            this.def = def; this.size = size; this.tint = tint; Width = size; Height = size; FlowDirection = FlowDirection.LeftToRight; IsHitTestVisible = false; }
-
-        public override void Render(DrawingContext ctx) {
-            // For a 40 tile the icon is 24.8 wide, so k is 24.8 / 24, about 1.03.
-            var k = size / 24; var m = Matrix.CreateScale(k, k);
-            if (def.Mirror && !I18n.rtl)
-                // 缩放前在 24 空间内水平镜像
-                m = Matrix.CreateScale(-1, 1) * Matrix.CreateTranslation(24, 0) * m;
-            using var _ = ctx.PushTransform(m);
-            if (def.Solid) {
-                foreach (var g in def.FillGeometry) ctx.DrawGeometry(tint, null, g);
-                return; }
-            // 首次绘制时解析并缓存几何
-            parts ??= def.Paths.Concat(def.Fills).Select(d => (Geometry)StreamGeometry.Parse(d)).ToArray();
-            foreach (var g in parts) ctx.DrawGeometry(tint, null, g);
-            var pen = new Pen(tint, def.StrokeWidth, lineCap: PenLineCap.Round, lineJoin: PenLineJoin.Round, miterLimit: 10);
-            foreach (var g in def.StrokeGeometry) ctx.DrawGeometry(null, pen, g);
-            // FillGeometry is both filled and outlined with the pen, so its shapes grow by half
-            // the stroke width on each side.
-            foreach (var g in def.FillGeometry) ctx.DrawGeometry(tint, pen, g);
-        }
-    }
+    private sealed class Filled(IconDef def, double size, IBrush tint) : IconView(def, size, tint, true);
 }
 
 /// <summary>

@@ -187,7 +187,7 @@ public sealed class MDocSettings : Panel {
                 : Ext.With(Ui.VS(6, HorizontalAlignment.Center,
                     new IconView(Icons.Upload, 24, W.c.icon2),
                     Ui.T("העלאת לוגו", 13.8, 400, W.c.ink2)), v => v.VerticalAlignment = VerticalAlignment.Center);
-            var dashCard = new Rectangle { RadiusX = 6, RadiusY = 6, Stroke = W.c.baseline, StrokeThickness = 1, StrokeDashArray = { 4, 4 }, IsHitTestVisible = false };
+            var dashCard = new Rectangle { RadiusX = 6, RadiusY = 6, Stroke = W.c.baseline, StrokeThickness = 1, StrokeDashArray = new Avalonia.Collections.AvaloniaList<double> { 4, 4 }, IsHitTestVisible = false };
             var c = new Panel {
                 Width = 158, Height = 126, Background = Brushes.Transparent, Cursor = canEdit ? Ui.Hand : null,
                 Children = {

@@ -126,7 +126,7 @@ public sealed class MDue : Avalonia.Controls.Decorator
                 cell = (d, _) => ListsBits.Cell(G.money(G.openBalance(d), d.currency), null, true, true) },
             new() { id = "late", title = I18n.t("סטטוס"), width = 130,
                 sort = (a, b) => G.daysLate(a).CompareTo(G.daysLate(b)),
-                cell = (d, _) => { var l = G.daysLate(d); return MDeskChip.Make(l > 0 ? I18n.t("באיחור {0} ימים").Replace("{0}", $"{l}") : I18n.t("פתוח"), l > 0 ? Tone.Bad : Tone.Good); } },
+                cell = (d, _) => { var l = G.daysLate(d); return MDeskChip.Make(l > 0 ? I18n.t("באיחור {0} ימים").Replace("{0}", $"{l}") : I18n.t("פתוח"), l > 0 ? Tone.crit : Tone.good); } },
         };
         return new MDeskTable<Doc>("due", cols, open, d => d.id, sel, selectionChanged,
             (d, newTab) => { if (newTab) router.newTab(MScreen.doc(d.id)); else router.push(MScreen.doc(d.id)); },

@@ -19,7 +19,7 @@ public sealed class MExpenseSheet: Panel {
     private readonly Action onSaved;
     private readonly Action<Expense> onOpenDup;//Opens the expense this one repeats.
     private readonly AppModel app=AppModel.instance;
-    private readonly ExpenseFormState f=new(full: true);
+    private readonly ExpenseFormState f=new(true);
     private ReceiptNote note;//A note that blocks or explains.
     private readonly Decorator dupHost=new(){IsVisible=false,Margin=new(0,14,0,0)};
     private readonly Decorator noteHost=new(){IsVisible=false,Margin=new(0,14,0,0)};
@@ -155,7 +155,7 @@ public sealed class MExpenseSheet: Panel {
     private void drawNotes(){
         if(f.dupOf is {}d){
             //Opening the earlier expense is offered only where there is a way to show it.
-            dupHost.Child=noteBox(Tone.warning,"החשבונית הזאת כבר רשומה",
+            dupHost.Child=noteBox(Tone.warn,"החשבונית הזאת כבר רשומה",
                 string.Join(" · ",new[]{d.supplierName,d.reference,
                     G.parseIso(d.date) is not null?G.heDate(d.date):"",
                     G.parseDecimal(d.total)is {} dup?G.money(dup,"ILS"):""}.Where(x=>x.Length>0)),
@@ -207,8 +207,8 @@ public sealed class MExpenseSheet: Panel {
         //The fill is pale, so the title also gets the deep element colour: the bare state
         //colour was weak and unreadable against it.
         //Dark mode has its own shades for both.
-        var deep=tone switch{Tone.warning=>dyn(0xFF8C3A0A,0xFFFFB74D),Tone.critical=>W.c.critical,Tone.good=>W.c.good,_=>dyn(0xFF0B3E8A,0xFFAECBFA)};
-        var fill=tone switch{Tone.warning=>dyn(0xFFFFF1E0,0xFF3A2E1E),Tone.critical=>dyn(0xFFFCE8E6,0xFF3A1F1F),Tone.good=>dyn(0xFFE6F4EA,0xFF1E3326),_=>dyn(0xFFE7EFFC,0xFF1E2A3A)};
+        var deep=tone switch{Tone.warn=>dyn(0xFF8C3A0A,0xFFFFB74D),Tone.crit=>W.c.critical,Tone.good=>W.c.good,_=>dyn(0xFF0B3E8A,0xFFAECBFA)};
+        var fill=tone switch{Tone.warn=>dyn(0xFFFFF1E0,0xFF3A2E1E),Tone.crit=>dyn(0xFFFCE8E6,0xFF3A1F1F),Tone.good=>dyn(0xFFE6F4EA,0xFF1E3326),_=>dyn(0xFFE7EFFC,0xFF1E2A3A)};
         var col=Ui.VS(3,HorizontalAlignment.Left);
         if(title.isNotBlank()){col.Children.Add(Ui.Fill(Ui.TV(I18n.t(title),15.4,650,deep,align: Avalonia.Media.TextAlignment.Start)));}
         if(text.isNotBlank()){col.Children.Add(Ui.Fill(Ui.TV(text,13.8,400,W.c.ink1,align: Avalonia.Media.TextAlignment.Start)));}

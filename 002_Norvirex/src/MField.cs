@@ -23,7 +23,9 @@ public sealed class MField : StackPanel {
 
 	public MField(string? label = null, string text = "", string placeholder = "",
 			bool secure = false, bool ltr = false, bool amount = false,
-			Action? submit = null) {
+			Action? submit = null, bool mono = false, bool numeric = false) {
+		// mono (codes) and numeric: entered left to right.
+		ltr |= mono || numeric;
 		Spacing = 5;
 		if (label != null) Children.Add(Ui.T(label, 13.8, 400, W.c.ink2, 0));
 		// 42pt input row, Rubik 15.4

@@ -1,4 +1,4 @@
-using Avalonia.Controls; using Avalonia.Layout; using Avalonia.Media; using Norvirex.Core; using Avalonia.Collections;
+using Avalonia.Controls; using Avalonia.Layout; using Avalonia.Media; using Avalonia.Collections;
 using static Norvirex.Ui;
 namespace Norvirex;
 
@@ -7,7 +7,7 @@ namespace Norvirex;
 public sealed class MFolder : Panel {
     readonly FolderWatch w = FolderWatch.shared;
     public MFolder(Guid tab) {
-        Children.Add(MPage.Make(section: "תיקיית חשבוניות", tab: tab, body: Fill(new Live(body, w))));
+        Children.Add(MPage.Make(title: "תיקיית חשבוניות", tab: tab, content: Fill(new Live(body, w))));
     }
 
     /// <summary>

@@ -120,7 +120,7 @@ namespace Norvirex
             Ui.OnClick(tileHost, new Action(pickLogo));
             drawTile();
 
-            Control box1 = MAzBox.Make("השם על המסמכים", null, Icons.BxStore, MTint.blue.fill, MTint.blue.tint, tileHost, null,
+            Control box1 = MAzBox.Make("השם על המסמכים", null, Icons.BxStore, MTint.blue.ink, MTint.blue.wash, tileHost, null,
                 Ui.Fill<StackPanel>(Ext.With<StackPanel>(Ui.VS(18, HorizontalAlignment.Left, name, nameEn), x =>
                 {
                     x.Margin = new Thickness(16, 8, 16, 16);
@@ -129,13 +129,13 @@ namespace Norvirex
             drawRemove();
             StackPanel left = Ui.VS(14, HorizontalAlignment.Left, box1, Ui.Fill<Border>(removeHost));
 
-            Control box2 = MAzBox.Make("פרטי קשר", null, Icons.BxPin, MTint.amber.fill, MTint.amber.tint, sameContact(), null,
+            Control box2 = MAzBox.Make("פרטי קשר", null, Icons.BxPin, MTint.amber.ink, MTint.amber.wash, sameContact(), null,
                 Ui.Fill<StackPanel>(Ext.With<StackPanel>(Ui.VS(18, HorizontalAlignment.Left, addr, Ui.Fill<Grid>(SettingsMac.Columns("*,10,*", phone, email))), x =>
                 {
                     x.Margin = new Thickness(16, 8, 16, 16);
                 })));
 
-            Control box3 = MAzBox.Make("פרטי בנק במסמך", null, Icons.BxBank, MTint.violet.fill, MTint.violet.tint, sameBank(), null,
+            Control box3 = MAzBox.Make("פרטי בנק במסמך", null, Icons.BxBank, MTint.violet.ink, MTint.violet.wash, sameBank(), null,
                 Ui.Fill<Border>(Ext.With<Border>(new Border(), x =>
                 {
                     x.Margin = new Thickness(16, 8, 16, 16);
@@ -324,14 +324,14 @@ namespace Norvirex
             Panel bubble = new Panel { Width = 19, Height = 19, Margin = new Thickness(0, 1, 0, 0), VerticalAlignment = VerticalAlignment.Top };
             if (on)
             {
-                bubble.Children.Add(new Ellipse { Fill = MTint.blue.fill });
+                bubble.Children.Add(new Ellipse { Fill = MTint.blue.ink });
                 bubble.Children.Add(new Ellipse { Fill = Brushes.White, Width = 8, Height = 8 });
             }
             else bubble.Children.Add(new Ellipse { Stroke = W.c.ink2, StrokeThickness = 2, Margin = new Thickness(-1) });
 
             StackPanel text = Ui.VS(2, HorizontalAlignment.Left, Ui.T(title, 14.9, 600), Ui.TV(sub, 13.2, 400, W.c.ink2));
             Grid row = SettingsMac.Columns("Auto,11,*", bubble, text);
-            Border card = new Border { Child = row, Padding = new Thickness(15, 13), CornerRadius = new CornerRadius(14), Background = on ? MTint.blue.tint : W.c.plane, Cursor = Ui.Hand };
+            Border card = new Border { Child = row, Padding = new Thickness(15, 13), CornerRadius = new CornerRadius(14), Background = on ? MTint.blue.wash : W.c.plane, Cursor = Ui.Hand };
             Ui.OnClick(card, action);
             return Ui.Fill<Border>(card);
         }

@@ -10,6 +10,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Documents;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Input.Platform;
 
 /// <summary>צפייה בשכירות: חשבון, מסמכים, קבלות, צ'קים (מסך 06, 07, 09)</summary>
 public sealed class MRentalPane : Decorator
@@ -341,7 +342,7 @@ public sealed class MRentalPane : Decorator
 			foreach (var item in rents)
 			{
 				var xid = item.id;
-				pick.Children.Add(new MBtn(item.what.Length == 0 ? item.address : item.what, xid == curId ? MBtnKind.filled : MBtnKind.ghost, true, null, false, false, false, () =>
+				pick.Children.Add(new MBtn(item.what.Length == 0 ? item.address : item.what, xid == curId ? MBtnKind.grey : MBtnKind.ghost, true, null, false, false, false, () =>
 				{
 					if (xid == curId) return;
 					curId = xid;
@@ -722,7 +723,7 @@ public sealed class MRentalPane : Decorator
 			}
 			foreach (var s in steps)
 			{
-				col.Add(Rt.kv("שכר דירה", Rt.money(s.amount) + tail, I18n.t("מ-{0}").Replace("{0}", G.heDate(s.from + "-01"))));
+				col.Add(Rt.kv("שכר דירה", Rt.money(s.rent) + tail, I18n.t("מ-{0}").Replace("{0}", G.heDate(s.from + "-01"))));
 			}
 		}
 		col.Add(Rt.kv("מועד תשלום", I18n.t("ב-{0} בכל חודש").Replace("{0}", $"{x.payDay}")));

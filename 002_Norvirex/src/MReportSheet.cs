@@ -90,7 +90,7 @@ namespace Norvirex
     /// </summary>
     JObj payload()
     {
-      var mails = G.splitEmails(emails);
+      var mails = G.mailSplit(emails);
       if (mails.Count > 5) { app.toast("אפשר להזין עד 5 כתובות דוא״ל"); return null; }
       var f = from.toString();
       var t = to.toString();

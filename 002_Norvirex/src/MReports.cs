@@ -7,7 +7,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Transformation;
 using Avalonia.Threading;
-using Norvirex.Core;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -217,7 +217,7 @@ public sealed class MRouter : Observable
     /// <summary>A line under the title — how many / how much.</summary>
     public void setSub(System.Guid tab, string? v) { if (v is null) subs.Remove(tab); else subs[tab] = v; notify(); }
     public void setStatus(System.Guid tab, string? v) { if (v is null) status.Remove(tab); else status[tab] = v; notify(); }
-    public void setActs(System.Guid tab, System.Collections.Generic.IReadOnlyList<RowAct>? v) { if (v is null) acts.Remove(tab); else acts[tab] = v; notify(); }
+    public void setActs(System.Guid tab, System.Collections.Generic.IReadOnlyList<RowAct>? v = null) { if (v is null) acts.Remove(tab); else acts[tab] = v; notify(); }
 
     public void go(MScreen s)
     {

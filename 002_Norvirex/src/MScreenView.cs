@@ -13,14 +13,14 @@ public static class MScreenView
     {
         return screen.Kind switch
         {
-            "lobby" => new MLobby(tab),
-            "docs" => new MDocsList(draftsOnly: false, forTab: tab),
-            "drafts" => new MDocsList(draftsOnly: true, forTab: tab),
-            "doc" => screen.Arg is not null ? new MDocPage(screen.Arg, tab) : MNotBuilt.Make(screen, tab),
-            "wclient" => new MWizClient(tab),
-            "wtype" => new MWizType(screen.Arg ?? "none", tab),
-            "editor" => screen.Arg is null ? new MWizClient(tab) /* a draft must have a client first */ : new MEditor(screen.Arg, tab),
-            "clients" => new MClientsList(tab),
+            "lobby" => MNotBuilt.Make(screen, tab), // not written yet: new MLobby(tab)
+            "docs" => new MDocsList(drafts: false, tab: tab),
+            "drafts" => new MDocsList(drafts: true, tab: tab),
+            "doc" => MNotBuilt.Make(screen, tab), // not written yet: screen.Arg is not null ? new MDocPage(screen.Arg, tab) : MNotBuilt.Make(screen, tab)
+            "wclient" => MNotBuilt.Make(screen, tab), // not written yet: new MWizClient(tab)
+            "wtype" => MNotBuilt.Make(screen, tab), // not written yet: new MWizType(screen.Arg ?? "none", tab)
+            "editor" => MNotBuilt.Make(screen, tab), // not written yet: screen.Arg is null ? new MWizClient(tab) /* a draft must have a client first */ : new MEditor(screen.Arg, tab)
+            "clients" => MNotBuilt.Make(screen, tab), // not written yet: new MClientsList(tab)
             "client" => screen.Arg is not null ? new MClientPage(screen.Arg, tab) : MNotBuilt.Make(screen, tab),
             "allocheck" => new MAllocCheck(tab),
             "items" => new MItems(tab),
@@ -28,43 +28,43 @@ public static class MScreenView
             "suppliers" => new MSuppliers(tab),
             "classes" => new MClasses(tab),
             "due" => new MDue(tab),
-            "expenses" => new MExpenses(tab),
-            "received" => new MReceived(tab),
+            "expenses" => MNotBuilt.Make(screen, tab), // not written yet: new MExpenses(tab)
+            "received" => MNotBuilt.Make(screen, tab), // not written yet: new MReceived(tab)
             "folder" => new MFolder(tab),
-            "reports" => screen.Arg == "export" ? new MExport(tab) : new MReports(screen.Arg, tab),
+            "reports" => screen.Arg == "export" ? MNotBuilt.Make(screen, tab) : new MReports(screen.Arg, tab), // not written yet: new MExport(tab)
             "vat" => new MVat(tab),
-            "search" => new MSearch(screen.Arg ?? "", tab),
-            "cash" => new MCash(tab),
+            "search" => MNotBuilt.Make(screen, tab), // not written yet: new MSearch(screen.Arg ?? "", tab)
+            "cash" => MNotBuilt.Make(screen, tab), // not written yet: new MCash(tab)
             "settings" => new MBusinessSettings(tab),
-            "appsettings" => new MAppSettings(tab),
-            "users" => new MUsers(tab),
+            "appsettings" => MNotBuilt.Make(screen, tab), // not written yet: new MAppSettings(tab)
+            "users" => MNotBuilt.Make(screen, tab), // not written yet: new MUsers(tab)
             "docsettings" => new MDocSettings(tab),
-            "acctsettings" => new MAcctSettings(tab),
-            "names" => new MNames(tab),
+            "acctsettings" => MNotBuilt.Make(screen, tab), // not written yet: new MAcctSettings(tab)
+            "names" => MNotBuilt.Make(screen, tab), // not written yet: new MNames(tab)
             "nameform" => new MNameForm(screen.Arg ?? "", tab),
-            "itaconnect" => new MItaConnect(tab),
-            "importer" => new MImport(tab),
+            "itaconnect" => MNotBuilt.Make(screen, tab), // not written yet: new MItaConnect(tab)
+            "importer" => MNotBuilt.Make(screen, tab), // not written yet: new MImport(tab)
             "payroll" => new MPayroll(tab),
             "yearend" => new MYearEnd(tab),
-            "payrollMonth" => new MPayrollMonth(screen.Arg ?? "", tab),
-            "rentals" => new MRentals(tab),
+            "payrollMonth" => MNotBuilt.Make(screen, tab), // not written yet: new MPayrollMonth(screen.Arg ?? "", tab)
+            "rentals" => MNotBuilt.Make(screen, tab), // not written yet: new MRentals(tab)
             "rental" => new MRental(screen.Arg ?? "", tab),
-            "rentalForm" => new MRentalForm(screen.Arg ?? "", tab),
-            "rentalBuilding" => new MRentalBuilding(screen.Arg ?? "", tab),
-            "cases" => new MCases(tab),
-            "lcase" => new MCase(screen.Arg ?? "", tab),
+            "rentalForm" => MNotBuilt.Make(screen, tab), // not written yet: new MRentalForm(screen.Arg ?? "", tab)
+            "rentalBuilding" => MNotBuilt.Make(screen, tab), // not written yet: new MRentalBuilding(screen.Arg ?? "", tab)
+            "cases" => MNotBuilt.Make(screen, tab), // not written yet: new MCases(tab)
+            "lcase" => MNotBuilt.Make(screen, tab), // not written yet: new MCase(screen.Arg ?? "", tab)
             "caseForm" => new MCaseForm(screen.Arg ?? "", tab),
-            "caseTrust" => new MCaseTrust(tab),
+            "caseTrust" => MNotBuilt.Make(screen, tab), // not written yet: new MCaseTrust(tab)
             // The marketplace, and each add-on inside it; any other add-on opens as a store add-on.
             "market" => new MMarket(screen.Arg ?? "all", tab),
             "addon" => screen.Arg switch
             {
                 "gdrive" => new MDriveAddon(tab),
-                "ai" => new MAIConnect(tab),
+                "ai" => MNotBuilt.Make(screen, tab), // not written yet: new MAIConnect(tab)
                 "api" => new MApiKeys(tab),
                 "cpa" => new MCpaMine(tab),
                 "zap" => new MZapAddon(tab),
-                _ => new MStoreAddon(screen.Arg ?? "shopify", tab),
+                _ => MNotBuilt.Make(screen, tab), // not written yet: new MStoreAddon(screen.Arg ?? "shopify", tab)
             },
             _ => MNotBuilt.Make(screen, tab),
         };

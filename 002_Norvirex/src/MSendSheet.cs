@@ -22,7 +22,7 @@ public static class MSendSheet
         {
             var addr = to.Text.trim();
             // A busy press shows the invalid-address toast too, then returns without sending.
-            if (!G.looksLikeEmail(addr) || busy) { app.toast("כתובת הדוא״ל אינה תקינה"); return; }
+            if (!G.mailOk(addr) || busy) { app.toast("כתובת הדוא״ל אינה תקינה"); return; }
             busy = true; emailBtn.Busy = true;
             var id = detail.doc.id;
             // A reminder counts only on a late document, even if the flag was set.

@@ -108,8 +108,8 @@ public static class MSideNav
             var strip = new Avalonia.Controls.Panel { Height = 52, Background = Avalonia.Media.Brushes.Transparent };
             // Marking the strip as a drag bar lets the empty 52-pixel area move the window like a
             // title bar.
-            Avalonia.Controls.Chrome.WindowDecorationProperties.SetElementRole(strip, WindowDecorationsElementRole.DragBar);
-            strip.Children.Add(CaptionButtons.Make(window, 52));
+            Avalonia.Controls.Chrome.WindowDecorationProperties.SetElementRole(strip, WindowDecorationsElementRole.TitleBar);
+            strip.Children.Add(CaptionButtons.Make(window, 52, false));
             Avalonia.Controls.DockPanel.SetDock(strip, Avalonia.Controls.Dock.Top);
             col.Children.Add(strip);
         }

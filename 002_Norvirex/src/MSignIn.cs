@@ -346,7 +346,7 @@ public sealed class MSignIn : Panel
         var e = StringExt.trim(this.email.Text).ToLowerInvariant();
         // This makes a second press do nothing while a password or demo sign-in is still running.
         if (this.busy) return;
-        if (!G.looksLikeEmail(e))
+        if (!G.mailOk(e))
         {
             this.error = e.Length == 0 ? "כותבים את הדוא״ל בשדה למעלה, ואז ״המשך״" : "כתובת הדוא״ל אינה תקינה";
             this.draw();
@@ -566,7 +566,7 @@ public sealed class MSignIn : Panel
     private void verifyMfa()
     {
         if (this.boxes.Code.Length == 0) return;
-        this.check(c => this.app.verifyMfa(c, method: "email"));
+        this.check(c => this.app.verifyMfa(c, false, method: "email"));
     }
 
     private void check(Func<string, Task> send)

@@ -68,7 +68,7 @@ namespace Norvirex
       var s = this.s;
       var c = new StackPanel();
       // Arrows step by a whole period, e.g. two months back from a two-month period start.
-      var roller = MRoller.Make(G.periodLabel(s, months), () => move(s.minusMonths(months)), () => move(s.plusMonths(months)), true);
+      var roller = MDeskRoller.Make(G.periodLabel(s, months), () => move(s.minusMonths(months)), () => move(s.plusMonths(months)), true);
       roller.Margin = new(0, 0, 0, 24);
       c.Children.Add(roller);
       var r = m.report;
@@ -117,7 +117,7 @@ namespace Norvirex
         Margin = new(0, 7),
       };
       g.Children.Add(Ui.TV(I18n.t(k), bold ? 16.5 : 14.9, bold ? 650 : 400, bold ? W.c.ink1 : W.c.ink2, 1));
-      var amt = AgorotAmount.Make(G.money(v), bold ? 18 : 15.4, bold ? 650 : 400);
+      var amt = MAmount.Make(G.money(v), bold ? 18 : 15.4, bold ? 650 : 400);
       amt.FontFeatures = FontFeatureCollection.Parse("tnum");
       Grid.SetColumn(amt, 1);
       g.Children.Add(amt);

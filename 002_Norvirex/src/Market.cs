@@ -171,7 +171,7 @@ public sealed class MMarket : Panel
 		var foot = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), Margin = new Thickness(0, 4, 0, 0) };
 		foot.Children.Add(Norvirex.Addon.chip(a.on ? "מחובר" : "לא מחובר", a.on));
 		var id = a.id;
-		var go = new MBtn(a.on ? "ניהול" : "חיבור", a.on ? MBtnKind.Soft : MBtnKind.Primary, true, null, false, false, false,
+		var go = new MBtn(a.on ? "ניהול" : "חיבור", a.on ? MBtnKind.grey : MBtnKind.blue, true, null, false, false, false,
 			() => router.push(MScreen.addon(id)), false);
 		Grid.SetColumn(go, 2);
 		foot.Children.Add(go);

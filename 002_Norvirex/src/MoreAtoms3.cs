@@ -26,11 +26,11 @@ public sealed class MLogo : Control
     readonly IBrush ink;
     readonly bool devDot;
 
-    public MLogo(double height, IBrush? ink = null, bool devDot = false)
+    public MLogo(double height, IBrush? ink = null, bool devDot = false, bool server = false, bool dev = false)
     {
         this.height = height;
         this.ink = ink ?? W.c.zentoInk;
-        this.devDot = devDot;
+        this.devDot = devDot || server || dev;   // server: and dev: are devDot under the names callers use
         Height = height;
         // The width keeps the artwork's ratio; e.g. height 83.2 gives width 332.5, height 24 gives
         // about 95.9.

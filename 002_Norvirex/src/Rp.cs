@@ -85,7 +85,7 @@ public static class RpDefs {
     /// Gives every TextBlock under root, and root itself, an explicit line height taken from font
     /// metrics, and returns root for chaining.
     /// </summary>
-    public static T macLines<T>(T root) where T : Control {
+    public static T macLines<T>(this T root) where T : Control {
         static double line(FontFamily h, FontWeight w, double size) {
             // Each of ascent, descent and gap is rounded on its own before adding, so the sum can
             // differ by a pixel from rounding the total.
@@ -132,7 +132,7 @@ public static class RpDefs {
 
     /// <summary>Sets the text's direction from its first strong character: a right-to-left mark
     /// or a Hebrew or Arabic letter makes it right to left, anything else leaves it left to right.</summary>
-    public static T natural<T>(T t) where T : TextBlock {
+    public static T natural<T>(this T t) where T : TextBlock {
         string s = t.Text ?? "";
         FlowDirection dir = FlowDirection.LeftToRight;
         foreach (char c in s) {

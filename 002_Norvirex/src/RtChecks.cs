@@ -42,7 +42,7 @@ public static class RtChecks
     static string bankShort(string code)
     {
         var k = code.TrimStart('0');
-        var name = LawWords.BANKS.FirstOrDefault(b => b.code == (k.Length == 0 ? code : k)).name ?? "";
+        var name = LawWords.BANKS.FirstOrDefault(b => b.id == (k.Length == 0 ? code : k)).name ?? "";
         var s = name.StartsWith("בנק ") ? name[4..] : name;
         return s.Length == 0 ? code : s;
     }
@@ -55,7 +55,7 @@ public static class RtChecks
     }
 
     static IReadOnlyList<(string code, string label)> bankOpts =>
-        LawWords.BANKS.Select(b => (b.code, bankShort(b.code) + " (" + b.code + ")")).ToList();
+        LawWords.BANKS.Select(b => (b.id, bankShort(b.id) + " (" + b.id + ")")).ToList();
 
     static string err(Exception e) => (e as ApiException)?.message ?? I18n.t("לא נשמר. אפשר לנסות שוב.");
 

@@ -1,4 +1,4 @@
-using Avalonia; using Avalonia.Controls; using Avalonia.Layout; using Avalonia.Input; using Avalonia.Media; using Avalonia.Media.Imaging; using Avalonia.Platform.Storage; using Avalonia.Shapes; using Avalonia.Threading; using System.Net; using System.Text.Json; namespace Norvirex;
+using Avalonia; using Avalonia.Controls; using Avalonia.Layout; using Avalonia.Input; using Avalonia.Media; using Avalonia.Media.Imaging; using Avalonia.Platform.Storage; using Avalonia.Controls.Shapes; using Avalonia.Threading; using System.Net; using System.Text.Json; namespace Norvirex;
 /// <summary>
 /// Fixed desktop chrome sizes used for layout: sidebar width, bar, tab strip, footer, and caption
 /// button.

@@ -31,12 +31,16 @@ public sealed class SetFloatField : Panel
             last = value;
         }
     }
-    public SetFloatField(string label, string text = "", IBrush bg = null, bool amount = false, bool ltr = false, string name = null, Action onBlur = null, int maxLength = 0, Func<string, string> filter = null)
+    public SetFloatField(string label, string text = "", IBrush bg = null, bool amount = false, bool ltr = false, string name = null, Action onBlur = null, int maxLength = 0, Func<string, string> filter = null,
+        string key = null, Action changed = null, double height = 42)
     {
+        // key is the name, changed a handler of the changed event, under the names callers use
+        name ??= key;
+        if (changed != null) this.changed += _ => changed();
         this.filter = filter;
         this.amount = amount;
         last = text;
-        Height = 42;
+        Height = height;
         box = new TextBox
         {
             Text = text,
@@ -47,7 +51,7 @@ public sealed class SetFloatField : Panel
             CaretBrush = W.c.ink1,
             Padding = new Thickness(10, 0),
             MinHeight = 0,
-            Height = 42,
+            Height = height,
             VerticalContentAlignment = VerticalAlignment.Center,
             SelectionBrush = W.c.deskSel,
             SelectionForegroundBrush = Brushes.White,
@@ -86,7 +90,7 @@ public sealed class SetFloatField : Panel
             // reported.
             if (formatted == last) return;
             last = formatted;
-            changed?.Invoke(formatted);
+            this.changed?.Invoke(formatted);
         };
         // Enter runs the same action as losing focus, so a value can be committed without leaving
         // the field.

@@ -12,7 +12,6 @@ using Avalonia.Styling;
 using Avalonia.Themes.Fluent;
 using Avalonia.Threading;
 using Velopack;
-using Norvirex.Core;
 using static Norvirex.W;
 
 namespace Norvirex;

@@ -3,13 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Platform.Storage;
-using Norvirex.Core;
 
 namespace Norvirex;
 
 public static class WinImport
 {
-    public static async Task<List<string>> pick(string[] patterns, bool many)
+    public static async Task<List<string>> pick(string[] patterns, bool many = false)
     {
         var sp = WinFiles.top?.StorageProvider;
         // With no top-level window there is no picker, so an empty list is returned.

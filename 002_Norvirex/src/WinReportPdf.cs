@@ -8,7 +8,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Norvirex.Core;
 
 namespace Norvirex;
 
@@ -50,11 +49,11 @@ public static class WinReportPdf
                 {
                     var (style, gap, after) = t.style switch
                     {
-                        PdfBlock.Style.Title => (p(16, 700), 0.0, 4.0),
-                        PdfBlock.Style.Subtitle => (p(9.5, color: MUTED), 0.0, 6.0),
-                        PdfBlock.Style.Section => (p(11, 700), 16.0, 4.0),
-                        PdfBlock.Style.Body => (p(10), 4.0, 4.0),
-                        PdfBlock.Style.Bold => (p(10, 700), 4.0, 4.0),
+                        PdfBlock.Style.title => (p(16, 700), 0.0, 4.0),
+                        PdfBlock.Style.sub => (p(9.5, color: MUTED), 0.0, 6.0),
+                        PdfBlock.Style.heading => (p(11, 700), 16.0, 4.0),
+                        PdfBlock.Style.body => (p(10), 4.0, 4.0),
+                        PdfBlock.Style.strong => (p(10, 700), 4.0, 4.0),
                         _ => (p(8.5, color: MUTED), 14.0, 0.0) // Footer
                     };
                     var l = layout(t.text, style, width, rtl: true);
@@ -71,9 +70,9 @@ public static class WinReportPdf
                 {
                     var style = r.kind switch
                     {
-                        PdfBlock.Kind.Header => p(9, 500, MUTED),
-                        PdfBlock.Kind.Line => p(10),
-                        PdfBlock.Kind.Bold => p(10, 700),
+                        PdfBlock.Kind.head => p(9, 500, MUTED),
+                        PdfBlock.Kind.plain => p(10),
+                        PdfBlock.Kind.strong => p(10, 700),
                         _ => p(13, 700)
                     };
 
@@ -95,12 +94,12 @@ public static class WinReportPdf
                     // Row height follows its tallest wrapped cell; a row with no cells still gets
                     // the vertical padding.
                     var lines = laid.Count == 0 ? 0 : laid.Max(v => v.laid.height);
-                    double pad = r.kind == PdfBlock.Kind.Summary ? 8 : 6, over = r.kind == PdfBlock.Kind.Summary ? 12.0 : 0;
+                    double pad = r.kind == PdfBlock.Kind.total ? 8 : 6, over = r.kind == PdfBlock.Kind.total ? 12.0 : 0;
                     double rowH = lines + 2 * pad;
                     // The 12pt lead above a summary is reserved together with the row so the ink
                     // rule never sits alone at a page bottom.
                     fit(over + rowH);
-                    if (r.kind == PdfBlock.Kind.Summary)
+                    if (r.kind == PdfBlock.Kind.total)
                     {
                         y += over;
                         fill(new Rect(MARGIN, y, width, 1.5), INK); // 1.5pt running ink rule above the totals
@@ -108,9 +107,9 @@ public static class WinReportPdf
 
                     foreach (var (x, cell) in laid) page!.Add(new TextOp(cell, x, y + pad));
                     y += rowH;
-                    if (r.kind != PdfBlock.Kind.Summary)
+                    if (r.kind != PdfBlock.Kind.total)
                     {
-                        double rule = r.kind == PdfBlock.Kind.Header ? 1.2 : 0.75;
+                        double rule = r.kind == PdfBlock.Kind.head ? 1.2 : 0.75;
                         // The rule is drawn inside the row's bottom edge, so it consumes none of
                         // the next row's space.
                         fill(new Rect(MARGIN, y - rule, width, rule), RULE);

@@ -9,16 +9,16 @@ public static class MDeskChip
         return new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.FromUInt32(W.c.Dark ? dark : light));
     }
 
-    public static Avalonia.Controls.Control Make(string text, Tone tone = Tone.Neutral)
+    public static Avalonia.Controls.Control Make(string text, Tone tone = Tone.plain)
     {
         // Each tone pairs an ink with a background for light and dark; any unlisted tone falls
         // back to the neutral grey pair.
         var (ink, bg) = tone switch
         {
-            Tone.Ok => (A(0xFF17723c, 0xFF7fdc9f), A(0xFFe2f4e8, 0xFF183b26)),
-            Tone.Warn => (A(0xFFb4410f, 0xFFffb27a), A(0xFFfdebdd, 0xFF4a2a15)),
-            Tone.Critical => (A(0xFFb3261e, 0xFFff9c94), A(0xFFfce4e2, 0xFF4a1f1c)),
-            Tone.Info => (A(0xFF1f5fb0, 0xFF9cc3f5), A(0xFFe1ecfa, 0xFF1c2e47)),
+            Tone.good => (A(0xFF17723c, 0xFF7fdc9f), A(0xFFe2f4e8, 0xFF183b26)),
+            Tone.warn => (A(0xFFb4410f, 0xFFffb27a), A(0xFFfdebdd, 0xFF4a2a15)),
+            Tone.crit => (A(0xFFb3261e, 0xFFff9c94), A(0xFFfce4e2, 0xFF4a1f1c)),
+            Tone.info => (A(0xFF1f5fb0, 0xFF9cc3f5), A(0xFFe1ecfa, 0xFF1c2e47)),
             _ => (A(0xFF55555c, 0xFFc4c4cc), A(0xFFebebef, 0xFF34343a)),
         };
         return new Avalonia.Controls.Border

@@ -42,8 +42,9 @@ public static class MDeskKV
 /// <summary>Full-width button for panel action rows.</summary>
 public static class MDeskPanelBtn
 {
-    public static Avalonia.Controls.Control Make(string title, System.Action action, bool blue = false, bool danger = false, IconDef icon = null)
+    public static Avalonia.Controls.Control Make(string title, System.Action action, bool blue = false, bool danger = false, IconDef icon = null, bool compact = false)
     {
+        blue |= compact;   // compact: the lead (blue) button, as callers name it
         // blue wins over danger when both are set.
         var ink = blue ? Avalonia.Media.Brushes.White : danger ? W.c.critical : W.c.ink1;
         // With no icon the first entry is null and the title stands alone, centered.

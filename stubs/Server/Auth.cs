@@ -19,6 +19,7 @@ public static class Auth
     static readonly Dictionary<string, string> roles = new()
     {
         ["owner"] = "בעלים", ["admin"] = "מנהל", ["accountant"] = "רואה חשבון", ["employee"] = "עובד",
+        ["partner"] = "שותף", ["bookkeeper"] = "תפעול שוטף",
     };
 
     public static void map(WebApplication app)

@@ -124,6 +124,7 @@ public static class Docs
             throw new Fail(409, "bad_brand", "השם שנבחר למסמך כבר אינו בשימוש");
         foreach (var k in written) d.Remove(k);
         foreach (var k in written) if (body[k] is { } v) d[k] = v.DeepClone();
+        if (body["receiptOf"] is JsonArray receiptOf) d["baseIds"] = receiptOf.DeepClone();   // one receipt for several invoices
         // A draft based on other documents takes their lines when it brings none of its own.
         var bases = J.s(d, "basedOnId") is { Length: > 0 } baseId ? new[] { baseId } : [];
         if (create && bases.Length > 0 && !body.ContainsKey("lines"))
@@ -310,7 +311,7 @@ public static class Docs
         var clientName = status == "draft" ? J.s(client, "name") : J.s(d["clientSnapshot"] as JsonObject, "name");
         JsonArray refs(IEnumerable<JsonObject> docs) => J.a(docs.Select(o => J.o(("id", J.s(o, "id")), ("type", J.s(o, "type")),
             ("typeName", J.s(typeOf(J.s(o, "type")), "name")), ("number", J.s(o, "numberText")), ("date", J.s(o, "issueDate")))));
-        var bases = J.s(d, "basedOnId").Length > 0 ? baseDocs(b, d).ToList() : [];
+        var bases = baseDocs(b, d).ToList();
         var doc = J.o(("id", J.s(d, "id")), ("type", type), ("typeName", J.s(t, "name")), ("status", status),
             ("number", d["number"]), ("numberText", d["numberText"]), ("issueDate", d["issueDate"]), ("dueDate", d["dueDate"]),
             ("clientId", J.s(d, "clientId") is { Length: > 0 } ci ? ci : null), ("clientName", clientName),
@@ -319,6 +320,7 @@ public static class Docs
             ("openAmount", open), ("roundAgorot", J.b(d, "roundAgorot")), ("rounding", rounding),
             ("title", J.s(d, "title")), ("notes", J.s(d, "notes")), ("lang", J.s(d, "lang") is { Length: > 0 } lg ? lg : "he"),
             ("basedOnId", d["basedOnId"]), ("cancelDocId", d["cancelDocId"]), ("voidReason", d["voidReason"]),
+            ("cancels", d["cancels"]), ("cancelledBy", d["cancelledBy"]),
             ("issuedOn", d["issuedOn"]), ("issuedAt", J.s(d, "issuedAt")), ("createdAt", J.s(d, "createdAt")),
             ("creditReason", J.s(d, "creditReason")), ("creditRef", d["creditRef"]),
             ("creditOf", type == "credit_invoice" ? refs(bases) : null), ("receiptOf", type == "receipt" ? refs(bases) : null),
@@ -389,7 +391,7 @@ public static class Docs
 
     /// <summary>A one-page PDF of the document: its type, number, date, lines and totals, in Latin
     /// letters with the built-in Helvetica font (Hebrew text is left out).</summary>
-    static Blob pdf(Biz b, JsonObject d)
+    public static Blob pdf(Biz b, JsonObject d)
     {
         var (doc, lines, _) = work(b, d);
         string m(string k) => J.d(doc, k).ToString("0.00", CultureInfo.InvariantCulture);

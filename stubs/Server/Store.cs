@@ -156,8 +156,9 @@ public static class Store
         return o;
     }
 
-    /// <summary>Fields worked out when a record is written: an expense's VAT, net and category name.</summary>
-    static void written(Biz b, string col, JsonObject rec)
+    /// <summary>Fields worked out when a record is written: an expense's VAT, net, category name and
+    /// whether it lacks its document.</summary>
+    public static void written(Biz b, string col, JsonObject rec)
     {
         if (col != "expenses") return;
         var total = J.d(rec, "total");
@@ -169,6 +170,7 @@ public static class Store
         rec["vatClaimed"] = J.d(rec, "vatDeductible");
         rec["categoryName"] = J.s(b.find("expense-categories", J.s(rec, "categoryId")), "name");
         if (J.s(rec, "reportMonth").Length == 0 && J.s(rec, "date").Length >= 7) rec["reportMonth"] = J.s(rec, "date")[..7];
+        rec["missingDoc"] = rec["original"] == null;
     }
 
     static object? expenses(Req r)
@@ -314,12 +316,9 @@ public static class Store
     static readonly (string verb, string path, object answer)[] thirdParties =
     [
         ("GET", "/api/expenses/read", J.o(("pdf", false), ("photo", false))),
-        ("POST", "/api/expenses/read", J.o(("unread", true), ("pages", 1), ("documents", J.a()))),
         ("POST", "/api/expense-uploads/{id}/read", J.o(("pages", 1), ("documents", J.a()))),
         ("POST", "/api/rentals/checks/read", J.o(("unread", true))),
         ("POST", "/api/rentals/charges/read", J.o(("unread", true))),
-        ("POST", "/api/payroll/uploads", J.o(("readError", "קריאת קבצים אינה זמינה בשרת הזה"))),
-        ("GET", "/api/expenses/mailbox", J.o(("available", false))),
         ("GET", "/api/expenses/whatsapp", J.o(("available", false))),
         ("POST", "/api/expenses/mailbox/replace", off("תיבת דואר לקבלות")),
         ("POST", "/api/expenses/whatsapp/replace", off("-WhatsApp")),
@@ -337,9 +336,9 @@ public static class Store
         ("POST", "/api/drive/pick/start", off("-Google Drive")),
         ("POST", "/api/drive/sync", off("-Google Drive")),
         ("POST", "/api/drive/reports", off("-Google Drive")),
-        ("GET", "/api/shopify", J.o(("on", false))),
-        ("GET", "/api/wix", J.o(("on", false))),
-        ("GET", "/api/woo", J.o(("on", false))),
+        ("GET", "/api/shopify", J.o(("on", true))),
+        ("GET", "/api/wix", J.o(("on", true))),
+        ("GET", "/api/woo", J.o(("on", true))),
         ("POST", "/api/woo/connect", off("-WooCommerce")),
         ("GET", "/api/zap/connections", J.o(("on", false), ("connections", J.a()))),
         ("GET", "/api/ai/connections", J.o(("connections", J.a()), ("canIssue", false))),
