@@ -13,14 +13,14 @@ public static class MScreenView
     {
         return screen.Kind switch
         {
-            "lobby" => MNotBuilt.Make(screen, tab), // not written yet: new MLobby(tab)
+            "lobby" => new MLobby(tab),
             "docs" => new MDocsList(drafts: false, tab: tab),
             "drafts" => new MDocsList(drafts: true, tab: tab),
-            "doc" => MNotBuilt.Make(screen, tab), // not written yet: screen.Arg is not null ? new MDocPage(screen.Arg, tab) : MNotBuilt.Make(screen, tab)
-            "wclient" => MNotBuilt.Make(screen, tab), // not written yet: new MWizClient(tab)
-            "wtype" => MNotBuilt.Make(screen, tab), // not written yet: new MWizType(screen.Arg ?? "none", tab)
-            "editor" => MNotBuilt.Make(screen, tab), // not written yet: screen.Arg is null ? new MWizClient(tab) /* a draft must have a client first */ : new MEditor(screen.Arg, tab)
-            "clients" => MNotBuilt.Make(screen, tab), // not written yet: new MClientsList(tab)
+            "doc" => screen.Arg is not null ? new MDocPage(screen.Arg, tab) : MNotBuilt.Make(screen, tab),
+            "wclient" => new MWizClient(tab),
+            "wtype" => new MWizType(screen.Arg ?? "none", tab),
+            "editor" => screen.Arg is null ? new MWizClient(tab) /* a draft must have a client first */ : new MEditor(screen.Arg, tab),
+            "clients" => new MClientsList(tab),
             "client" => screen.Arg is not null ? new MClientPage(screen.Arg, tab) : MNotBuilt.Make(screen, tab),
             "allocheck" => new MAllocCheck(tab),
             "items" => new MItems(tab),
@@ -33,7 +33,7 @@ public static class MScreenView
             "folder" => new MFolder(tab),
             "reports" => screen.Arg == "export" ? MNotBuilt.Make(screen, tab) : new MReports(screen.Arg, tab), // not written yet: new MExport(tab)
             "vat" => new MVat(tab),
-            "search" => MNotBuilt.Make(screen, tab), // not written yet: new MSearch(screen.Arg ?? "", tab)
+            "search" => new MSearch(screen.Arg ?? "", tab),
             "cash" => MNotBuilt.Make(screen, tab), // not written yet: new MCash(tab)
             "settings" => new MBusinessSettings(tab),
             "appsettings" => MNotBuilt.Make(screen, tab), // not written yet: new MAppSettings(tab)

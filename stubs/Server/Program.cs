@@ -25,6 +25,7 @@ public static class StandIn
         Auth.map(app);
         Docs.map(app);
         Store.map(app);
+        DocPage.map(app);
         app.MapFallback("{**path}", run(Store.fallback));   // every path, dotted ones too
         return app;
     }
