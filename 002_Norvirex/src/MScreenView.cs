@@ -28,13 +28,13 @@ public static class MScreenView
             "suppliers" => new MSuppliers(tab),
             "classes" => new MClasses(tab),
             "due" => new MDue(tab),
-            "expenses" => MNotBuilt.Make(screen, tab), // not written yet: new MExpenses(tab)
-            "received" => MNotBuilt.Make(screen, tab), // not written yet: new MReceived(tab)
+            "expenses" => new MExpenses(tab),
+            "received" => new MReceived(tab),
             "folder" => new MFolder(tab),
-            "reports" => screen.Arg == "export" ? MNotBuilt.Make(screen, tab) : new MReports(screen.Arg, tab), // not written yet: new MExport(tab)
+            "reports" => screen.Arg == "export" ? new MExport(tab) : new MReports(screen.Arg, tab),
             "vat" => new MVat(tab),
             "search" => new MSearch(screen.Arg ?? "", tab),
-            "cash" => MNotBuilt.Make(screen, tab), // not written yet: new MCash(tab)
+            "cash" => new MCash(tab),
             "settings" => new MBusinessSettings(tab),
             "appsettings" => MNotBuilt.Make(screen, tab), // not written yet: new MAppSettings(tab)
             "users" => MNotBuilt.Make(screen, tab), // not written yet: new MUsers(tab)

@@ -26,6 +26,8 @@ public static class StandIn
         Docs.map(app);
         Store.map(app);
         DocPage.map(app);
+        Expenses.map(app);
+        OpenFormat.map(app);
         app.MapFallback("{**path}", run(Store.fallback));   // every path, dotted ones too
         return app;
     }
