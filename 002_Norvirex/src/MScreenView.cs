@@ -36,13 +36,13 @@ public static class MScreenView
             "search" => new MSearch(screen.Arg ?? "", tab),
             "cash" => new MCash(tab),
             "settings" => new MBusinessSettings(tab),
-            "appsettings" => MNotBuilt.Make(screen, tab), // not written yet: new MAppSettings(tab)
-            "users" => MNotBuilt.Make(screen, tab), // not written yet: new MUsers(tab)
+            "appsettings" => new MAppSettings(tab),
+            "users" => new MUsers(tab),
             "docsettings" => new MDocSettings(tab),
-            "acctsettings" => MNotBuilt.Make(screen, tab), // not written yet: new MAcctSettings(tab)
-            "names" => MNotBuilt.Make(screen, tab), // not written yet: new MNames(tab)
+            "acctsettings" => new MAcctSettings(tab),
+            "names" => new MNames(tab),
             "nameform" => new MNameForm(screen.Arg ?? "", tab),
-            "itaconnect" => MNotBuilt.Make(screen, tab), // not written yet: new MItaConnect(tab)
+            "itaconnect" => new MItaConnect(tab),
             "importer" => MNotBuilt.Make(screen, tab), // not written yet: new MImport(tab)
             "payroll" => new MPayroll(tab),
             "yearend" => new MYearEnd(tab),
@@ -60,11 +60,11 @@ public static class MScreenView
             "addon" => screen.Arg switch
             {
                 "gdrive" => new MDriveAddon(tab),
-                "ai" => MNotBuilt.Make(screen, tab), // not written yet: new MAIConnect(tab)
+                "ai" => new MAIConnect(tab),
                 "api" => new MApiKeys(tab),
                 "cpa" => new MCpaMine(tab),
                 "zap" => new MZapAddon(tab),
-                _ => MNotBuilt.Make(screen, tab), // not written yet: new MStoreAddon(screen.Arg ?? "shopify", tab)
+                _ => new MStoreAddon(screen.Arg ?? "shopify", tab),
             },
             _ => MNotBuilt.Make(screen, tab),
         };

@@ -28,6 +28,7 @@ public static class StandIn
         DocPage.map(app);
         Expenses.map(app);
         OpenFormat.map(app);
+        Settings.map(app);
         app.MapFallback("{**path}", run(Store.fallback));   // every path, dotted ones too
         return app;
     }
