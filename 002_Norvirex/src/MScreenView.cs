@@ -43,18 +43,18 @@ public static class MScreenView
             "names" => new MNames(tab),
             "nameform" => new MNameForm(screen.Arg ?? "", tab),
             "itaconnect" => new MItaConnect(tab),
-            "importer" => MNotBuilt.Make(screen, tab), // not written yet: new MImport(tab)
+            "importer" => new MImport(tab),
             "payroll" => new MPayroll(tab),
             "yearend" => new MYearEnd(tab),
-            "payrollMonth" => MNotBuilt.Make(screen, tab), // not written yet: new MPayrollMonth(screen.Arg ?? "", tab)
-            "rentals" => MNotBuilt.Make(screen, tab), // not written yet: new MRentals(tab)
+            "payrollMonth" => new MPayrollMonth(screen.Arg ?? "", tab),
+            "rentals" => new MRentals(tab),
             "rental" => new MRental(screen.Arg ?? "", tab),
-            "rentalForm" => MNotBuilt.Make(screen, tab), // not written yet: new MRentalForm(screen.Arg ?? "", tab)
-            "rentalBuilding" => MNotBuilt.Make(screen, tab), // not written yet: new MRentalBuilding(screen.Arg ?? "", tab)
-            "cases" => MNotBuilt.Make(screen, tab), // not written yet: new MCases(tab)
-            "lcase" => MNotBuilt.Make(screen, tab), // not written yet: new MCase(screen.Arg ?? "", tab)
+            "rentalForm" => new MRentalForm(screen.Arg ?? "", tab),
+            "rentalBuilding" => new MRentalBuilding(screen.Arg ?? "", tab),
+            "cases" => new MCases(tab),
+            "lcase" => new MCase(screen.Arg ?? "", tab),
             "caseForm" => new MCaseForm(screen.Arg ?? "", tab),
-            "caseTrust" => MNotBuilt.Make(screen, tab), // not written yet: new MCaseTrust(tab)
+            "caseTrust" => new MCaseTrust(tab),
             // The marketplace, and each add-on inside it; any other add-on opens as a store add-on.
             "market" => new MMarket(screen.Arg ?? "all", tab),
             "addon" => screen.Arg switch

@@ -29,6 +29,7 @@ public static class StandIn
         Expenses.map(app);
         OpenFormat.map(app);
         Settings.map(app);
+        Rentals.map(app); Cases.map(app); Payroll.map(app); Import.map(app);
         app.MapFallback("{**path}", run(Store.fallback));   // every path, dotted ones too
         return app;
     }
