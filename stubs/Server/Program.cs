@@ -25,11 +25,12 @@ public static class StandIn
         Auth.map(app);
         Docs.map(app);
         Store.map(app);
-        DocPage.map(app);
+        Settings.map(app);
         Expenses.map(app);
         OpenFormat.map(app);
-        Settings.map(app);
+        Reports.map(app); Statements.map(app); ApiKeys.map(app); Accountants.map(app);
         Rentals.map(app); Cases.map(app); Payroll.map(app); Import.map(app);
+        DocPage.map(app);
         app.MapFallback("{**path}", run(Store.fallback));   // every path, dotted ones too
         return app;
     }
