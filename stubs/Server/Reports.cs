@@ -96,6 +96,8 @@ public static class Reports
         };
         var format = r.str("format") is { Length: > 0 } f ? f : "pdf";
         var name = $"{kind}-{from}-{to}.{format}";
+        // No mail goes out from here: every address asked for is reported as not reached.
+        if (r.body["emails"] is JsonArray em && em.Count > 0) r.http.Response.Headers["X-Report-Failed"] = string.Join(",", em);
         return format switch
         {
             "csv" => new Blob(csv(tables), "text/csv; charset=utf-8", name),
