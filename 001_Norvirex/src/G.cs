@@ -80,7 +80,7 @@ public static class G
         return (d < 0 ? "-" : "") + sym + Math.Abs(d).ToString("#,##0.00", CultureInfo.InvariantCulture);
     }
 
-    public static string asciiDigitsOf(string? s) => new((s ?? "").Where(c => c is >= '0' and <= '9').ToArray());
+    public static string asciiDigitsOf(string? s) => (s ?? "").filterChars(CharExt.isDigit);
 
     /// <summary>The digits of any script, as ASCII digits, so "١٢٣" reads as "123".</summary>
     public static string modelsDigits(string? s) =>
@@ -215,8 +215,7 @@ public static class G
             desktop = refs.FirstOrDefault(b => b.id == currentId)?.name ?? "",
             entry = opensForm ? "פתיחת עסק נוסף" : "החלפת עסק",
             opensForm = opensForm,
-            rows = [.. refs.Select(b => (BusinessMenuRow)new BusinessMenuRow.biz(b.id, b.name,
-                string.Join(" · ", new[] { b.roleName, b.taxId }.Where(x => x.isNotBlank())), b.id == currentId)),
+            rows = [.. refs.Select(b => (BusinessMenuRow)new BusinessMenuRow.biz(b.id, b.name, businessPickDesc(b), b.id == currentId)),
                 new BusinessMenuRow.add()],
         };
     }
@@ -443,7 +442,7 @@ public static class G
     public static readonly IReadOnlyList<string> MONTHS = ["ינו׳", "פבר׳", "מרץ", "אפר׳", "מאי", "יוני", "יולי", "אוג׳", "ספט׳", "אוק׳", "נוב׳", "דצמ׳"];
 
     /// <summary>"מרץ 2025".</summary>
-    public static string monthLabel(YearMonth ym) => $"{MONTHS_LONG[ym.monthValue - 1]} {ym.year}";
+    public static string monthLabel(YearMonth ym) => ReportMonth.report(ym, false);
 
     /// <summary>A payroll month, "2025-03", as "מרץ 2025"; text that is not a month stays as it is.</summary>
     public static string payrollMonthName(string month) => YearMonth.parseOrNull(month) is { } ym ? monthLabel(ym) : month;
@@ -486,7 +485,7 @@ public static class G
     public static string money0(decimal v, string currency = "ILS") => money(Math.Round(v, MidpointRounding.AwayFromZero), currency)[..^3];
 
     /// <summary>A number with no trailing zeros: 12.50 is "12.5", 25.00 is "25".</summary>
-    public static string plain(decimal v) => v.stripTrailingZeros().toPlainString();
+    public static string plain(decimal v) => v.toPlainString();
 
     /// <summary>An amount split at its decimal point, so the point can be drawn small: "₪1,234.50" is ("₪1,234", ".", "50").</summary>
     public static (string whole, string sep, string part)? agorotSplit(string text) =>
