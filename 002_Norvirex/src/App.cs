@@ -8,8 +8,8 @@ namespace Norvirex;
 
 /// <summary>
 /// The Avalonia application: the Fluent theme in Program.Theme and the palette to match. On the
-/// desktop it also starts what runs beside the window: the model's watch loops, the watched
-/// folder, links from other copies, the notifications and the tray.
+/// desktop it takes the settings' theme and starts what runs beside the window: the model's watch
+/// loops, the watched folder, links from other copies, the notifications and the tray.
 /// </summary>
 public sealed class App : Application
 {
@@ -29,6 +29,7 @@ public sealed class App : Application
         {
             Startup.useDispatcher();
             var app = AppModel.instance;
+            SettingsMac.ApplyTheme(app.theme);
             Job.launch(app.watchNotices);
             Job.launch(app.watchChanges);
             watchFolder(app);

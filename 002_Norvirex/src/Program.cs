@@ -20,7 +20,7 @@ public static class Program
     /// <summary>The program's own arguments; Startup reads -server from them.</summary>
     public static string[] args { get; private set; } = [];
 
-    /// <summary>The theme the app starts in: a snapshot's choice, else the one the settings keep.</summary>
+    /// <summary>The theme the app starts in: a snapshot's choice; the desktop then takes the one the settings keep (App).</summary>
     public static ThemeVariant Theme { get; set; } = ThemeVariant.Default;
 
     /// <summary>Whether the client talks to a development server (MRoot.isDevServer).</summary>
@@ -40,12 +40,6 @@ public static class Program
         // A copy already running takes the link, the files or just "activate", and this one ends.
         if (Links.handOver(Links.linkIn(args))) return 0;
         Links.register();
-        Theme = LorvarexApp.instance.store.theme switch
-        {
-            "dark" => ThemeVariant.Dark,
-            "light" => ThemeVariant.Light,
-            _ => ThemeVariant.Default,
-        };
         return AppBuilder.Configure<App>().UsePlatformDetect().StartWithClassicDesktopLifetime(args);
     }
 
