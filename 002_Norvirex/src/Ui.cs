@@ -168,13 +168,8 @@ public static class Ui
     /// </summary>
     public static Border Button(Control content, Action? onClick, IBrush? wash = null, double radius = 6, IBrush? sel = null)
     {
-        var rest = sel ?? Brushes.Transparent;
-        var b = new Border { Child = content, Background = rest, CornerRadius = new CornerRadius(radius), Cursor = Hand };
-        if (sel == null && wash != null)
-        {
-            b.PointerEntered += (_, _) => b.Background = wash;
-            b.PointerExited += (_, _) => b.Background = rest;
-        }
+        var b = new Border { Child = content, Background = sel ?? Brushes.Transparent, CornerRadius = new CornerRadius(radius), Cursor = Hand };
+        if (sel == null && wash != null) b.HoverRow(radius, wash);
         OnClick(b, onClick);
         return b;
     }
