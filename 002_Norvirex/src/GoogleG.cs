@@ -41,8 +41,8 @@ public sealed class GoogleG : Control
                 k.ArcTo(at(to), new Size(r, r), 0, to - from > 180, SweepDirection.Clockwise);
                 k.EndFigure(false);
             }
-            ctx.DrawGeometry(null, new Pen(new SolidColorBrush(Color.FromUInt32(color)), w), g);
+            ctx.DrawGeometry(null, new Pen(Addon.C(color), w), g);
         }
-        ctx.FillRectangle(new SolidColorBrush(Color.FromUInt32(ARCS[0].color)), new Rect(c.X, c.Y - w / 2, r + w / 2, w));
+        ctx.FillRectangle(Addon.C(ARCS[0].color), new Rect(c.X, c.Y - w / 2, r + w / 2, w));
     }
 }

@@ -1,6 +1,5 @@
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Layout;
 using Avalonia.Media;
 
 namespace Norvirex;
@@ -16,8 +15,7 @@ public static class MAvatar
         {
             Width = size, Height = size, CornerRadius = new CornerRadius(size / 2),
             Background = number > 0 ? tints[number % tints.Length] : W.c.avatar,
-            Child = Ui.TV(G.firstLetter(name), size * 0.42, 650, Brushes.White, 1)
-                .With(t => { t.HorizontalAlignment = HorizontalAlignment.Center; t.VerticalAlignment = VerticalAlignment.Center; }),
+            Child = Ui.TV(G.firstLetter(name), size * 0.42, 650, Brushes.White, 1).Centered(),
         };
     }
 }

@@ -16,7 +16,7 @@ public static class MInfoButton
             Width = 18, Height = 18, CornerRadius = new CornerRadius(9), Margin = new Thickness(4, 0),
             BorderBrush = W.c.icon2, BorderThickness = new Thickness(1.2), Background = Brushes.Transparent,
             Cursor = Ui.Hand, VerticalAlignment = VerticalAlignment.Center,
-            Child = Ui.TV("i", 12, 700, W.c.icon2, 1).With(t => { t.HorizontalAlignment = HorizontalAlignment.Center; t.VerticalAlignment = VerticalAlignment.Center; }),
+            Child = Ui.TV("i", 12, 700, W.c.icon2, 1).Centered(),
         };
         ToolTip.SetTip(b, I18n.t(title));
         Ui.OnClick(b, () =>
