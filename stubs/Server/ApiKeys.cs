@@ -25,10 +25,10 @@ public static class ApiKeys
     static object? create(Req r)
     {
         var days = (int)J.d(r.body, "days");
-        var scopes = (r.body["scopes"] as JsonArray)?.Select(s => s?.ToString() ?? "").Where(s => s.Length > 0).ToList() ?? [];
+        var scopes = J.strs(r.body, "scopes").Where(s => s.Length > 0).ToList();
         if (r.str("name").Length == 0) throw new Fail(400, "no_name", "חסר שם למפתח");
         if (scopes.Count == 0 || days <= 0) throw new Fail(400, "bad_key", "בוחרים הרשאה אחת לפחות ותוקף");
-        var key = "nvx_" + Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(20)).ToLowerInvariant();
+        var key = "nvx_" + World.token(20);
         r.biz.col("api-keys").Add(J.o(("id", World.newId()), ("name", r.str("name")), ("prefix", key[..10]), ("scopes", scopes),
             ("createdAt", World.now), ("createdBy", r.user.fullName), ("expiresAt", DateTimeOffset.Now.AddDays(days).ToString("yyyy-MM-dd'T'HH:mm:sszzz"))));
         return J.o(("key", key));

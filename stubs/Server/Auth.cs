@@ -50,7 +50,7 @@ public static class Auth
         app.on("POST", "/api/business/deactivate", r => { r.biz.active = false; r.session!.bizId = null; return null; });
         app.on("POST", "/api/session/business", r => { r.session!.bizId = mine(r.user, r.str("businessId")).id; return null; });
         app.on("GET", "/api/invitations/mine", r => J.o(("invitations", J.a(invitationsFor(r.user).Select(x =>
-            J.o(("id", J.s(x.inv, "id")), ("businessName", name(x.biz)), ("roleName", J.s(x.inv, "roleName")),
+            J.o(("id", J.s(x.inv, "id")), ("businessName", x.biz.name), ("roleName", J.s(x.inv, "roleName")),
                 ("inviterName", J.s(x.inv, "inviterName"))))))));
         app.on("POST", "/api/invitations/mine/{id}/{verb}", answerInvitation);
         app.on("GET", "/api/members", members);
@@ -61,9 +61,8 @@ public static class Auth
     }
 
     static string email(Req r) => r.str("email").ToLowerInvariant();
-    static Fail badCode() => new(400, "bad_code", "הקוד שגוי או שפג תוקפו");
+    public static Fail badCode() => new(400, "bad_code", "הקוד שגוי או שפג תוקפו");
     static Fail badPassword() => new(401, "bad_password", "הסיסמה שגויה");
-    static string name(Biz b) => J.s(b.info, "tradeName") is { Length: > 0 } t ? t : J.s(b.info, "legalName");
 
     // ── Signing in ──
 
@@ -130,9 +129,7 @@ public static class Auth
         if (!r.body.ContainsKey("current") && !r.body.ContainsKey("code") && u.password.Length > 0)
             throw new Fail(403, "password_set", "כבר יש סיסמה לחשבון");
         u.password = J.s(r.body, "new");
-        var others = World.sessions.Where(s => s.Value.user == u && s.Key != r.sessionToken).Select(s => s.Key).ToList();
-        others.ForEach(t => World.sessions.Remove(t));
-        return J.o(("revoked", others.Count));
+        return J.o(("revoked", World.endSessions(u, r.sessionToken)));
     }
 
     static User newUser(string email, string fullName, string password)
@@ -167,10 +164,10 @@ public static class Auth
             case "passkey-offer": p["passkeyOfferOff"] = J.b(r.body, "off"); break;
             case "owner-copy":
                 p["ownerCopy"] = J.b(r.body, "on");
-                var on = (r.body["types"] as JsonArray)?.Select(t => t?.ToString()).ToHashSet() ?? [];
+                var on = J.strs(r.body, "types").ToHashSet();
                 p["ownerCopyTypes"] = J.a(Docs.types.Select(t => J.o(("key", J.s(t, "key")), ("name", J.s(t, "name")), ("on", on.Contains(J.s(t, "key"))))));
                 return J.o(("ownerCopy", p["ownerCopy"]), ("ownerCopyTypes", p["ownerCopyTypes"]));
-            default: throw new Fail(404, "not_served", "הפעולה הזאת אינה זמינה בשרת הזה");
+            default: throw Store.notServed();
         }
         return null;
     }

@@ -30,7 +30,7 @@ public static class Cases
         app.on("POST", "/api/cases/trust-check", r =>
         {
             r.biz.single("trust-check")["marked"] = J.o(("asOf", World.today), ("bankBalance", J.d(r.body, "bankBalance")),
-                ("casesTotal", r.biz.col("case-trust").Sum(m => J.d(m, "sign") * J.d(m, "amount"))));
+                ("casesTotal", held(r.biz.col("case-trust"))));
             return book(r.biz);
         });
         app.on("GET", "/api/cases/{id}", r => reply(r, find(r)));

@@ -13,21 +13,19 @@ public static class DocPage
     {
         app.on("POST", "/api/documents/{id}/share", share);
         app.on("GET", "/d/{token}", opened);
-        app.on("GET", "/api/documents/{id}/minus-receipt", r => minusPreview(r.biz, doc(r)));
+        app.on("GET", "/api/documents/{id}/minus-receipt", r => minusPreview(r.biz, Docs.find(r)));
         app.on("POST", "/api/documents/{id}/minus-receipt", minus);
     }
-
-    static JsonObject doc(Req r) => r.biz.find("documents", r["id"]) ?? throw new Fail(404, "not_found", "המסמך לא נמצא");
 
     // ── Sharing ──
 
     /// <summary>The document's own link, made once, and a line to send with it.</summary>
     static object? share(Req r)
     {
-        var d = doc(r);
+        var d = Docs.find(r);
         if (J.s(d, "status") is not ("issued" or "cancelled")) throw new Fail(409, "not_issued", "רק מסמך שהופק אפשר לשתף");
         if (J.s(d, "shareToken").Length == 0)
-            d["shareToken"] = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(12)).ToLowerInvariant();
+            d["shareToken"] = World.token(12);
         var url = $"{r.http.Request.Scheme}://{r.http.Request.Host}/d/{J.s(d, "shareToken")}";
         var shown = Docs.work(r.biz, d).doc;
         var text = $"{J.s(shown, "typeName")} {J.s(shown, "numberText")} מ{J.s(r.biz.info, "tradeName")}: {url}";
@@ -75,7 +73,7 @@ public static class DocPage
     static object? minus(Req r)
     {
         var b = r.biz;
-        var d = doc(r);
+        var d = Docs.find(r);
         var shown = Docs.work(b, d).doc;
         if (refusal(d, shown) is { } why) throw new Fail(409, "not_cancellable", why);
         var reason = r.str("reason");
@@ -86,15 +84,13 @@ public static class DocPage
             ("currencyRate", J.d(shown, "currencyRate")), ("lang", J.s(shown, "lang")), ("basedOnId", J.s(d, "id")),
             ("creditReason", reason), ("payments", J.a(pays))), create: true);
         Docs.issueDraft(b, m, World.today, cancelOriginal: false);
+        m["cancels"] = pair(shown);
         var made = Docs.work(b, m).doc;
         d["status"] = "cancelled";
         d["voidReason"] = reason;
         d["cancelDocId"] = J.s(m, "id");
         d["cancelledBy"] = pair(made);
-        m["cancels"] = pair(shown);
-        var send = J.b(r.body, "send");
-        return J.o(("document", Docs.work(b, m).doc),
-            ("email", send ? J.o(("status", "failed"), ("message", "אין חיבור לשליחת דוא״ל בשרת הזה")) : null));
+        return J.o(("document", made), ("email", J.b(r.body, "send") ? Docs.notSent : null));
     }
 
     static JsonObject pair(JsonObject shown) => J.o(("id", J.s(shown, "id")), ("typeName", J.s(shown, "typeName")),

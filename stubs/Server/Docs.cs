@@ -37,14 +37,14 @@ public static class Docs
         J.o(("key", key), ("name", name), ("short", @short), ("isTaxDoc", tax), ("needsAllocation", tax),
             ("hasLines", lines), ("hasPayments", pays), ("sign", sign));
 
-    static JsonObject? typeOf(string key) => types.FirstOrDefault(t => J.s(t, "key") == key);
+    public static JsonObject? typeOf(string key) => types.FirstOrDefault(t => J.s(t, "key") == key);
 
     /// <summary>The fields of a document the client writes; everything else on it is the server's.</summary>
     static readonly string[] written =
         ["type", "clientId", "currency", "currencyRate", "title", "notes", "lang", "roundAgorot", "dueDate",
          "basedOnId", "brandId", "creditReason", "creditRef", "lines", "payments"];
 
-    static readonly JsonObject notSent = J.o(("status", "failed"), ("message", "אין חיבור לשליחת דוא״ל בשרת הזה"));
+    public static readonly JsonObject notSent = J.o(("status", "failed"), ("message", "אין חיבור לשליחת דוא״ל בשרת הזה"));
 
     public static void map(WebApplication app)
     {
@@ -85,7 +85,7 @@ public static class Docs
 
     // ── Drafts ──
 
-    static JsonObject find(Req r) => r.biz.find("documents", r["id"]) ?? throw new Fail(404, "not_found", "המסמך לא נמצא");
+    public static JsonObject find(Req r) => r.biz.find("documents", r["id"]) ?? throw new Fail(404, "not_found", "המסמך לא נמצא");
 
     static JsonObject draft(Req r)
     {
@@ -137,7 +137,7 @@ public static class Docs
     static object? credit(Req r)
     {
         var b = r.biz;
-        var ids = (r.body["ids"] as JsonArray)?.Select(x => x?.ToString() ?? "").ToList() ?? [];
+        var ids = J.strs(r.body, "ids");
         var bases = ids.Select(id => b.find("documents", id)).ToList();
         if (bases.Count == 0 || bases.Any(d => d == null || J.s(d, "status") != "issued" || J.s(d, "type") is not ("tax_invoice" or "tax_receipt")))
             throw new Fail(409, "not_creditable", "חשבונית זיכוי נעשית רק לחשבונית מס שהופקה");

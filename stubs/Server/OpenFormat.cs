@@ -140,7 +140,7 @@ public static class OpenFormat
 
         var dir = $"OPENFRMT/{taxId[..8]}.{start:yy}/{now:MMddHHmm}";
         var address2 = b.info["address"] as JsonObject;
-        var businessName = J.s(b.info, "tradeName") is { Length: > 0 } tn ? tn : J.s(b.info, "legalName");
+        var businessName = b.name;
         var ini = new List<string>
         {
             "A000" + x("", 5) + n(lines.Count, 15) + taxId + primary + constant + n(0, 8) + x("Norvirex", 20) + x("1.0", 20) + n(0, 9)

@@ -51,6 +51,7 @@ public static class StandIn
         string? name = null;
         lock (World.gate)
         {
+            if (r.session is { } s) s.seen = (h.Request.Headers.UserAgent.ToString(), h.Connection.RemoteIpAddress?.ToString() ?? "", World.now);
             try
             {
                 var result = handler(r);
@@ -128,7 +129,7 @@ public sealed class Req(HttpContext http, byte[] raw)
     /// <summary>A new session for <paramref name="u"/>, answered the way every sign-in is.</summary>
     public JsonObject signIn(User u, string? bizId, bool created = false)
     {
-        var token = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
+        var token = World.token(24);
         World.sessions[token] = new Session { token = token, user = u, bizId = bizId };
         cookieOut = token;
         return J.o(("mfaRequired", false), ("businessId", bizId ?? ""), ("mfaMethods", J.a()), ("created", created));

@@ -119,7 +119,7 @@ public static class Rentals
         var building = b.find("rentals/buildings", J.s(unit, "buildingId"));
         var type = J.s(x, "type") is { Length: > 0 } t ? t : "tax_invoice";
         J.merge(o, J.o(("clientName", J.s(b.find("clients", J.s(x, "clientId")), "name")), ("active", J.s(x, "endedOn").Length == 0),
-            ("type", type), ("typeName", J.s(Docs.types.FirstOrDefault(d => J.s(d, "key") == type), "name")),
+            ("type", type), ("typeName", J.s(Docs.typeOf(type), "name")),
             ("monthAmount", rentAt(x, p)), ("months", J.a(ms)), ("month", ms.LastOrDefault(m => J.s(m, "period") == p)),
             ("open", ms.Sum(m => Math.Max(0, J.d(m, "amount") - J.d(m, "paid"))) + J.d(x, "openDebt")),
             ("unitName", J.s(unit, "name")), ("buildingId", J.s(building, "id")), ("buildingName", J.s(building, "name")),

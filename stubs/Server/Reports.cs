@@ -34,10 +34,10 @@ public static class Reports
     static List<(JsonObject doc, JsonArray lines, JsonArray pays, int sign)> docs(Biz b, string from, string to) =>
         b.col("documents").Where(d => J.s(d, "status") is "issued" or "cancelled" && within(J.s(d, "issueDate"), from, to))
             .Select(d => Docs.work(b, d)).Select(w => (w.doc, w.lines, w.pays,
-                sign: (int)J.d(Docs.types.First(t => J.s(t, "key") == J.s(w.doc, "type")), "sign")))
+                sign: (int)J.d(Docs.typeOf(J.s(w.doc, "type")), "sign")))
             .OrderBy(w => J.s(w.doc, "issueDate"), StringComparer.Ordinal).ToList();
 
-    static bool isTax(JsonObject doc) => J.b(Docs.types.First(t => J.s(t, "key") == J.s(doc, "type")), "isTaxDoc");
+    static bool isTax(JsonObject doc) => J.b(Docs.typeOf(J.s(doc, "type")), "isTaxDoc");
     static decimal ils(JsonObject doc, decimal v) => J.r2(v * J.d(doc, "currencyRate"));
 
     static List<JsonObject> expenses(Biz b, string from, string to, bool byMonth = false) =>

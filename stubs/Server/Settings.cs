@@ -10,29 +10,14 @@ namespace Norvirex.Server;
 
 public static class Settings
 {
-    /// <summary>What each session was last seen with, by its cookie value.</summary>
-    static readonly Dictionary<string, (string agent, string ip, string at)> seen = new();
-
     public static void map(WebApplication app)
     {
-        app.Use(async (h, next) =>
-        {
-            lock (World.gate)
-                foreach (var c in h.Request.Cookies.Select(c => c.Value).Where(World.sessions.ContainsKey))
-                    seen[c] = (h.Request.Headers.UserAgent.ToString(), h.Connection.RemoteIpAddress?.ToString() ?? "", World.now);
-            await next();
-        });
         app.on("GET", "/api/session/devices", r => J.o(("devices", J.a(World.sessions.Values.Where(s => s.user == r.user).Select(s =>
         {
-            var (agent, ip, at) = seen.GetValueOrDefault(s.token, ("", "", ""));
+            var (agent, ip, at) = s.seen;
             return J.o(("id", idOf(s.token)), ("current", s.token == r.sessionToken), ("userAgent", agent), ("ip", ip), ("lastSeen", at));
         })))));
-        app.on("POST", "/api/session/devices/revoke", r =>
-        {
-            var others = World.sessions.Where(s => s.Value.user == r.user && s.Key != r.sessionToken).Select(s => s.Key).ToList();
-            others.ForEach(t => World.sessions.Remove(t));
-            return J.o(("revoked", others.Count));
-        });
+        app.on("POST", "/api/session/devices/revoke", r => J.o(("revoked", World.endSessions(r.user, r.sessionToken))));
         app.on("POST", "/api/account/email", changeEmail);
         app.on("POST", "/api/account/email/confirm", confirmEmail);
         app.on("GET", "/api/account/delete", r => plan(r.user));
@@ -66,7 +51,7 @@ public static class Settings
     {
         var u = r.user;
         if (!World.codes.TryGetValue("email-to:" + u.id, out var e) || !World.takeCode("email", e, r.str("code")))
-            throw new Fail(400, "bad_code", "הקוד שגוי או שפג תוקפו");
+            throw Auth.badCode();
         if (World.users.ContainsKey(e)) throw new Fail(409, "email_taken", "כבר יש חשבון עם האימייל הזה");
         World.codes.Remove("email-to:" + u.id);
         World.users.Remove(u.email);
@@ -77,7 +62,7 @@ public static class Settings
 
     // ── Deleting the account ──
 
-    static JsonObject row(Biz b) => J.o(("id", b.id), ("name", J.s(b.info, "tradeName") is { Length: > 0 } t ? t : J.s(b.info, "legalName")),
+    static JsonObject row(Biz b) => J.o(("id", b.id), ("name", b.name),
         ("others", b.members.Count - 1), ("status", b.active ? "active" : "inactive"));
 
     /// <summary>A business the person owns with others in it blocks; one owned alone closes; any other is left.</summary>
@@ -106,7 +91,7 @@ public static class Settings
         if (blocked.Count > 0) throw new Fail(409, "delete_blocked", "יש עוד אנשים בעסק שבבעלותך");
         close.ForEach(b => World.businesses.Remove(b.id));
         leave.ForEach(b => b.members.Remove(u.id));
-        foreach (var t in World.sessions.Where(s => s.Value.user == u).Select(s => s.Key).ToList()) World.sessions.Remove(t);
+        World.endSessions(u);
         World.users.Remove(u.email);
         return null;
     }

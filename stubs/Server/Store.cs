@@ -15,22 +15,19 @@ public static class Store
         ["clients"] = ("clients", "client"), ["items"] = ("items", "item"), ["expenses"] = ("expenses", "expense"),
         ["expense-categories"] = ("categories", "category"), ["recurring"] = ("recurring", "recurring"),
         ["time"] = ("entries", "entry"), ["retainers"] = ("retainers", "retainer"), ["leads"] = ("leads", "lead"),
-        ["cases"] = ("cases", "case"), ["case-time"] = ("entries", "entry"), ["case-expenses"] = ("expenses", "expense"),
-        ["case-trust"] = ("moves", "move"), ["case-milestones"] = ("milestones", "milestone"),
-        ["rentals"] = ("rentals", "rental"), ["rentals/buildings"] = ("buildings", "building"), ["rentals/units"] = ("units", "unit"),
+        ["rentals"] = ("rentals", "rental"), ["rentals/units"] = ("units", "unit"),
         ["rentals/checks"] = ("checks", "check"), ["rentals/charges"] = ("charges", "charge"),
-        ["payroll"] = ("months", "payroll"), ["api-keys"] = ("apiKeys", "apiKey"), ["invitations"] = ("invitations", "invitation"),
+        ["payroll"] = ("months", "payroll"), ["invitations"] = ("invitations", "invitation"),
         ["passkeys"] = ("passkeys", "passkey"), ["business/names"] = ("names", "name"), ["import"] = ("imports", "import"),
         ["import/backups"] = ("backups", "backup"), ["bank/accounts"] = ("accounts", "account"),
-        ["bank/transactions"] = ("transactions", "transaction"), ["session/devices"] = ("devices", "device"),
-        ["auth/trusted"] = ("devices", "device"), ["accountant/files"] = ("files", "file"),
+        ["bank/transactions"] = ("transactions", "transaction"), ["accountant/files"] = ("files", "file"),
     };
 
     /// <summary>What a record may be told to do: the field it sets, and the value (null: today).</summary>
     static readonly Dictionary<string, (string field, object? value)> verbs = new()
     {
         ["archive"] = ("status", "archived"), ["activate"] = ("status", "active"), ["verify"] = ("mailCheck", false),
-        ["restore"] = ("hidden", false), ["end"] = ("endedOn", null), ["close"] = ("closedOn", null), ["stop"] = ("stoppedOn", null),
+        ["restore"] = ("hidden", false), ["stop"] = ("stoppedOn", null),
         ["resend"] = ("lastSentAt", null), ["keep"] = ("kept", true),
     };
 
@@ -85,7 +82,7 @@ public static class Store
         app.on("GET", "/api/clients/recent", r => J.o(("ids", r.biz.single("recent:" + r.user.id)["ids"] ?? J.a())));
         app.on("POST", "/api/clients/{id}/recent", r =>
         {
-            var ids = (r.biz.single("recent:" + r.user.id)["ids"] as JsonArray)?.Select(x => x?.ToString() ?? "").ToList() ?? [];
+            var ids = J.strs(r.biz.single("recent:" + r.user.id), "ids");
             r.biz.single("recent:" + r.user.id)["ids"] = J.node(ids.Where(x => x != r["id"]).Prepend(r["id"]).Take(20).ToList());
             return null;
         });
@@ -98,6 +95,7 @@ public static class Store
     }
 
     static Fail notFound() => new(404, "not_found", "הרשומה לא נמצאה");
+    public static Fail notServed() => new(404, "not_served", "הפעולה הזאת אינה זמינה בשרת הזה");
 
     // ── The business ──
 
@@ -150,7 +148,7 @@ public static class Store
                 o["count"] = b.col("expenses").Count(e => J.s(e, "categoryId") == J.s(rec, "id"));
                 break;
             case "recurring":
-                o["typeName"] = J.s(Docs.types.FirstOrDefault(t => J.s(t, "key") == J.s(rec, "type")), "name");
+                o["typeName"] = J.s(Docs.typeOf(J.s(rec, "type")), "name");
                 break;
         }
         return o;
@@ -237,7 +235,7 @@ public static class Store
             if (segs.Length >= n && collections.TryGetValue(string.Join('/', segs[..n]), out var keys))
                 return collection(r, b, string.Join('/', segs[..n]), keys, segs[n..]);
         if (r.method == "GET") return null;
-        throw new Fail(404, "not_served", "הפעולה הזאת אינה זמינה בשרת הזה");
+        throw notServed();
     }
 
     static object? collection(Req r, Biz b, string col, (string list, string one) keys, string[] rest)
@@ -258,9 +256,9 @@ public static class Store
             case ("GET", 1):
                 return J.o((keys.one, shown(b, col, rec ?? throw notFound())));
             case ("PUT", 1):
-                // A record written under a name the client chose (a payroll month) is made on its first save.
-                if (rec == null) rec = create(b, col, r.body, rest[0]);
-                else { J.merge(rec, r.body); written(b, col, rec); }
+                if (rec == null) throw notFound();
+                J.merge(rec, r.body);
+                written(b, col, rec);
                 return J.o((keys.one, shown(b, col, rec)));
             case ("DELETE", 1):
                 if (rec == null) throw notFound();
@@ -270,7 +268,6 @@ public static class Store
             case ("POST", 2) when rec != null && verbs.TryGetValue(rest[1], out var v):
                 var undo = J.b(r.body, "undo");
                 rec[v.field] = undo ? null : J.node(v.value ?? World.today);
-                if (rest[1] is "end" or "close") rec["active"] = undo;
                 return J.o((keys.one, shown(b, col, rec)));
             case ("PUT", 2) when rec != null:
                 // One field of a record: {"notes": "…"} sets notes; a body of several fields (a bank account) is the field.
@@ -279,7 +276,7 @@ public static class Store
             case ("GET", 2):
                 return null;
         }
-        throw new Fail(404, "not_served", "הפעולה הזאת אינה זמינה בשרת הזה");
+        throw notServed();
     }
 
     /// <summary>A file sent as raw bytes is kept under its path. Under …/files?name= it becomes a new
@@ -290,8 +287,7 @@ public static class Store
         if (r.path.EndsWith("/files"))
         {
             var id = World.newId();
-            var root = r.path.StartsWith("/api/cases/") ? "/api/case-files/" : r.path[..(r.path.IndexOf('/', 5) + 1)] + "files/";
-            b.blobs[root + id] = (r.raw, type);
+            b.blobs[r.path[..(r.path.IndexOf('/', 5) + 1)] + "files/" + id] = (r.raw, type);
             var file = J.o(("id", id), ("name", r.q("name")), ("contentType", type), ("size", r.raw.Length));
             b.col(r.path[5..]).Add(file);
             return J.o(("file", file));
@@ -302,14 +298,15 @@ public static class Store
         return null;
     }
 
-    /// <summary>Notes the client sends and reads nothing back from (alerts seen, push devices, what
+    /// <summary>Notes the client sends and reads nothing back from (alerts opened, push devices, what
     /// was measured): taken and answered with nothing.</summary>
     static readonly HashSet<string> noted =
-        ["/api/alerts/seen", "/api/alerts/opened", "/api/push/devices", "/api/measure", "/api/auth/trusted"];
+        ["/api/alerts/opened", "/api/push/devices", "/api/measure", "/api/auth/trusted"];
 
     // ── Third parties ──
 
     static Fail off(string to) => new(503, "not_connected", $"אין חיבור ל{to} בשרת הזה");
+    static Fail itaOff() => new(503, "ita_not_configured", "החיבור לרשות המסים אינו מוגדר בשרת הזה");
 
     /// <summary>What only a third party can do: its state reads as not connected, reading a file
     /// reads nothing, and asking it to act answers that it is not connected.</summary>
@@ -324,11 +321,11 @@ public static class Store
         ("POST", "/api/expenses/whatsapp/replace", off("-WhatsApp")),
         ("GET", "/api/ita/consent", J.o(("consent", J.o(("configured", false), ("connected", false))))),
         ("GET", "/api/ita/attention", J.o(("documents", J.a()))),
-        ("POST", "/api/ita/connect", new Fail(503, "ita_not_configured", "החיבור לרשות המסים אינו מוגדר בשרת הזה")),
-        ("POST", "/api/ita/check", new Fail(503, "ita_not_configured", "החיבור לרשות המסים אינו מוגדר בשרת הזה")),
-        ("POST", "/api/ita/verify", new Fail(503, "ita_not_configured", "החיבור לרשות המסים אינו מוגדר בשרת הזה")),
-        ("POST", "/api/documents/{id}/allocate", new Fail(503, "ita_not_configured", "החיבור לרשות המסים אינו מוגדר בשרת הזה")),
-        ("POST", "/api/export/openformat/send", new Fail(503, "ita_not_configured", "החיבור לרשות המסים אינו מוגדר בשרת הזה")),
+        ("POST", "/api/ita/connect", itaOff()),
+        ("POST", "/api/ita/check", itaOff()),
+        ("POST", "/api/ita/verify", itaOff()),
+        ("POST", "/api/documents/{id}/allocate", itaOff()),
+        ("POST", "/api/export/openformat/send", itaOff()),
         ("GET", "/api/exchange-rate", off("שערי החליפין של בנק ישראל")),
         ("GET", "/api/registry", J.o(("results", J.a()))),
         ("GET", "/api/drive", J.o(("drive", J.o(("configured", false), ("canConnect", false))))),

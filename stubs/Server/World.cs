@@ -18,6 +18,8 @@ public sealed class Session
     public string token = "";
     public User user = null!;
     public string? bizId;
+    /// <summary>What the session was last seen with: the browser or program, the address and the time.</summary>
+    public (string agent, string ip, string at) seen = ("", "", "");
 }
 
 /// <summary>One business: its own record, its collections, its one-of-a-kind settings and its files.</summary>
@@ -35,6 +37,8 @@ public sealed class Biz
     public JsonObject? find(string key, string id) => col(key).FirstOrDefault(o => J.s(o, "id") == id);
     public JsonObject single(string key) => singles.TryGetValue(key, out var o) ? o : singles[key] = new();
     public decimal vatRate => J.s(info, "entityType") == "osek_patur" ? 0m : 0.18m;
+    /// <summary>The name it trades under, else its legal name.</summary>
+    public string name => J.s(info, "tradeName") is { Length: > 0 } t ? t : J.s(info, "legalName");
 }
 
 public static class World
@@ -51,6 +55,9 @@ public static class World
     static long seq;
 
     public static string newId() => (++seq).ToString(CultureInfo.InvariantCulture);
+    /// <summary>A secret of <paramref name="bytes"/> random bytes, in lower-case hex.</summary>
+    public static string token(int bytes) =>
+        Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(bytes)).ToLowerInvariant();
     public static string today => DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
     public static string now => DateTimeOffset.Now.ToString("yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.InvariantCulture);
 
@@ -60,6 +67,14 @@ public static class World
         codes[purpose + ":" + email] = code;
         Console.WriteLine($"stand-in: {purpose} code for {email}: {code}");
         return code;
+    }
+
+    /// <summary>Ends every session of <paramref name="u"/> but <paramref name="keep"/>; answers how many ended.</summary>
+    public static int endSessions(User u, string? keep = null)
+    {
+        var ended = sessions.Where(s => s.Value.user == u && s.Key != keep).Select(s => s.Key).ToList();
+        ended.ForEach(t => sessions.Remove(t));
+        return ended.Count;
     }
 
     public static bool takeCode(string purpose, string email, string code, bool keep = false)
@@ -130,5 +145,6 @@ public static class J
     public static decimal d(JsonObject? o, string k) => dn(o, k) ?? 0m;
     public static bool b(JsonObject? o, string k) => o?[k] is JsonValue v && v.GetValueKind() == JsonValueKind.True;
     public static List<JsonObject> objs(JsonObject? o, string k) => (o?[k] as JsonArray)?.OfType<JsonObject>().ToList() ?? new();
+    public static List<string> strs(JsonObject? o, string k) => (o?[k] as JsonArray)?.Select(x => x?.ToString() ?? "").ToList() ?? new();
     public static decimal r2(decimal x) => Math.Round(x, 2, MidpointRounding.AwayFromZero);
 }
