@@ -9,18 +9,9 @@ namespace Norvirex.Tests;
 [Collection(SignedIn.Name)]
 public class ExpensesTests(SignedIn s)
 {
-    /// <summary>A call of the client, made on the UI thread as the pages make it.</summary>
-    async Task<T> call<T>(Func<Task<T>> f)
-    {
-        T r = default!;
-        await s.ui(async () => { r = await f(); });
-        return r;
-    }
-    Task act(Action a) => s.ui(() => { a(); return true; });
-
     /// <summary>A new expense as the expense form sends it.</summary>
     Task<Expense> save(string date, string supplier, string total) =>
-        call(() => s.api.createExpense(new ExpenseFormState(true) { date = date, supplier = supplier, total = total }.input("")));
+        s.call(() => s.api.createExpense(new ExpenseFormState(true) { date = date, supplier = supplier, total = total }.input("")));
 
     [Fact]
     public async Task TwoExpensesInTwoMonthsAreEditedAndOneDeletedWithTheTotalsFollowing()
@@ -28,7 +19,7 @@ public class ExpensesTests(SignedIn s)
         var march = await save("2019-03-10", "דפוס השרון", "118");
         var july = await save("2019-07-05", "ענן תוכנה", "236");
         var m = await s.ui(() => new ExpensesModel(s.app));
-        await act(() => m.load("2019-03"));
+        await s.act(() => m.load("2019-03"));
         await s.until(() => m.totals is { count: 1, net: 100m, vat: 18m });
 
         // The form opened on the March expense, its total raised and its VAT left blank.
@@ -36,14 +27,14 @@ public class ExpensesTests(SignedIn s)
         f.fill(march);
         f.total = "354";
         f.vat = "";
-        await call(() => s.api.updateExpense(march.id, f.input(f.taxId)));
-        await act(() => m.load("2019-03"));
+        await s.call(() => s.api.updateExpense(march.id, f.input(f.taxId)));
+        await s.act(() => m.load("2019-03"));
         await s.until(() => m.totals is { count: 1, net: 300m, vat: 54m });
 
-        await act(() => m.loadRange("2019-01-01", "2019-12-31"));
+        await s.act(() => m.loadRange("2019-01-01", "2019-12-31"));
         await s.until(() => m.totals is { count: 2, net: 500m });
         await s.ui(() => s.api.deleteExpense(july.id));
-        await act(() => m.loadRange("2019-01-01", "2019-12-31"));
+        await s.act(() => m.loadRange("2019-01-01", "2019-12-31"));
         await s.until(() => m.totals is { count: 1, net: 300m } && m.expenses!.Single().id == march.id);
     }
 
@@ -55,9 +46,9 @@ public class ExpensesTests(SignedIn s)
 
         var input = new ExpenseFormState(true) { date = "2018-05-02", supplier = "דפוס השרון", total = "50" }.input("");
         input.saveKey = Guid.NewGuid().ToString();
-        var first = await call(() => s.api.createExpense(input));
-        Assert.Equal(first.id, (await call(() => s.api.createExpense(input))).id);
-        Assert.Single((await call(() => s.api.expenses("2018-05-01", "2018-05-31"))).items);
+        var first = await s.call(() => s.api.createExpense(input));
+        Assert.Equal(first.id, (await s.call(() => s.api.createExpense(input))).id);
+        Assert.Single((await s.call(() => s.api.expenses("2018-05-01", "2018-05-31"))).items);
     }
 
     /// <summary>A file sent in from outside (dropped, or from the watched folder) waits in the list,
@@ -68,27 +59,27 @@ public class ExpensesTests(SignedIn s)
         var path = Path.Combine(Path.GetTempPath(), $"invoice-{Guid.NewGuid():N}.pdf");
         await File.WriteAllBytesAsync(path, "%PDF-1.4\n%%EOF\n"u8.ToArray());
         await s.ui(() => WinIntake.addFromFolder(path));
-        var item = (await call(() => s.api.mailList())).SelectMany(g => g.items).Single(i => i.file?.name == Path.GetFileName(path));
+        var item = (await s.call(() => s.api.mailList())).SelectMany(g => g.items).Single(i => i.file?.name == Path.GetFileName(path));
         Assert.False(item.saved);
-        await act(s.app.loadMailAlert);
+        await s.act(s.app.loadMailAlert);
         await s.until(() => s.app.mailAlert is { waiting: > 0 });
 
         var input = new ExpenseFormState(true) { date = "2017-09-09", supplier = "מחשבים בעמק", total = "590" }.input("");
         input.mailItem = item.id;
         input.original = item.src()?.@ref();
-        var saved = await call(() => s.api.createExpense(input));
+        var saved = await s.call(() => s.api.createExpense(input));
         Assert.Equal((Path.GetFileName(path), 590m), (saved.original?.name, saved.total));
-        Assert.DoesNotContain(await call(() => s.api.mailList()), g => g.items.Any(i => i.id == item.id && !i.saved));
-        Assert.Equal(0, (await call(() => s.api.mailbox())).waiting);
+        Assert.DoesNotContain(await s.call(() => s.api.mailList()), g => g.items.Any(i => i.id == item.id && !i.saved));
+        Assert.Equal(0, (await s.call(() => s.api.mailbox())).waiting);
     }
 
     [Fact]
     public async Task TheBankListLoadsUnderAFilter()
     {
         var m = await s.ui(() => new CashModel(s.app));
-        await act(m.reload);
+        await s.act(m.reload);
         await s.until(() => m.loaded);
-        await act(() => m.applyFilter(m.filter with { period = "all", type = "credit" }));
+        await s.act(() => m.applyFilter(m.filter with { period = "all", type = "credit" }));
         await s.until(() => m.loaded && !m.loading && m.filter.period == "all");
         Assert.Equal((0, 0m, (string?)null), await s.ui(() => (m.total, m.credit, m.error)));
     }
@@ -100,7 +91,7 @@ public class ExpensesTests(SignedIn s)
     {
         var m = await s.ui(() => new ExportModel(s.app));
         var today = G.today();
-        await act(() => m.run(today.minusMonths(12).toString(), today.toString()));
+        await s.act(() => m.run(today.minusMonths(12).toString(), today.toString()));
         await s.until(() => !m.busy && (m.result != null || m.error != null));
         var r = await s.ui(() => m.result!);
         var docs = r.records.Single(x => x.code == "C100").count;
@@ -118,7 +109,7 @@ public class ExpensesTests(SignedIn s)
         Assert.Equal((r.total, docs), (lines.Length, lines.Count(l => l.StartsWith("C100"))));
         Assert.Contains("C100" + docs.ToString().PadLeft(15, '0'), text("INI.TXT"));
 
-        await act(() => m.run("1990-01-01", "1990-12-31"));
+        await s.act(() => m.run("1990-01-01", "1990-12-31"));
         await s.until(() => !m.busy && m.error != null);
         Assert.Equal("אין בתקופה הזאת מסמכים או הוצאות לייצוא", await s.ui(() => m.error));
     }

@@ -12,25 +12,22 @@ namespace Norvirex.Tests;
 [Collection(SignedIn.Name)]
 public class PagesTests(SignedIn s)
 {
-    Task<T> call<T>(Func<Task<T>> f) => s.ui(f).Unwrap();
-    Task act(Action a) => s.ui(() => { a(); return true; });
-
     Task<string> client(string name) =>
-        call(() => s.api.createClient(new Client { name = name, email = "books@example.invalid", phone = "050-1234567" }));
+        s.call(() => s.api.createClient(new Client { name = name, email = "books@example.invalid", phone = "050-1234567" }));
 
     /// <summary>A tax invoice of one line, issued on the date given; the line may carry no VAT.</summary>
     async Task<Doc> invoice(string clientId, string date, decimal price, string? due = null, string vatKind = "standard")
     {
-        var id = await call(() => s.api.createDocument(JsonText.obj(("type", "tax_invoice"), ("clientId", clientId), ("currency", "ILS"),
+        var id = await s.call(() => s.api.createDocument(JsonText.obj(("type", "tax_invoice"), ("clientId", clientId), ("currency", "ILS"),
             ("lang", "he"), ("dueDate", due ?? date), ("payments", new List<JObj>()),
             ("lines", new List<JObj> { (new Line { description = "עבודה", unitPrice = price } with { vatKind = vatKind }).toJson() }))));
-        return (await call(() => s.api.issue(id, date, false, false, "", false))).doc;
+        return (await s.call(() => s.api.issue(id, date, false, false, "", false))).doc;
     }
 
     async Task<List<Doc>> shownDocs()
     {
         var m = await s.ui(() => new DocsModel(s.app));
-        await act(m.load);
+        await s.act(m.load);
         await s.until(() => m.shown != null && !m.loadingOlder);
         return await s.ui(() => m.shown!);
     }
@@ -55,12 +52,12 @@ public class PagesTests(SignedIn s)
             return MRouter.shared.acts.GetValueOrDefault(tab)?.Any(x => x.id == "receipt") == true;
         });
         var before = await s.ui(() => MRouter.shared.current);
-        await act(() => MRouter.shared.acts[tab].First(x => x.id == "receipt").run());
+        await s.act(() => MRouter.shared.acts[tab].First(x => x.id == "receipt").run());
         await s.until(() => MRouter.shared.current is { Kind: "editor" } now && !ReferenceEquals(now, before));
         var receipt = await s.ui(() => { window.Close(); return MRouter.shared.current.Arg!; });
-        var issued = (await call(() => s.api.issue(receipt, "2013-02-10", false, false, "", false))).doc;
+        var issued = (await s.call(() => s.api.issue(receipt, "2013-02-10", false, false, "", false))).doc;
         Assert.Equal((708m, 3), (issued.paidTotal, issued.receiptOf.Count));
-        Assert.DoesNotContain((await call(() => s.api.documents(c))), G.isOpen);
+        Assert.DoesNotContain((await s.call(() => s.api.documents(c))), G.isOpen);
     }
 
     [Fact]
@@ -69,36 +66,36 @@ public class PagesTests(SignedIn s)
         var id = await client("קפה הנמל");
         await invoice(id, "2012-04-01", 1000, due: "2012-05-01");
         var m = await s.ui(() => new ClientModel(s.app, id));
-        await act(m.load);
+        await s.act(m.load);
         await s.until(() => m.client != null);
         await s.ui(() => s.app.grave(() => s.api.updateClient(id, m.client! with { contactName = "רונית", phone = "04-5551234" })));
-        await act(() => m.editNotes("משלמים בסוף החודש"));
-        await act(m.flushNotes);
+        await s.act(() => m.editNotes("משלמים בסוף החודש"));
+        await s.act(m.flushNotes);
         await s.until(() => m.notesNote == "נשמר");
 
         var again = await s.ui(() => new ClientModel(s.app, id));
-        await act(again.load);
+        await s.act(again.load);
         await s.until(() => again.client is { contactName: "רונית", phone: "04-5551234", notes: "משלמים בסוף החודש" });
 
-        var st = await call(() => s.api.clientStatement(id));
+        var st = await s.call(() => s.api.clientStatement(id));
         Assert.Equal((1180m, 1), (st.total, st.items.Count));
         Assert.True(st.items[0].daysLate > 0);
-        await call(() => s.api.sendClientStatement(id, "email", st.email, "שלום"));
-        Assert.Contains("1180.00", (await call(() => s.api.sendClientStatement(id, "share", "", "שלום"))).text("text"));
+        await s.call(() => s.api.sendClientStatement(id, "email", st.email, "שלום"));
+        Assert.Contains("1180.00", (await s.call(() => s.api.sendClientStatement(id, "share", "", "שלום"))).text("text"));
     }
 
     [Fact]
     public async Task AnItemIsAddedEditedAndDeleted()
     {
         var m = await s.ui(() => new ItemsModel(s.app));
-        var id = await call(() => s.api.createItem(new Item { name = "שעת ייעוץ", unitPrice = 250m }));
-        await act(m.load);
+        var id = await s.call(() => s.api.createItem(new Item { name = "שעת ייעוץ", unitPrice = 250m }));
+        await s.act(m.load);
         await s.until(() => m.items?.Any(i => i.id == id && i.unitPrice == 250m) == true);
-        await call(async () => { await s.api.updateItem(id, m.items!.First(i => i.id == id) with { unitPrice = 300m }); return 0; });
-        await act(m.load);
+        await s.call(async () => { await s.api.updateItem(id, m.items!.First(i => i.id == id) with { unitPrice = 300m }); return 0; });
+        await s.act(m.load);
         await s.until(() => m.items!.Any(i => i.id == id && i.unitPrice == 300m));
-        await call(async () => { await s.api.deleteItem(id); return 0; });
-        await act(m.load);
+        await s.call(async () => { await s.api.deleteItem(id); return 0; });
+        await s.act(m.load);
         await s.until(() => m.items!.All(i => i.id != id));
     }
 
@@ -106,20 +103,20 @@ public class PagesTests(SignedIn s)
     public async Task ReceiptsSuppliersAndANewCategoryAreListedFromWhatWasEntered()
     {
         var c = await client("סטודיו אור");
-        var id = await call(() => s.api.createDocument(JsonText.obj(("type", "tax_receipt"), ("clientId", c), ("currency", "ILS"), ("lang", "he"),
+        var id = await s.call(() => s.api.createDocument(JsonText.obj(("type", "tax_receipt"), ("clientId", c), ("currency", "ILS"), ("lang", "he"),
             ("lines", new List<JObj> { new Line { description = "צילום", unitPrice = 500 }.toJson() }),
             ("payments", new List<JObj> { JsonText.obj(("methodKey", "cash"), ("amount", 590m), ("paidDate", "2011-06-02")) }))));
-        var doc = (await call(() => s.api.issue(id, "2011-06-02", false, false, "", false))).doc;
+        var doc = (await s.call(() => s.api.issue(id, "2011-06-02", false, false, "", false))).doc;
         var p = await s.ui(() => new PaymentsModel(s.app));
-        await act(p.load);
+        await s.act(p.load);
         await s.until(() => p.rows?.Any(r => r.documentId == doc.id && r.amount == 590m && r.clientName == "סטודיו אור") == true);
 
-        await call(() => s.api.createExpense(new ExpenseFormState(true) { date = "2011-06-03", supplier = "הדפסות צפון", total = "236" }.input("")));
-        await call(() => s.api.createExpense(new ExpenseFormState(true) { date = "2011-06-04", supplier = "הדפסות צפון", total = "118" }.input("")));
-        Assert.Contains(G.supplierOrder(await call(() => s.api.suppliers())), x => x is { name: "הדפסות צפון", count: 2, net: 300m });
+        await s.call(() => s.api.createExpense(new ExpenseFormState(true) { date = "2011-06-03", supplier = "הדפסות צפון", total = "236" }.input("")));
+        await s.call(() => s.api.createExpense(new ExpenseFormState(true) { date = "2011-06-04", supplier = "הדפסות צפון", total = "118" }.input("")));
+        Assert.Contains(G.supplierOrder(await s.call(() => s.api.suppliers())), x => x is { name: "הדפסות צפון", count: 2, net: 300m });
 
-        await call(() => s.api.createExpenseCategory("שיווק ופרסום", null, null, null));
-        Assert.Contains(await call(() => s.api.expenseCategories()), x => x is { name: "שיווק ופרסום", count: 0 });
+        await s.call(() => s.api.createExpenseCategory("שיווק ופרסום", null, null, null));
+        Assert.Contains(await s.call(() => s.api.expenseCategories()), x => x is { name: "שיווק ופרסום", count: 0 });
     }
 
     [Fact]
@@ -141,13 +138,13 @@ public class PagesTests(SignedIn s)
         File.WriteAllText(Path.Combine(dir, "old.pdf"), "%PDF old");
         var w = await s.ui(() => { Startup.ui.set("folder.path", dir); return FolderWatch.shared; });
         Assert.Equal(dir, await s.ui(() => w.path));
-        await act(() => w.setOn(true));
+        await s.act(() => w.setOn(true));
         var file = Path.Combine(dir, "invoice-77.pdf");
         File.WriteAllText(file, "%PDF new");
         File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddSeconds(-10));
         await s.until(() => w.waiting.Any(x => x.name == "invoice-77.pdf"));
         Assert.DoesNotContain(await s.ui(() => w.waiting), x => x.name == "old.pdf");
-        await act(() => w.setOn(false));
+        await s.act(() => w.setOn(false));
         Directory.Delete(dir, true);
     }
 
@@ -157,20 +154,20 @@ public class PagesTests(SignedIn s)
         var c = await client("חוות הדרום");
         await invoice(c, "2009-03-05", 1000);
         await invoice(c, "2009-03-20", 500, vatKind: "exempt");
-        await call(() => s.api.createExpense(new ExpenseFormState(true) { date = "2009-03-08", supplier = "חומרי גלם", total = "590" }.input("")));
+        await s.call(() => s.api.createExpense(new ExpenseFormState(true) { date = "2009-03-08", supplier = "חומרי גלם", total = "590" }.input("")));
 
-        var csv = await call(() => s.api.reportFile("income", JsonText.obj(("from", "2009-03-01"), ("to", "2009-03-31"), ("format", "csv"),
+        var csv = await s.call(() => s.api.reportFile("income", JsonText.obj(("from", "2009-03-01"), ("to", "2009-03-31"), ("format", "csv"),
             ("types", G.RP_INCOME_TYPES.Select(x => x.Item1).ToList()))));
         var lines = Encoding.UTF8.GetString(csv!.bytes).Split("\r\n");
         Assert.Equal((2, "income-2009-03-01-2009-03-31.csv"), (lines.Count(l => l.Contains("חוות הדרום")), csv.name));
         Assert.Contains(",,,סה״כ,1500.00,180.00,", lines);
-        var pnl = await call(() => s.api.reportFile("pnl", JsonText.obj(("from", "2009-03-01"), ("to", "2009-03-31"), ("by", "supplier"), ("format", "xlsx"))));
+        var pnl = await s.call(() => s.api.reportFile("pnl", JsonText.obj(("from", "2009-03-01"), ("to", "2009-03-31"), ("by", "supplier"), ("format", "xlsx"))));
         Assert.Contains("500.00", new StreamReader(new ZipArchive(new MemoryStream(pnl!.bytes)).GetEntry("xl/worksheets/sheet1.xml")!.Open()).ReadToEnd());
 
         var vat = await s.ui(() => new VatModel(s.app));
-        await act(() => vat.load("2009-03", 1));
+        await s.act(() => vat.load("2009-03", 1));
         await s.until(() => vat.report is { salesTaxable: 1000m, salesVat: 180m, salesExempt: 500m, inputsNet: 500m, due: 90m });
-        var file = await call(() => s.api.reportFile("vat", JsonText.obj(("from", "2009-03"), ("to", "2009-03"))));
+        var file = await s.call(() => s.api.reportFile("vat", JsonText.obj(("from", "2009-03"), ("to", "2009-03"))));
         Assert.Equal(("vat-2009-03-2009-03.pdf", "%PDF"), (file!.name, Encoding.ASCII.GetString(file.bytes, 0, 4)));
     }
 
@@ -178,25 +175,12 @@ public class PagesTests(SignedIn s)
     public async Task TheBusinessDetailsAndANumberingSeriesAreSaved()
     {
         var b = await s.ui(() => s.app.business!);
-        await call(async () => { await s.app.grave(() => s.api.updateBusiness(b.tradeName, b.address with { city = "נצרת" }, "04-6001234", b.email, null, "Gefen Studio")); await s.app.reloadBusiness(); return 0; });
+        await s.call(async () => { await s.app.grave(() => s.api.updateBusiness(b.tradeName, b.address with { city = "נצרת" }, "04-6001234", b.email, null, "Gefen Studio")); await s.app.reloadBusiness(); return 0; });
         Assert.Equal(("נצרת", "04-6001234", "Gefen Studio"), await s.ui(() => (s.app.business!.address.city, s.app.business.phone, s.app.business.nameEn)));
 
-        var order = (await call(() => s.api.numbering())).First(x => x.type == "order");
-        await call(() => s.app.grave(() => s.api.setNumbering(order.type, "ORD-", 5, false, order.issuedCount == 0 ? 500 : null)));
-        Assert.Contains(await call(() => s.api.numbering()), x => x is { type: "order", prefix: "ORD-", digits: 5 });
-    }
-
-    [Fact]
-    public async Task AnUploadedPayrollFileIsFiledAndItsMonthListed()
-    {
-        var u = await call(() => s.api.payrollUpload(Encoding.UTF8.GetBytes("employees,gross\n2,20000"), "summary-2008-05.csv", true, "summary"));
-        Assert.True(u.file.id.Length > 0);
-        await act(() => PayrollStore.shared.startEdit(u));
-        var edit = await s.ui(() => PayrollStore.shared.edit!);
-        edit.amounts["employees"] = "2";
-        edit.amounts["gross"] = "20000";
-        await call(() => s.api.payrollSave("2008-05", edit.amounts, edit.uploads, edit.remind, "", "", edit.key));
-        Assert.Contains(await call(() => s.api.payrollList()), m => m.month == "2008-05" && m.employees == "2" && m.fileCount + m.files.Count > 0);
+        var order = (await s.call(() => s.api.numbering())).First(x => x.type == "order");
+        await s.call(() => s.app.grave(() => s.api.setNumbering(order.type, "ORD-", 5, false, order.issuedCount == 0 ? 500 : null)));
+        Assert.Contains(await s.call(() => s.api.numbering()), x => x is { type: "order", prefix: "ORD-", digits: 5 });
     }
 
     [Fact]
@@ -204,9 +188,9 @@ public class PagesTests(SignedIn s)
     {
         var c = await client("גלריה ים");
         await invoice(c, "2007-06-01", 2000);
-        await call(() => s.api.createExpense(new ExpenseFormState(true) { date = "2007-07-01", supplier = "מסגרות", total = "1180" }.input("")));
-        await call(async () => { await s.api.yearEndSettings("1234", 3); return 0; });
-        var y = await call(() => s.api.yearEnd(2007));
+        await s.call(() => s.api.createExpense(new ExpenseFormState(true) { date = "2007-07-01", supplier = "מסגרות", total = "1180" }.input("")));
+        await s.call(async () => { await s.api.yearEndSettings("1234", 3); return 0; });
+        var y = await s.call(() => s.api.yearEnd(2007));
         Assert.Equal((2007, 2000m, 1000m, 1000m, 0), (y.year, y.income, y.expenses, y.profit, y.problems.Count));
         Assert.Contains(2007, y.years);
     }
@@ -214,13 +198,13 @@ public class PagesTests(SignedIn s)
     [Fact]
     public async Task AnApiKeyIsMadeThenRevokedAndAnAccountantInvited()
     {
-        var key = await call(() => s.app.grave(() => s.api.createApiKey("חנות אונליין", ["documents.view", "documents.draft"], 30)));
-        var made = (await call(() => s.api.apiKeys())).Single(k => key.StartsWith(k.prefix));
+        var key = await s.call(() => s.app.grave(() => s.api.createApiKey("חנות אונליין", ["documents.view", "documents.draft"], 30)));
+        var made = (await s.call(() => s.api.apiKeys())).Single(k => key.StartsWith(k.prefix));
         Assert.True(made.active);
-        await call(async () => { await s.app.grave(() => s.api.revokeApiKey(made.id)); return 0; });
-        Assert.Contains(await call(() => s.api.apiKeys()), k => k.id == made.id && !k.active && k.revokedAt != null);
+        await s.call(async () => { await s.app.grave(() => s.api.revokeApiKey(made.id)); return 0; });
+        Assert.Contains(await s.call(() => s.api.apiKeys()), k => k.id == made.id && !k.active && k.revokedAt != null);
 
-        await call(async () => { await s.api.inviteAccountant("cpa@example.invalid", "יעל רו״ח"); return 0; });
-        Assert.Contains((await call(() => s.api.accountantMine())).invitations, i => i.email == "cpa@example.invalid");
+        await s.call(async () => { await s.api.inviteAccountant("cpa@example.invalid", "יעל רו״ח"); return 0; });
+        Assert.Contains((await s.call(() => s.api.accountantMine())).invitations, i => i.email == "cpa@example.invalid");
     }
 }

@@ -8,15 +8,13 @@ namespace Norvirex.Tests;
 [Collection(SignedIn.Name)]
 public class PayrollImportTests(SignedIn s)
 {
-    Task<T> call<T>(Func<Task<T>> f) => s.ui(f).Unwrap();
-
     /// <summary>A summary uploaded (kept, not read here), its month and amounts typed, saved and read
     /// back with the cost and Form 102 summed; then the 102 marked paid.</summary>
     [Fact]
     public async Task APayrollMonthIsSavedAndReadBack()
     {
         var store = PayrollStore.shared;
-        var up = await call(() => s.api.payrollUpload("%PDF summary"u8.ToArray(), "summary.pdf", true, "summary"));
+        var up = await s.call(() => s.api.payrollUpload("%PDF summary"u8.ToArray(), "summary.pdf", true, "summary"));
         await s.ui(() => { store.startEdit(up); return 0; });
         var e = await s.ui(() => store.edit!);
         Assert.Equal(("", false, "summary.pdf"), (e.month, up.read, e.uploads[0].name));
@@ -24,14 +22,14 @@ public class PayrollImportTests(SignedIn s)
         foreach (var (k, v) in new[] { ("employees", "2"), ("gross", "20000"), ("incomeTax", "2000"), ("niEmployee", "800"),
                      ("niEmployer", "1500"), ("healthTax", "600"), ("pensionEmployee", "1200"), ("pensionEmployer", "2600"), ("net", "15400") })
             e.amounts[k] = v;
-        Assert.Empty((await call(() => s.api.payrollCheck(e.month, e.amounts, ""))).checks);
+        Assert.Empty((await s.call(() => s.api.payrollCheck(e.month, e.amounts, ""))).checks);
 
-        await call(() => s.api.payrollSave(e.month, e.amounts, e.uploads, e.remind, "", "", e.key));
-        var m = await call(() => s.api.payroll("2019-04"));
+        await s.call(() => s.api.payrollSave(e.month, e.amounts, e.uploads, e.remind, "", "", e.key));
+        var m = await s.call(() => s.api.payroll("2019-04"));
         Assert.Equal(("2", "20000", 24100m, 4900m, "2019-05-15", 1), (m.employees, m.amounts["gross"], m.cost, m.due102, m.due102Date, m.files.Count));
-        Assert.NotEmpty((await call(() => s.api.payroll102("2019-04", paid: true))).paid102At);
-        Assert.Contains(await call(() => s.api.payrollList()), x => x.month == "2019-04");
-        var again = await Assert.ThrowsAsync<ApiException>(() => call(() => s.api.payrollSave("2019-04", e.amounts, [], true, "", "", PayrollStore.key())));
+        Assert.NotEmpty((await s.call(() => s.api.payroll102("2019-04", paid: true))).paid102At);
+        Assert.Contains(await s.call(() => s.api.payrollList()), x => x.month == "2019-04");
+        var again = await Assert.ThrowsAsync<ApiException>(() => s.call(() => s.api.payrollSave("2019-04", e.amounts, [], true, "", "", PayrollStore.key())));
         Assert.Equal(409, again.status);
     }
 

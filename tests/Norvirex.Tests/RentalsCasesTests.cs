@@ -8,9 +8,7 @@ namespace Norvirex.Tests;
 [Collection(SignedIn.Name)]
 public class RentalsCasesTests(SignedIn s)
 {
-    Task<T> call<T>(Func<Task<T>> f) => s.ui(f).Unwrap();
-
-    Task<string> client(string name) => call(() => s.api.createClient(new Client { name = name, email = "rent@example.invalid" }));
+    Task<string> client(string name) => s.call(() => s.api.createClient(new Client { name = name, email = "rent@example.invalid" }));
 
     /// <summary>A building of two units, a tenant in one: the lease is on the tenants page, the building
     /// counts it, and the client's tabs (which read the same list by client) have it.</summary>
@@ -19,12 +17,12 @@ public class RentalsCasesTests(SignedIn s)
     {
         await s.ui(() => s.app.setRentalsOn(true));
         var tenant = await client("יעל השוכרת");
-        var building = await call(() => s.api.newRentalBuilding("בית האלה", "האלה 4, חיפה", [("דירה 1", "apartment"), ("דירה 2", "apartment")]));
+        var building = await s.call(() => s.api.newRentalBuilding("בית האלה", "האלה 4, חיפה", [("דירה 1", "apartment"), ("דירה 2", "apartment")]));
         await s.ui(() => { s.app.loadRentals(); return 0; });
         await s.until(() => s.app.rentals?.buildings.Any(b => b.id == building && b.units.Count == 2) == true);
         var unit = await s.ui(() => s.app.rentals!.buildings.First(b => b.id == building).units[1].id);
 
-        var rental = await call(() => s.api.createRental(new RentalInput { clientId = tenant, unitId = unit, address = "האלה 4, חיפה",
+        var rental = await s.call(() => s.api.createRental(new RentalInput { clientId = tenant, unitId = unit, address = "האלה 4, חיפה",
             description = "דירה 2", rent = "4500", startsOn = G.today().toString()[..7] + "-01", payDay = 28, kind = "apartment" }));
         await s.ui(() => { s.app.loadRentals(); return 0; });
         await s.until(() => s.app.rentals?.rentals.Any(r => r.id == rental.id) == true);
@@ -41,18 +39,18 @@ public class RentalsCasesTests(SignedIn s)
     {
         await s.ui(() => s.app.setLawyersOn(true));
         var c = await client("משפחת ברק");
-        var made = await call(() => s.api.createCase(new CaseInput { clientId = c, name = "ירושת ברק", rate = "400", trustOn = true }));
+        var made = await s.call(() => s.api.createCase(new CaseInput { clientId = c, name = "ירושת ברק", rate = "400", trustOn = true }));
         var id = made.lcase!.id;
-        await call(() => s.api.caseTime(id, "1.5", "2024-03-01", "כתב תביעה", "k1"));
-        await call(() => s.api.caseTime(id, "0.33", "2024-03-02", "שיחה", "k2"));
-        await call(() => s.api.caseTime(id, "0.33", "2024-03-02", "שיחה", "k2"));   // the same key again is the same entry
-        var k = (await call(() => s.api.caseTrust(id, JsonText.obj(("kind", "deposit"), ("amount", "2500"), ("movedOn", "2024-03-03"),
+        await s.call(() => s.api.caseTime(id, "1.5", "2024-03-01", "כתב תביעה", "k1"));
+        await s.call(() => s.api.caseTime(id, "0.33", "2024-03-02", "שיחה", "k2"));
+        await s.call(() => s.api.caseTime(id, "0.33", "2024-03-02", "שיחה", "k2"));   // the same key again is the same entry
+        var k = (await s.call(() => s.api.caseTrust(id, JsonText.obj(("kind", "deposit"), ("amount", "2500"), ("movedOn", "2024-03-03"),
             ("party", "ברק"), ("key", "t1"), ("purpose", "fees"))))).lcase!;
         Assert.Equal((2, 1.9m, 760m, 2500m, 2500m), (k.time.Count, k.hoursUsed, k.unbilled, k.trust, k.trustOf("fees")));
 
         await s.ui(() => { s.app.loadCases(); return 0; });
         await s.until(() => s.app.cases?.cases.Any(x => x.id == id && x.unbilled == 760m) == true);
         Assert.True(await s.ui(() => s.app.cases!.unbilled >= 760m && s.app.cases.trust >= 2500m));
-        Assert.Contains((await call(() => s.api.caseRegister())).byCase, x => x.caseId == id && x.total == 2500m);
+        Assert.Contains((await s.call(() => s.api.caseRegister())).byCase, x => x.caseId == id && x.total == 2500m);
     }
 }

@@ -12,14 +12,6 @@ namespace Norvirex.Tests;
 [Collection(SignedIn.Name)]
 public class SettingsTests(SignedIn s)
 {
-    /// <summary>A call awaited on the UI thread, which runs while it is awaited.</summary>
-    async Task<T> call<T>(Func<Task<T>> f)
-    {
-        T r = default!;
-        await s.ui(async () => { r = await f(); });
-        return r;
-    }
-
     /// <summary>The page in a window of its own, so it attaches and loads as on screen.</summary>
     Task<T> shown<T>(Func<Guid, T> make) where T : Control =>
         s.ui(() => { var p = make(MRouter.shared.active); new Window { Content = p }.Show(); return p; });
@@ -48,7 +40,7 @@ public class SettingsTests(SignedIn s)
         Assert.Equal(("dark", "en", true), await s.ui(() => (s.app.store.theme, s.app.store.lang, W.c.Dark)));
         // The account is told in the background; at the next sign-in its theme wins.
         Me me;
-        for (var end = DateTime.UtcNow.AddSeconds(20); (me = await call(() => s.api.me())).lang != "en" && DateTime.UtcNow < end;) await Task.Delay(50);
+        for (var end = DateTime.UtcNow.AddSeconds(20); (me = await s.call(() => s.api.me())).lang != "en" && DateTime.UtcNow < end;) await Task.Delay(50);
         Assert.Equal(("dark", "en"), (me.theme, me.lang));
 
         await s.ui(() => { s.app.chooseTheme("system"); s.app.chooseLang("auto"); theme(ThemeVariant.Default); return true; });
@@ -68,32 +60,32 @@ public class SettingsTests(SignedIn s)
         await type(page, "users.email", ".com");
         await s.ui(() => { SnapshotActs.table["invite"](); return true; });
         await s.until(() => texts(page).Contains("dana@example.com"));
-        var sent = (await call(() => s.api.members())).invitations.Single(i => i.email == "dana@example.com");
+        var sent = (await s.call(() => s.api.members())).invitations.Single(i => i.email == "dana@example.com");
         Assert.Equal(("partner", "שותף"), (sent.roleKey, sent.roleName));
     }
 
     [Fact]
     public async Task TheVatPeriodIsSavedAndReadBackAndTheBooksLockToItsEnd()
     {
-        var before = await call(() => s.api.reportSettings());
-        await call(() => s.api.updateReportSettings(before with { vatMonths = 2 }));
-        Assert.Equal(2, (await call(() => s.api.reportSettings())).vatMonths);
+        var before = await s.call(() => s.api.reportSettings());
+        await s.call(() => s.api.updateReportSettings(before with { vatMonths = 2 }));
+        Assert.Equal(2, (await s.call(() => s.api.reportSettings())).vatMonths);
         await s.ui(() => s.app.refreshCatalog());
         Assert.Equal(2, await s.ui(() => s.app.catalog!.vatMonths));
 
-        Assert.Equal("2025-04-30", await call(() => s.api.lockVatPeriod("2025-03", 2)));
-        Assert.Equal("2025-04-30", (await call(() => s.api.reportSettings())).booksLockedUntil);
+        Assert.Equal("2025-04-30", await s.call(() => s.api.lockVatPeriod("2025-03", 2)));
+        Assert.Equal("2025-04-30", (await s.call(() => s.api.reportSettings())).booksLockedUntil);
         await s.ui(() => s.api.unlockBooks());
-        Assert.Equal("", (await call(() => s.api.reportSettings())).booksLockedUntil);
+        Assert.Equal("", (await s.call(() => s.api.reportSettings())).booksLockedUntil);
 
-        await call(() => s.api.updateReportSettings(before));
+        await s.call(() => s.api.updateReportSettings(before));
         await s.ui(() => s.app.refreshCatalog());
     }
 
     [Fact]
     public async Task ASecondBusinessNameIsListedAndOpensAndAnEmptyNameIsRefused()
     {
-        var id = await call(() => s.api.createBrand("גפן הדפסות", "", "", "", "", new BankParts()));
+        var id = await s.call(() => s.api.createBrand("גפן הדפסות", "", "", "", "", new BankParts()));
         var names = await shown(tab => new MNames(tab));
         await s.until(() => texts(names).Contains("גפן הדפסות"));
 

@@ -65,6 +65,17 @@ public sealed class SignedIn : IAsyncLifetime
 
     public Task ui(Func<Task> f) => Dispatcher.UIThread.InvokeAsync(f);
 
+    /// <summary>A call of the client, awaited on the UI thread as the pages make it.</summary>
+    public async Task<T> call<T>(Func<Task<T>> f)
+    {
+        T r = default!;
+        await ui(async () => { r = await f(); });
+        return r;
+    }
+
+    /// <summary>Runs a on the UI thread.</summary>
+    public Task act(Action a) => ui(() => { a(); return true; });
+
     /// <summary>Waits up to 20 seconds for done, read on the UI thread.</summary>
     public async Task until(Func<bool> done)
     {
