@@ -180,9 +180,9 @@ public sealed class CashModel : Observable
         rows = rows.Select(r => r.id == t.id ? t : r).toVList();
     }
 
-    public void update(BankTx t, JObj body, string? toast = null, Action<BankTx>? onDone = null)
+    public Task update(BankTx t, JObj body, string? toast = null, Action<BankTx>? onDone = null)
     {
-        _ = Job.launch(async () =>
+        return Job.launch(async () =>
         {
             try
             {

@@ -2,6 +2,7 @@ using System;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
@@ -96,11 +97,15 @@ public static class Ui
     }
 
     /// Runs action on a click or tap on c, which then goes no further up; a null action does nothing.
+    /// A press that a control inside c handled (a row's own button) is not a click on c.
     public static void OnClick(Control c, Action? action)
     {
         if (action == null) return;
+        var mine = false;
+        c.AddHandler(InputElement.PointerPressedEvent, (_, e) => mine = !e.Handled, RoutingStrategies.Bubble, true);
         c.Tapped += (_, e) =>
         {
+            if (!mine) return;
             e.Handled = true;
             action();
         };

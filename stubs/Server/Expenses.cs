@@ -50,7 +50,7 @@ public static class Expenses
         body.Remove("mailItem");
         var from = item(b, r.str("mailItem"));
         // The original is the shared file the item came with.
-        if (body["original"] is JsonObject o && all(b).FirstOrDefault(x => J.s(x.item, "upload") == J.s(o, "upload")) is { item: var src })
+        if (body["original"] is JsonObject o && all(b).FirstOrDefault(x => J.s(x.item, "upload") == J.s(o, "upload")) is { item: { } src })
             body["original"] = J.copy((JsonObject)src["file"]!);
         var e = Store.create(b, "expenses", body);
         if (from is { } f)

@@ -73,6 +73,27 @@ public class ExpensesTests(SignedIn s)
         Assert.Equal(0, (await s.call(() => s.api.mailbox())).waiting);
     }
 
+    /// <summary>Opened from the year-end page on the expenses without a document, the page sums only
+    /// the rows it shows.</summary>
+    [Fact]
+    public async Task TheYearEndFilterSumsOnlyTheExpensesShown()
+    {
+        await save("2012-04-01", "דפוס השרון", "118");
+        var scanned = new ExpenseFormState(true) { date = "2012-05-01", supplier = "ענן תוכנה", total = "236" }.input("");
+        scanned.original = new OriginalRef { upload = "scan", pageFrom = 1, pageTo = 1 };
+        await s.call(() => s.api.createExpense(scanned));
+        var tab = await s.ui(() => MRouter.shared.active);
+        var window = await s.ui(() =>
+        {
+            MExpenses.openYear = new ExpYearView(2012, "nodoc");
+            var w = new Avalonia.Controls.Window { Content = new MExpenses(tab) };
+            w.Show();
+            return w;
+        });
+        await s.until(() => MRouter.shared.status.GetValueOrDefault(tab)?.StartsWith("1 ") == true);
+        Assert.EndsWith(G.money(118m), await s.ui(() => { window.Close(); return MRouter.shared.status[tab]; }));
+    }
+
     [Fact]
     public async Task TheBankListLoadsUnderAFilter()
     {
