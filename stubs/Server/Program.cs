@@ -27,6 +27,7 @@ public static class StandIn
         Store.map(app);
         Settings.map(app);
         Expenses.map(app);
+        Bank.map(app);
         OpenFormat.map(app);
         Reports.map(app); Statements.map(app); ApiKeys.map(app); Accountants.map(app);
         Rentals.map(app); Cases.map(app); Payroll.map(app); Import.map(app);

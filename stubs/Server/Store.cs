@@ -379,6 +379,14 @@ public static class Seed
             e.Remove("category");
             Store.create(b, "expenses", e);
         }
+        foreach (var o in J.objs(seed, "bankAccounts")) Store.create(b, "bank/accounts", J.copy(o));
+        foreach (var o in J.objs(seed, "bankMovements"))
+        {
+            var t = J.merge(J.copy(o), J.o(("date", daysAgo(o)), ("accountId", J.s(b.col("bank/accounts")[(int)J.d(o, "account")], "id"))));
+            t.Remove("daysAgo");
+            t.Remove("account");
+            Store.create(b, "bank/transactions", t);
+        }
         foreach (var o in J.objs(seed, "documents"))
         {
             var d = Docs.newDoc();

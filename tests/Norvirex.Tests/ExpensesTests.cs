@@ -94,15 +94,34 @@ public class ExpensesTests(SignedIn s)
         Assert.EndsWith(G.money(118m), await s.ui(() => { window.Close(); return MRouter.shared.status[tab]; }));
     }
 
+    /// <summary>The bank page's job through CashModel as MCash uses it: the demo's movements narrowed to
+    /// the credits with the sums following, one classified, two marked handled together and so after a
+    /// reload.</summary>
     [Fact]
-    public async Task TheBankListLoadsUnderAFilter()
+    public async Task TheBankMovementsAreFilteredClassifiedAndMarkedHandled()
     {
-        var m = await s.ui(() => new CashModel(s.app));
-        await s.act(m.reload);
-        await s.until(() => m.loaded);
-        await s.act(() => m.applyFilter(m.filter with { period = "all", type = "credit" }));
-        await s.until(() => m.loaded && !m.loading && m.filter.period == "all");
-        Assert.Equal((0, 0m, (string?)null), await s.ui(() => (m.total, m.credit, m.error)));
+        async Task<CashModel> credits()
+        {
+            var m = await s.ui(() => new CashModel(s.app));
+            await s.act(m.reload);
+            await s.until(() => m.loaded && !m.loading);
+            await s.act(() => m.applyFilter(m.filter with { period = "all", type = "credit" }));
+            await s.until(() => !m.loading && m.filter.type == "credit");
+            return m;
+        }
+        var m = await credits();
+        var rows = await s.ui(() => m.rows.ToList());
+        Assert.True(rows.All(t => t.credit));
+        Assert.Equal((3, 4606.40m, 0m), await s.ui(() => (m.total, m.credit, m.debit)));
+
+        await s.ui(() => m.update(rows[0], JsonText.obj(("classification", "personal")), "התנועה נשמרה"));
+        await s.act(() => { m.startPicking(rows[1].id); m.toggle(rows[2].id); m.bulk(handled: true); });
+        await s.until(() => !m.busy);
+
+        var reloaded = await credits();
+        var again = await s.ui(() => reloaded.rows.ToList());
+        Assert.Equal(("personal", true, true), (again.Single(t => t.id == rows[0].id).classification,
+            again.Single(t => t.id == rows[1].id).handled, again.Single(t => t.id == rows[2].id).handled));
     }
 
     /// <summary>The files of a period with documents, saved and read back; a period with nothing in
