@@ -181,9 +181,12 @@ public static class Auth
 
     static object? businesses(Req r)
     {
-        JsonObject refOf(Biz b) => J.o(("id", b.id), ("legalName", J.s(b.info, "legalName")), ("tradeName", J.s(b.info, "tradeName")),
-            ("taxId", J.s(b.info, "taxId")), ("roleKey", J.s(b.info, "ownerId") == r.user.id ? "owner" : "employee"),
-            ("roleName", J.s(b.info, "ownerId") == r.user.id ? roles["owner"] : roles["employee"]));
+        JsonObject refOf(Biz b)
+        {
+            var role = roleOf(b, r.user);
+            return J.o(("id", b.id), ("legalName", J.s(b.info, "legalName")), ("tradeName", J.s(b.info, "tradeName")),
+                ("taxId", J.s(b.info, "taxId")), ("roleKey", role), ("roleName", roles.GetValueOrDefault(role, role)));
+        }
         return J.o(("businesses", J.a(of(r.user).Where(b => b.active).Select(refOf))),
                    ("inactive", J.a(of(r.user).Where(b => !b.active).Select(refOf))));
     }
@@ -215,17 +218,21 @@ public static class Auth
         if (inv == null) throw new Fail(404, "invite_invalid", "ההזמנה אינה בתוקף");
         var accept = r["verb"] == "accept";
         inv["status"] = accept ? "accepted" : "declined";
-        if (accept) b.members.Add(r.user.id);
+        if (accept) { b.members.Add(r.user.id); inv["userId"] = r.user.id; }
         return accept ? J.o(("businessId", b.id)) : null;
     }
+
+    /// <summary>The owner, else the role of the last invitation the person accepted, else an employee.</summary>
+    static string roleOf(Biz b, User u) => J.s(b.info, "ownerId") == u.id ? "owner"
+        : b.col("invitations").LastOrDefault(i => J.s(i, "userId") == u.id) is { } i && J.s(i, "roleKey") is { Length: > 0 } k ? k : "employee";
 
     static object? members(Req r)
     {
         var b = r.biz;
         var people = World.users.Values.Where(u => b.members.Contains(u.id)).Select(u =>
         {
-            var role = J.s(b.info, "ownerId") == u.id ? "owner" : "employee";
-            return J.o(("userId", u.id), ("fullName", u.fullName), ("email", u.email), ("roleKey", role), ("roleName", roles[role]),
+            var role = roleOf(b, u);
+            return J.o(("userId", u.id), ("fullName", u.fullName), ("email", u.email), ("roleKey", role), ("roleName", roles.GetValueOrDefault(role, role)),
                 ("status", "active"), ("isMe", u.id == r.user.id), ("canManage", role != "owner"));
         });
         return J.o(("members", J.a(people)), ("invitations", J.a(b.col("invitations").Where(i => J.s(i, "status") == "pending"))));

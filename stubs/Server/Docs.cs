@@ -1,7 +1,8 @@
 // A stand-in for the accounting server that lets the client's code run: income documents. It works
 // out each line's net and VAT and the document's totals, numbers each type on its own when a draft
 // is issued, makes credit notes, cancels, lists with the client's filters and paging, lists the
-// payments received, and draws a small real PDF (Latin text only) of a document.
+// payments received, and draws a small real PDF (Latin text only) of a document, or of a sample
+// one in the design the client is trying.
 using System.Globalization;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -65,13 +66,14 @@ public static class Docs
         app.on("POST", "/api/documents/{id}/void", r => { var d = issued(r); d["status"] = "cancelled"; d["voidReason"] = r.str("reason"); return null; });
         foreach (var kind in new[] { "pdf", "preview-pdf", "view-pdf" })
             app.on("POST", "/api/documents/{id}/" + kind, r => pdf(r.biz, find(r)));
-        app.on("POST", "/api/documents/{id}/send", r => { find(r); return J.o(("email", notSent)); });
+        app.on("POST", "/api/documents/{id}/send", r => { find(r); throw Store.off("שליחת דוא״ל"); });
         app.on("GET", "/api/payments", payments);
         app.on("GET", "/api/clients/{id}/last-payment", r => J.o(("methodKey",
             paymentRows(r.biz).Where(p => J.s(p.doc, "clientId") == r["id"]).Select(p => J.s(p.row, "methodKey")).LastOrDefault())));
         app.on("GET", "/api/numbering", r => J.o(("series", J.a(types.Select(t => seriesOut(series(r.biz, J.s(t, "key"))))))));
         app.on("GET", "/api/numbering/next", nextNumber);
         app.on("PUT", "/api/numbering/{type}", setNumbering);
+        app.on("POST", "/api/design/sample", r => sample(r.biz, r.body));
     }
 
     static object? catalog(Req r)
@@ -207,7 +209,7 @@ public static class Docs
     public static JsonObject series(Biz b, string type)
     {
         var s = b.single("series:" + type);
-        if (s.Count == 0) J.merge(s, J.o(("type", type), ("prefix", ""), ("digits", 0), ("resetYearly", false), ("nextNumber", 1L), ("issuedCount", 0L)));
+        if (s.Count == 0) J.merge(s, J.o(("type", type), ("prefix", ""), ("digits", 1), ("resetYearly", false), ("nextNumber", 1L), ("issuedCount", 0L)));
         return s;
     }
 
@@ -393,6 +395,13 @@ public static class Docs
     /// letters with the built-in Helvetica font (Hebrew text is left out).</summary>
     public static Blob pdf(Biz b, JsonObject d)
     {
+        var doc = work(b, d).doc;
+        var name = $"{J.s(doc, "type")}-{(J.s(doc, "numberText") is { Length: > 0 } x ? x : J.s(doc, "id"))}.pdf";
+        return new Blob(Pdf.page(pdfText(b, d)), "application/pdf", name);
+    }
+
+    static List<string> pdfText(Biz b, JsonObject d)
+    {
         var (doc, lines, _) = work(b, d);
         string m(string k) => J.d(doc, k).ToString("0.00", CultureInfo.InvariantCulture);
         var text = new List<string>
@@ -407,17 +416,39 @@ public static class Docs
             text.Add($"{J.s(l, "lineNo")}. {J.s(l, "quantity")} x {J.s(l, "unitPrice")} = {J.d(l, "net"):0.00}");
         text.AddRange(["", $"Subtotal: {m("subtotal")}", $"VAT: {m("vatTotal")}", $"Total: {m("total")} {J.s(doc, "currency")}",
             $"Paid: {m("paidTotal")}", $"Open: {m("openAmount")}"]);
-        var name = $"{J.s(doc, "type")}-{(J.s(doc, "numberText") is { Length: > 0 } x ? x : J.s(doc, "id"))}.pdf";
-        return new Blob(Pdf.page(text), "application/pdf", name);
+        return text;
+    }
+
+    /// <summary>The design preview: a sample invoice of one line, drawn as a document is, under a band
+    /// in the design's colour, the business's name and the slogan, and with the bank details when
+    /// the design shows them. Nothing is kept.</summary>
+    static Blob sample(Biz b, JsonObject design)
+    {
+        var d = newDoc();
+        save(b, d, J.o(("type", "tax_invoice"), ("lines", J.a([J.o(("description", "Sample"), ("quantity", 1), ("unitPrice", 100))]))),
+            create: false, keep: false);
+        var bank = design["bankParts"] as JsonObject;
+        var lines = new List<string> { J.s(b.info, "nameEn") is { Length: > 0 } en ? en : b.name,
+            J.s(design, "sloganEn") is { Length: > 0 } s ? s : J.s(design, "slogan"), "" };
+        lines.AddRange(pdfText(b, d));
+        if (J.b(design, "showBank"))
+            lines.AddRange(["", $"Bank: {J.s(bank, "code")} Branch: {J.s(bank, "branch")} Account: {J.s(bank, "account")}",
+                $"IBAN: {J.s(bank, "iban")}", J.s(design, "bankDetails")]);
+        return new Blob(Pdf.page(lines, J.s(design, "accent")), "application/pdf", "sample.pdf");
     }
 }
 
 /// <summary>The smallest PDF writer that a real renderer opens: one A4 page of text lines.</summary>
 public static class Pdf
 {
-    public static byte[] page(IEnumerable<string> lines)
+    /// <summary>With an <paramref name="accent"/> of "#rrggbb", a band of that colour runs across the top.</summary>
+    public static byte[] page(IEnumerable<string> lines, string accent = "")
     {
-        var content = new StringBuilder("BT /F1 12 Tf 50 790 Td 18 TL\n");
+        var content = new StringBuilder();
+        if (accent.Length == 7 && int.TryParse(accent[1..], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var rgb))
+            content.Append(string.Join(" ", new[] { 16, 8, 0 }.Select(s => ((rgb >> s & 255) / 255m).ToString("0.###", CultureInfo.InvariantCulture))))
+                .Append(" rg 0 812 595 30 re f 0 g\n");
+        content.Append("BT /F1 12 Tf 50 790 Td 18 TL\n");
         foreach (var l in lines)
         {
             var ascii = new string(l.Where(c => c >= ' ' && c < 127).ToArray()).Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)");

@@ -21,6 +21,17 @@ public static class Rentals
             x["endedOn"] = J.b(r.body, "undo") ? "" : World.today;
             return J.o(("rental", shown(r.biz, x)));
         });
+        // A renewal: the new period, and the new rent from its month when one is sent.
+        app.on("POST", "/api/rentals/{id}/renew", r =>
+        {
+            var x = find(r);
+            if (!DateOnly.TryParse(r.str("startsOn"), out _)) throw new Fail(422, "bad_period", "חסר תאריך תחילת החוזה");
+            if (r.str("rent").Length > 0) step(x, r.body, "rentFrom");
+            x["termStartsOn"] = r.str("startsOn");
+            x["endsOn"] = r.str("endsOn");
+            return J.o(("rental", shown(r.biz, x)));
+        });
+        app.on("POST", "/api/rentals/{id}/rent", r => J.o(("rental", shown(r.biz, step(find(r), r.body, "from")))));
         app.on("POST", "/api/rentals/buildings", r =>
         {
             var b = r.biz;
@@ -73,6 +84,19 @@ public static class Rentals
     {
         foreach (var u in b.col("rentals/units").Where(u => J.s(u, "rentalId") == J.s(x, "id"))) u["rentalId"] = "";
         if (b.find("rentals/units", J.s(x, "unitId")) is { } unit) unit["rentalId"] = J.s(x, "id");
+        return x;
+    }
+
+    /// <summary>A new rent from the month of the date under <paramref name="from"/>, in place of any
+    /// change already set for that month.</summary>
+    static JsonObject step(JsonObject x, JsonObject body, string from)
+    {
+        var month = J.s(body, from) is { Length: >= 7 } f ? f[..7] : "";
+        if (J.dn(body, "rent") is not > 0 || !DateOnly.TryParse(month + "-01", out _))
+            throw new Fail(422, "bad_rent", "חסר שכר הדירה או התאריך שממנו הוא חל");
+        var rents = x["rents"] as JsonArray ?? (JsonArray)(x["rents"] = new JsonArray());
+        foreach (var s in rents.OfType<JsonObject>().Where(s => J.s(s, "from") == month).ToList()) rents.Remove(s);
+        rents.Add(J.o(("from", month), ("rent", J.dn(body, "rent"))));
         return x;
     }
 

@@ -35,12 +35,13 @@ public static class Settings
     static string idOf(string token) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(token)))[..12].ToLowerInvariant();
 
     static Fail badEmail() => new(400, "bad_email", "כתובת הדוא״ל אינה תקינה");
+    public static bool isEmail(string e) => Regex.IsMatch(e, @"^[^@\s]+@[^@\s]+\.[^@\s.]+$");
 
     static object? changeEmail(Req r)
     {
         var u = r.user;
         var e = r.str("email").ToLowerInvariant();
-        if (!Regex.IsMatch(e, @"^[^@\s]+@[^@\s]+\.[^@\s.]+$")) throw badEmail();
+        if (!isEmail(e)) throw badEmail();
         if (World.users.ContainsKey(e)) throw new Fail(409, "email_taken", "כבר יש חשבון עם האימייל הזה");
         World.codes["email-to:" + u.id] = e;
         World.sendCode("email", e);

@@ -104,6 +104,7 @@ public static class Store
 
     static object? setBusiness(Req r, params string[] keys)
     {
+        if (r.str("email") is { Length: > 0 } e && !Settings.isEmail(e)) throw new Fail(422, "bad_email", "כתובת הדוא״ל אינה תקינה");
         foreach (var k in keys) if (r.body[k] is { } v) r.biz.info[k] = v.DeepClone();
         return J.o(("business", business(r.biz)));
     }
@@ -242,6 +243,8 @@ public static class Store
     {
         var list = b.col(col);
         var rec = rest.Length > 0 ? b.find(col, rest[0]) : null;
+        if (col == "clients" && r.method is "POST" or "PUT" && rest.Length < 2 && r.str("name").Length == 0)
+            throw new Fail(422, "no_name", "חסר שם הלקוח");
         switch (r.method, rest.Length)
         {
             case ("GET", 0):
@@ -305,7 +308,7 @@ public static class Store
 
     // ── Third parties ──
 
-    static Fail off(string to) => new(503, "not_connected", $"אין חיבור ל{to} בשרת הזה");
+    public static Fail off(string to) => new(503, "not_connected", $"אין חיבור ל{to} בשרת הזה");
     static Fail itaOff() => new(503, "ita_not_configured", "החיבור לרשות המסים אינו מוגדר בשרת הזה");
 
     /// <summary>What only a third party can do: its state reads as not connected, reading a file

@@ -32,6 +32,25 @@ public class RentalsCasesTests(SignedIn s)
         Assert.True(p.expected >= 4500m);
     }
 
+    /// <summary>A lease that ran out last month, renewed from this month at a new rent (the renew sheet's
+    /// call): the new period, the old rent before this month and the new one from it, and the months
+    /// it owes at each.</summary>
+    [Fact]
+    public async Task ARenewedLeaseRunsOnAtItsNewRentFromItsMonth()
+    {
+        await s.ui(() => s.app.setRentalsOn(true));
+        var tenant = await client("דני המתחדש");
+        var now = YearMonth.now();
+        var rental = await s.call(() => s.api.createRental(new RentalInput { clientId = tenant, address = "הגפן 3, חדרה", rent = "4000",
+            startsOn = now.minusMonths(3).atDay(1).toString(), endsOn = now.minusMonths(1).atEndOfMonth().toString() }));
+        var ends = now.plusYears(1).atDay(1).minusDays(1).toString();
+        var x = await s.call(() => s.api.renewRental(rental.id, now.atDay(1).toString(), ends, "4400", now.atDay(1).toString()));
+        Assert.Equal((now.atDay(1).toString(), ends, false), (x.termStartsOn, x.endsOn, x.pastEnd));
+        Assert.Equal((4000m, 4400m, 4400m), (x.rentAt(now.minusMonths(1).toString()), x.rentAt(now.toString()), x.monthAmount));
+        Assert.Equal([4000m, 4000m, 4000m, 4400m], x.months.Select(m => m.amount));
+        Assert.Equal(16400m, x.open);
+    }
+
     /// <summary>A matter with two hours entries (rounded up to its six-minute unit) and a trust deposit:
     /// its figures and the cases page's sums follow, and the trust book holds the deposit.</summary>
     [Fact]
