@@ -24,7 +24,6 @@ public sealed class MNewBusinessSheet : Decorator
     public MNewBusinessSheet(Action onClose)
     {
         this.onClose = onClose;
-        app.openNewBusiness();
         app.taxIdTaken = false;
         app.taxIdYours = null;
         // The fields are made once, so what is typed survives the redraws of the model's state.

@@ -169,7 +169,7 @@ public static class MSideNav
         var button = Ui.Button(Ext.Pad(Ui.Row(9,
             avatar, labels, Ui.Spring(),
             Ui.Icon(DeskIcons.UpDown, 12, W.c.inkMuted)),
-            8, who == null ? 0d : 4), null, null, 0);
+            8, who == null ? 0d : 4), app.openBusinesses, null, 0);
         button.MinHeight = 44;
         return button;
     }

@@ -44,7 +44,8 @@ public static class Auth
         app.on("GET", "/api/me", me);
         app.on("PUT", "/api/me/{key}", setMe);
         app.on("GET", "/api/businesses", businesses);
-        app.on("POST", "/api/businesses", r => J.o(("id", newBusiness(r.user, r.body, pending: false).id)));
+        // The session moves into the business it made, as the client reads /api/me again after.
+        app.on("POST", "/api/businesses", r => J.o(("id", r.session!.bizId = newBusiness(r.user, r.body, pending: false).id)));
         app.on("POST", "/api/businesses/starter", r => J.o(("id", newBusiness(r.user, new JsonObject(), pending: true).id)));
         app.on("POST", "/api/businesses/{id}/activate", r => { mine(r.user, r["id"]).active = true; return null; });
         app.on("POST", "/api/business/deactivate", r => { r.biz.active = false; r.session!.bizId = null; return null; });
@@ -194,8 +195,8 @@ public static class Auth
     public static Biz newBusiness(User owner, JsonObject info, bool pending)
     {
         var taxId = J.s(info, "taxId");
-        if (taxId.Length > 0 && of(owner).Any(b => J.s(b.info, "taxId") == taxId))
-            throw new Fail(409, "taxid_taken", "כבר יש לך עסק עם מספר העוסק הזה");
+        if (taxId.Length > 0 && of(owner).FirstOrDefault(b => J.s(b.info, "taxId") == taxId) is { } held)
+            throw new Fail(409, "taxid_taken", "כבר יש לך עסק עם מספר העוסק הזה") { data = J.o(("businessId", held.id), ("businessName", held.name)) };
         var b = new Biz { id = World.newId() };
         b.info = J.merge(J.o(("legalName", ""), ("tradeName", ""), ("taxId", ""), ("entityType", "company"), ("detailsPending", pending),
             ("createdAt", World.now)), info);

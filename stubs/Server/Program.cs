@@ -64,7 +64,7 @@ public static class StandIn
             {
                 var f = e as Fail ?? new Fail(500, "server_error", "אירעה שגיאה בשרת: " + e.Message);
                 status = f.status;
-                bytes = Encoding.UTF8.GetBytes(J.o(("error", J.o(("code", f.code), ("message", f.Message)))).ToJsonString(J.options));
+                bytes = Encoding.UTF8.GetBytes(J.o(("error", J.o(("code", f.code), ("message", f.Message), ("data", f.data)))).ToJsonString(J.options));
             }
         }
         h.Response.StatusCode = status;
@@ -80,6 +80,8 @@ public sealed class Fail(int status, string code, string message) : Exception(me
 {
     public readonly int status = status;
     public readonly string code = code;
+    /// <summary>What the client reads beside the message (the business a tax number is held by).</summary>
+    public JsonObject? data { get; init; }
 }
 
 /// <summary>A file answer: the bytes, their type and, for downloads, a file name.</summary>

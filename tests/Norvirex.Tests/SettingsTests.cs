@@ -33,6 +33,28 @@ public class SettingsTests(SignedIn s)
         return true;
     });
 
+    /// <summary>A business added through the menu opens in it; its tax number given again is answered as
+    /// the account's own business; the menu moves back to the first.</summary>
+    [Fact]
+    public async Task ABusinessAddedOpensInItAndTheMenuSwitchesBack()
+    {
+        var first = await s.ui(() => s.app.business!.id);
+        await s.act(() => s.app.createBusiness("נגריית העמק בע״מ", "", "516000017", "company"));
+        await s.until(() => s.app.phase == Phase.ready && s.app.business?.id != first && !s.app.switchingBusiness);
+        var second = await s.ui(() => s.app.business!.id);
+        Assert.Equal("516000017", await s.ui(() => s.app.business!.taxId));
+
+        await s.act(() => s.app.createBusiness("נגריית העמק בע״מ", "", "516000017", "company"));
+        await s.until(() => s.app.taxIdYours != null);
+        Assert.Equal(second, await s.ui(() => s.app.taxIdYours!.Value.id));
+
+        await s.act(s.app.openBusinesses);
+        await s.until(() => s.app.businessMenuOpen);
+        var row = await s.ui(() => G.businessMenu(s.app.businesses, s.app.business?.id).rows.OfType<BusinessMenuRow.biz>().Single(b => b.id == first));
+        await s.act(() => s.app.switchBusiness(row.id));
+        await s.until(() => s.app.phase == Phase.ready && s.app.business?.id == first && !s.app.businessMenuOpen);
+    }
+
     [Fact]
     public async Task ThemeAndLanguageAreKeptOnThisDeviceAndOnTheAccount()
     {
