@@ -13,6 +13,7 @@ public static class ApiKeys
         app.on("POST", "/api/api-keys", create);
         app.on("DELETE", "/api/api-keys/{id}", r =>
         {
+            Auth.confirmed(r);
             var k = r.biz.find("api-keys", r["id"]) ?? throw new Fail(404, "not_found", "המפתח לא נמצא");
             k["revokedAt"] ??= World.now;
             return null;
@@ -24,6 +25,7 @@ public static class ApiKeys
 
     static object? create(Req r)
     {
+        Auth.confirmed(r);
         var days = (int)J.d(r.body, "days");
         var scopes = J.strs(r.body, "scopes").Where(s => s.Length > 0).ToList();
         if (r.str("name").Length == 0) throw new Fail(400, "no_name", "חסר שם למפתח");

@@ -38,8 +38,13 @@ public static class Auth
         app.on("POST", "/api/auth/forgot/check", r => World.takeCode("forgot", email(r), r.str("code"), keep: true) ? null : throw badCode());
         app.on("POST", "/api/auth/forgot/reset", forgotReset);
         app.on("POST", "/api/auth/password", password);
-        app.on("POST", "/api/auth/step-up", r => r.user.password.Length == 0 ? J.o(("passwordSet", false))
-            : r.user.password == J.s(r.body, "password") ? J.o(("passwordSet", true)) : throw badPassword());
+        app.on("POST", "/api/auth/step-up", r =>
+        {
+            if (r.user.password.Length == 0) return J.o(("passwordSet", false));
+            if (r.user.password != J.s(r.body, "password")) throw badPassword();
+            r.session!.steppedUp = true;
+            return J.o(("passwordSet", true));
+        });
         app.on("POST", "/api/auth/trust", r => { _ = r.user; return null; });
         app.on("GET", "/api/me", me);
         app.on("PUT", "/api/me/{key}", setMe);
@@ -57,8 +62,16 @@ public static class Auth
         app.on("GET", "/api/members", members);
         app.on("POST", "/api/members/invite", invite);
         app.on("POST", "/api/members/leave", r => { r.biz.members.Remove(r.user.id); r.session!.bizId = null; return null; });
-        app.on("DELETE", "/api/members/{id}", r => r["id"] == r.user.id ? throw new Fail(409, "self", "אי אפשר להסיר את עצמך")
-            : r.biz.members.Remove(r["id"]) ? null : throw new Fail(404, "not_found", "המשתמש לא נמצא"));
+        app.on("DELETE", "/api/members/{id}", r => { confirmed(r); return r["id"] == r.user.id ? throw new Fail(409, "self", "אי אפשר להסיר את עצמך")
+            : r.biz.members.Remove(r["id"]) ? null : throw new Fail(404, "not_found", "המשתמש לא נמצא"); });
+    }
+
+    /// <summary>An account-level write (API keys, members, Drive) asks for the password once a session
+    /// on an account that has one, until /api/auth/step-up takes it.</summary>
+    public static void confirmed(Req r)
+    {
+        if (r.user.password.Length > 0 && !r.session!.steppedUp)
+            throw new Fail(403, "password_required", "כדי להמשיך מזינים שוב את סיסמת החשבון");
     }
 
     static string email(Req r) => r.str("email").ToLowerInvariant();

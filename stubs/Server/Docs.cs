@@ -166,6 +166,8 @@ public static class Docs
         if (J.b(t, "hasLines") && lines.Count == 0) throw new Fail(400, "no_lines", "אין שורות במסמך");
         if (J.b(t, "hasPayments") && pays.Count == 0) throw new Fail(400, "no_payments", "אין תשלומים במסמך");
         if (J.s(d, "clientId").Length == 0) throw new Fail(400, "no_client", "לפני ההפקה בוחרים לקוח");
+        // A business never set up (a new account's starter business) gives its details first.
+        if (J.b(b.info, "detailsPending")) throw new Fail(409, "business_confirm", "לפני המסמך הראשון ממלאים את פרטי העסק");
         var date = r.str("issueDate") is { Length: > 0 } x ? x : World.today;
         var original = issueDraft(b, d, date, J.b(r.body, "cancelOriginal"));
         return J.o(("document", work(b, d).doc), ("email", J.b(r.body, "sendEmail") ? notSent : null), ("original", original));

@@ -90,7 +90,12 @@ public static class Store
         app.on("GET", "/api/suppliers", suppliers);
         app.on("POST", "/api/leads/{id}/convert", convertLead);
         foreach (var (verb, path, answer) in thirdParties)
-            app.on(verb, path, r => { _ = r.user; return answer is Fail f ? throw f : J.copy((JsonObject)answer); });
+            app.on(verb, path, r =>
+            {
+                if (verb == "POST" && path.StartsWith("/api/drive/")) Auth.confirmed(r);
+                else _ = r.user;
+                return answer is Fail f ? throw f : J.copy((JsonObject)answer);
+            });
         foreach (var (path, to) in signInByThirdParty) app.on("POST", path, r => throw off(to));
     }
 

@@ -18,6 +18,8 @@ public sealed class Session
     public string token = "";
     public User user = null!;
     public string? bizId;
+    /// <summary>Whether the password was given again (/api/auth/step-up) in this session.</summary>
+    public bool steppedUp;
     /// <summary>What the session was last seen with: the browser or program, the address and the time.</summary>
     public (string agent, string ip, string at) seen = ("", "", "");
 }

@@ -55,6 +55,37 @@ public class DocumentsTests(SignedIn s)
             s.app.catalog!.types.ToDictionary(t => t.key, t => t.sign), G.today()).revenue);
     }
 
+    /// <summary>A business never set up (a new account's starter business) is asked for its details at
+    /// its first invoice, through AppModel.grave: closing the ask ends the issue with the server's
+    /// error; the details given through setupBusiness let the same issue through.</summary>
+    [Fact]
+    public async Task AFirstInvoiceOfABusinessNeverSetUpAsksForItsDetails()
+    {
+        var first = await s.ui(() => s.app.business!.id);
+        var starter = await s.call(() => s.api.starterBusiness());
+        await s.act(() => s.app.switchBusiness(starter));
+        await s.until(() => s.app.phase == Phase.ready && s.app.business?.id == starter && s.app.catalog != null);
+        var client = await s.call(() => s.api.createClient(new Client { name = "מאפיית הגליל" }));
+        var m = await draft(client, "tax_invoice");
+        await s.ui(() => { m.addLine(); m.editLineBuf(m.lineBuf with { desc = "עוגות", qty = "1", price = "100" }); m.commitLine(); return 0; });
+        await s.until(() => m.editLine < 0 && m.lines.Count == 1);
+        await s.ui(() => { m.updateIssueDate(G.today()); m.sendEmail = false; return 0; });
+
+        var closed = await s.ui(() => m.issue());
+        await s.until(() => s.app.businessAsk != null);
+        Assert.Equal("לפני המסמך הראשון ממלאים את פרטי העסק", await s.ui(() => { var why = s.app.businessAsk!.reason; s.app.answerBusiness(false); return why; }));
+        Assert.Equal(new EditorModel.IssueOutcome.failed("לפני המסמך הראשון ממלאים את פרטי העסק"), await closed);
+
+        var issuing = await s.ui(() => m.issue());
+        await s.until(() => s.app.businessAsk != null);
+        await s.ui(() => s.app.setupBusiness("מאפיית העמק בע״מ", "company", "516000041", "office@emek.example", ""));
+        Assert.IsType<EditorModel.IssueOutcome.issued>(await issuing);
+        Assert.Equal("מאפיית העמק בע״מ", await s.ui(() => s.app.business!.legalName));
+
+        await s.act(() => s.app.switchBusiness(first));
+        await s.until(() => s.app.phase == Phase.ready && s.app.business?.id == first && s.app.catalog != null);
+    }
+
     [Fact]
     public async Task ANewClientsTaxInvoiceIsIssuedFromTheWizardMovesTheHomeFiguresAndIsFound()
     {
