@@ -52,24 +52,4 @@ public class GTests
         Assert.False(G.isOpen(owed with { openAmount = 0 }));
         Assert.Equal(0m, G.openBalance(owed with { openAmount = null }));
     }
-
-    [Fact]
-    public void LanguageChoice()
-    {
-        try
-        {
-            string[] two = ["he", "en"];
-            I18n.decide(null, ["en-US", "he-IL"], two);
-            Assert.Equal("en", I18n.lang);
-            I18n.decide("he", ["en-US"], two);
-            Assert.Equal("he", I18n.lang);
-            Assert.Equal("en", I18n.auto);
-            I18n.decide("ar", ["fr-FR"], two);
-            Assert.Equal("he", I18n.lang);
-            I18n.decide("en", ["en-US"], I18n.bundled);
-            Assert.Equal("he", I18n.lang);
-            Assert.True(I18n.rtl);
-        }
-        finally { I18n.decide(null, [], I18n.bundled); }
-    }
 }

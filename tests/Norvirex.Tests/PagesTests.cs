@@ -1,6 +1,9 @@
 using System.IO.Compression;
 using System.Text;
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.VisualTree;
 using Norvirex;
 using Xunit;
 
@@ -84,19 +87,46 @@ public class PagesTests(SignedIn s)
         Assert.Contains("1180.00", (await s.call(() => s.api.sendClientStatement(id, "share", "", "שלום"))).text("text"));
     }
 
+    /// <summary>The item sheet as MItems opens it, pressed from the keyboard: a blank name keeps it from
+    /// saving; what it saves, edits and deletes, ItemsModel lists.</summary>
     [Fact]
-    public async Task AnItemIsAddedEditedAndDeleted()
+    public async Task AnItemIsAddedEditedAndDeletedThroughItsSheet()
     {
         var m = await s.ui(() => new ItemsModel(s.app));
-        var id = await s.call(() => s.api.createItem(new Item { name = "שעת ייעוץ", unitPrice = 250m }));
-        await s.act(m.load);
-        await s.until(() => m.items?.Any(i => i.id == id && i.unitPrice == 250m) == true);
-        await s.call(async () => { await s.api.updateItem(id, m.items!.First(i => i.id == id) with { unitPrice = 300m }); return 0; });
-        await s.act(m.load);
-        await s.until(() => m.items!.Any(i => i.id == id && i.unitPrice == 300m));
-        await s.call(async () => { await s.api.deleteItem(id); return 0; });
-        await s.act(m.load);
-        await s.until(() => m.items!.All(i => i.id != id));
+        var saved = 0;
+        Task<Control> sheet(Item? item, string name, string price) => s.ui(() =>
+        {
+            var c = MItemSheet.Make(item, () => { }, () => saved++);
+            new Window { Content = c }.Show();
+            var fields = c.GetVisualDescendants().OfType<MField>().ToList();
+            (fields[0].Text, fields[3].Text) = (name, price);
+            return c;
+        });
+        MBtn button(Control c, string title) => c.GetVisualDescendants().OfType<MBtn>()
+            .First(b => b.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == I18n.t(title)));
+        Task press(Control c, string title) => s.act(() =>
+        {
+            button(c, title).Focus();
+            ((Window)TopLevel.GetTopLevel(c)!).KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        });
+        async Task listed(Func<VList<Item>, bool> done)
+        {
+            await s.act(m.load);
+            await s.until(() => m.items != null && done(m.items));
+        }
+
+        var blank = await sheet(null, " ", "250");
+        Assert.True(await s.ui(() => button(blank, "שמירה").Disabled));
+        await press(await sheet(null, "שעת ייעוץ", "250"), "שמירה");
+        await s.until(() => saved == 1);
+        await listed(items => items.Any(i => i.name == "שעת ייעוץ" && i.unitPrice == 250m));
+        var item = await s.ui(() => m.items!.First(i => i.name == "שעת ייעוץ"));
+        await press(await sheet(item, "שעת ייעוץ", "300"), "שמירה");
+        await s.until(() => saved == 2);
+        await listed(items => items.Any(i => i.id == item.id && i.unitPrice == 300m));
+        await press(await sheet(item, "שעת ייעוץ", "300"), "מחיקת הפריט");
+        await s.until(() => saved == 3);
+        await listed(items => items.All(i => i.id != item.id));
     }
 
     [Fact]

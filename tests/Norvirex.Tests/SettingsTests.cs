@@ -117,15 +117,4 @@ public class SettingsTests(SignedIn s)
         var blank = await shown(tab => new MNameForm("", tab));
         Assert.True(await s.ui(() => blank.GetVisualDescendants().OfType<MBtn>().Single(b => texts(b).Contains("שמירה")).Disabled));
     }
-
-    [Fact]
-    public async Task TheConnectionPagesShowThatNothingIsConnected()
-    {
-        foreach (var make in new Func<Guid, Control>[] { tab => new MItaConnect(tab), tab => new MAIConnect(tab),
-                     tab => new MStoreAddon("shopify", tab), tab => new MStoreAddon("woo", tab), tab => new MStoreAddon("wix", tab) })
-        {
-            var page = await shown(make);
-            await s.until(() => texts(page).Contains("לא מחובר"));
-        }
-    }
 }

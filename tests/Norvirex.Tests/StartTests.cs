@@ -15,6 +15,13 @@ public class StartTests(SignedIn s)
         Assert.Equal("סטודיו גפן", await s.ui(() => s.app.business?.name));
     }
 
+    [Fact]
+    public async Task AWrongPasswordCarriesTheServersAnswer()
+    {
+        var e = await Assert.ThrowsAsync<ApiException>(() => s.call(() => s.api.login("nobody@example.invalid", "wrong")));
+        Assert.Equal((401, "bad_credentials", "האימייל או הסיסמה אינם נכונים"), (e.status, e.code, e.message));
+    }
+
     /// <summary>--flow as the README runs it: -server reaches Startup through the program's own arguments.</summary>
     [Fact]
     public void TheFlowIssuesOneInvoiceOnceAndCreditsIt()
