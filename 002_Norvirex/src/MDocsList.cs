@@ -30,7 +30,6 @@ public sealed class MDocsList : Decorator {
     /// The search box. It lives here because the bar is rebuilt on every refresh, and a new box
     /// each time would lose its focus and caret.
     MDeskSearch? search;
-    bool typing;
 
     /// Draws the panel's box without redrawing the list behind it.
     Border panelHost = new();
@@ -301,9 +300,7 @@ public sealed class MDocsList : Decorator {
     Control filterBar(int shown, int total, List<Doc> rows) {
         search ??= makeSearch();
         // The search box is reused across rebuilds. It has to be taken out of its old panel first,
-        // since a control can have only one parent. Leaving the screen takes its focus; a box that
-        // held it takes it back as soon as it is in the new bar, so typing goes on.
-        typing = search.box.IsFocused;
+        // since a control can have only one parent.
         if (search.Parent is Panel oldHost) oldHost.Children.Remove(search);
         Control searchBox = search;
 
@@ -342,7 +339,6 @@ public sealed class MDocsList : Decorator {
 
     MDeskSearch makeSearch() {
         var s = new MDeskSearch(query, "חיפוש ברשימה");
-        s.box.AttachedToVisualTree += (_, _) => { if (typing) s.box.Focus(); };
         s.changed += q => {
             query = q;
             // A server search starts only from two characters up. Shorter queries filter only the

@@ -79,6 +79,11 @@ public sealed class MDeskSearch : Avalonia.Controls.Border
         box.MinHeight = 0;
         // A null Text is passed on as an empty string, so listeners never get null.
         box.TextChanged += (_, _) => changed?.Invoke(box.Text ?? "");
+        // A list that rebuilds its bar moves this same box into the new one; leaving the screen takes
+        // its focus, so a box that held it takes it back when it is put in again, and typing goes on.
+        var typing = false;
+        box.DetachedFromVisualTree += (_, _) => typing = box.IsFocused;
+        box.AttachedToVisualTree += (_, _) => { if (typing) box.Focus(); };
         box.KeyDown += (_, e) =>
         {
             // Clearing the text raises TextChanged, so changed fires with an empty string; Handled
