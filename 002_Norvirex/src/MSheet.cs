@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -6,6 +7,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.VisualTree;
 
 namespace Norvirex;
 
@@ -62,10 +64,11 @@ public sealed class MSheet : Panel
         Avalonia.Controls.Documents.TextElement.SetForeground(card, W.c.ink1);
         Children.Add(card);
 
-        // Escape is heard on the window, wherever the focus is, while the sheet is on screen.
-        EventHandler<KeyEventArgs> escape = (_, e) =>
+        // Escape is heard on the window, wherever the focus is, while the sheet is on screen; only
+        // the sheet drawn on top (the last in the window's tree) takes it, whichever was added first.
+        EventHandler<KeyEventArgs> escape = (s, e) =>
         {
-            if (e.Key != Key.Escape || e.Handled) return;
+            if (e.Key != Key.Escape || e.Handled || (s as Visual)?.GetVisualDescendants().OfType<MSheet>().LastOrDefault() != this) return;
             e.Handled = true;
             onClose();
         };
