@@ -1569,7 +1569,7 @@ public sealed class EditorModel: Observable
         lineSave?.cancel();
         linePending = false;
         var at = editLine;
-        if (at >= 0 && at < lines.Count) removeOpenLine(at);
+        if (lineNew && at >= 0 && at < lines.Count) removeOpenLine(at);
         else closeLine();
     }
 
