@@ -730,8 +730,8 @@ public sealed class ImportModel : Observable
                         var (next, running) = await app.grave(() => app.api.importAuto(a, stepping, null));
                         // The plan was replaced or dropped while the server was answering, by an
                         // upload, finishAuto or retryAuto. This answer belongs to the old plan, so
-                        // it is not kept and this loop ends.
-                        if (auto != a) return;
+                        // it is not kept, and this loop goes on with the new plan or ends if none.
+                        if (auto != a) continue;
                         keepAuto(next);
                         // When the server says it is not running the plan itself, the next round
                         // asks it to step the plan. The round after a step is also taken without
