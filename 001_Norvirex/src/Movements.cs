@@ -45,7 +45,7 @@ public sealed record CaseMove
     public bool settled { get; set; }
 
     /// <summary>The row's direction: negative when money has gone out.</summary>
-    public int dir => sign != 0 ? sign : (kind == "deposit" ? 1 : -1);
+    public int dir => sign != 0 ? sign : (kind == "deposit" || kind == "payment" ? 1 : -1);
 
     /// <summary>
     /// Missing fields load as empty text, zero or false, so a stored row never leaves a member
