@@ -280,7 +280,7 @@ public sealed class SessionStore
         // Clearing KEY_INSTALLED makes the next construction of this class run the install-time
         // secret wipe again.
         prefs.clear(new[] { KEY_SERVER, KEY_THEME, KEY_NOTIFICATIONS, KEY_REMEMBER, KEY_NOTICES_DISMISSED,
-            KEY_MEASURE_OFF, KEY_DEV_EMPTY, KEY_INSTALLED });
+            KEY_MEASURE_OFF, KEY_DEV_EMPTY, KEY_INSTALLED, KEY_EMAIL });
         foreach (var name in new[] { KEY_COOKIE, KEY_TRUST, KEY_GOOGLE_VERIFIER })
             secrets.@set(name, null);
         // Caches are pinned to null and marked loaded, matching the cleared storage without
