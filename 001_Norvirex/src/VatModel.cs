@@ -5,6 +5,7 @@ namespace Norvirex;
 public sealed class VatModel : Observable
 {
     readonly AppModel app;
+    int generation;
 
     public VatReport? report { get; private set; }
     public string? error { get; private set; }
@@ -18,6 +19,7 @@ public sealed class VatModel : Observable
     /// server's answer, or states why there is none.
     public void load(string period, int months) => Job.launch(async () =>
     {
+        var gen = ++generation;
         // Clearing the error before the peek keeps a message from an earlier period from showing
         // beside the cached report.
         error = null;
@@ -26,11 +28,14 @@ public sealed class VatModel : Observable
         notify();
         try
         {
-            report = await app.api.vatReport(period, months);
+            var fresh = await app.api.vatReport(period, months);
+            if (gen != generation) return;
+            report = fresh;
         }
-        catch (ApiException e) { error = e.message; }
+        catch (ApiException e) { if (gen == generation) error = e.message; }
         catch (OperationCanceledException) { }
-        catch (Exception e) { error = e.Message; }
+        catch (Exception e) { if (gen == generation) error = e.Message; }
+        if (gen != generation) return;
         notify();
     });
 }
