@@ -8,7 +8,7 @@ namespace Norvirex;
 /// <summary>标题 + 关闭图标的 chip；点击时调用 onClear。</summary>
 public static class ExpYearChip {
     public static Control Make(string title, System.Action onClear) {
-        var content = Ui.HS(6, DeskText.T(title, 12, 600, W.c.ink1, maxLines: 1), new IconView(Icons.Close, 11, W.c.inkMuted) { VerticalAlignment = VerticalAlignment.Center });
+        var content = Ui.HS(6, DeskText.T(title, 12, 600, W.c.ink1, lines: 1), new IconView(Icons.Close, 11, W.c.inkMuted) { VerticalAlignment = VerticalAlignment.Center });
         var chip = new Border {
             Child = content,
             Padding = new Thickness(11, 0), Height = 24, CornerRadius = new(12),
