@@ -38,6 +38,7 @@ internal sealed class ItaWebHost : NativeControlHost
     protected override IPlatformHandle CreateNativeControlCore(IPlatformHandle parent)
     {
         if (!OperatingSystem.IsWindows()) return base.CreateNativeControlCore(parent);
+        closed = false;
         // The controller gets its own child window of a stock window class.
         hwnd = CreateWindowEx(0, "STATIC", "", WS_CHILD | WS_VISIBLE | WS_CLIPCHILDREN, 0, 0, 1, 1, parent.Handle, 0, 0, 0);
         // Started without awaiting; start reports its own failures, so the returned task is
