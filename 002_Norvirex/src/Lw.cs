@@ -100,10 +100,10 @@ static class Lw
 		return x.feeKind switch
 		{
 			"hourly" => fill("שעתי · {0}", money(x.rate ?? 0)) + vat,
-			"retainer" => fill("ריטיינר · {0} בחודש, {1} שעות", money(x.retainerAmount ?? 0), LawWords.hours(x.retainerHours)),
-			"milestones" => fill("אבני דרך · {0}", money(x.totalFee ?? 0)),
+			"retainer" => fill("ריטיינר · {0} בחודש, {1} שעות", money(x.retainerAmount ?? 0), LawWords.hours(x.retainerHours)) + vat,
+			"milestones" => fill("אבני דרך · {0}", money(x.totalFee ?? 0)) + vat,
 			_ => fill("{0}% מהפיצוי", LawWords.hours(x.percent))
-				+ (x.percentMin is { } mn && mn > 0 ? " · " + fill("מינימום {0}", money(mn)) : ""),
+				+ (x.percentMin is { } mn && mn > 0 ? " · " + fill("מינימום {0}", money(mn)) : "") + vat,
 		};
 	}
 
