@@ -100,13 +100,13 @@ internal sealed class LwIssueSheet : Decorator
 
         if (mode == "paid")
         {
-            col.Children.Add(Ui.TV(Lw.fill("תשלום אחד מהלקוח ({0}) מתפצל למסמכים נפרדים:", Lw.money(x.unbilled + costAmt)),
+            col.Children.Add(Ui.TV(Lw.fill("תשלום אחד מהלקוח ({0}) מתפצל למסמכים נפרדים:", Lw.money(x.unbilled + (x.waiting > 0 ? x.waiting : 0) + costAmt)),
                 13.8, color: W.c.inkMuted));
             if (x.unbilled > 0 || x.waiting > 0)
                 col.Children.Add(docCard(x.patur ? I18n.t("1 · קבלה") : I18n.t("1 · חשבונית מס - קבלה"),
                     x.patur ? I18n.t("הכנסה") : Lw.fill("הכנסה · {0}% מע״מ", pct), Lw.Tone.ok,
                     x.waiting > 0 ? lawLines.Append((I18n.t("וגם הדרישה הפתוחה בתיק"), Lw.money(x.waiting))) : lawLines,
-                    x.unbilled, I18n.t("נכנס לדוח הכנסות, רווח והפסד ודוח מע״מ")));
+                    x.unbilled + (x.waiting > 0 ? x.waiting : 0), I18n.t("נכנס לדוח הכנסות, רווח והפסד ודוח מע״מ")));
             if (costAmt > 0)
                 col.Children.Add(docCard(I18n.t("2 · קבלה בלבד (ללא מס)"), I18n.t("החזר הוצאות"), Lw.Tone.pass, feeList, costAmt,
                     I18n.t("לא נכנס להכנסות או למע״מ · לא דורש חשבונית מס")));
