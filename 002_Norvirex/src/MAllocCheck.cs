@@ -115,6 +115,8 @@ public sealed class MAllocCheck : Decorator
         btn.Busy = true;
         Job.launch(async () =>
         {
+            // A reply is shown only while the fields still hold the values it was computed for.
+            void reply((IBrush c, string title, string sub)? a) { if (sup == supplier && num == number) show(a); }
             try
             {
                 ItaVerify v = await app.api.itaVerify(sup, num);
@@ -123,15 +125,15 @@ public sealed class MAllocCheck : Decorator
                     // The authority's invoice line is appended on a new line only when it is
                     // non-empty.
                     string detail = v.invoiceLine;
-                    show((W.c.good, "מספר ההקצאה תקף", I18n.t(
+                    reply((W.c.good, "מספר ההקצאה תקף", I18n.t(
                         "הרשות מכירה את החשבונית, והיא הופקה לעסק שלך.") + (detail.Length == 0 ? "" : "\n" + detail)));
                 }
-                else show((W.c.critical, "הרשות אינה מכירה את מספר ההקצאה", I18n.t(
+                else reply((W.c.critical, "הרשות אינה מכירה את מספר ההקצאה", I18n.t(
                     "עבור הספק הזה והעסק שלך. מע״מ התשומות על החשבונית אינו ניתן לניכוי.")));
             }
             catch (ApiException e) when (e.code == "ita_not_configured")
             {
-                show((W.c.ink1, "החיבור לרשות המיסים עוד לא זמין", I18n.t(
+                reply((W.c.ink1, "החיבור לרשות המיסים עוד לא זמין", I18n.t(
                     "ההתקנה עדיין לא רשומה כתוכנה מול רשות המיסים, ולכן אי אפשר לבדוק מספרי הקצאה.")));
             }
             catch (ApiException e) when (e.code == "ita_consent_missing")
@@ -139,11 +141,11 @@ public sealed class MAllocCheck : Decorator
                 // The catalog is refreshed first so connected reads false and show adds the
                 // connect button.
                 await app.refreshCatalog();
-                show((W.c.warning, "אין חיבור לרשות המיסים", I18n.t(
+                reply((W.c.warning, "אין חיבור לרשות המיסים", I18n.t(
                     "הבדיקה נעשית מול רשות המיסים, בשם העסק. צריך קודם לחבר את העסק.")));
             }
-            catch (ApiException e) { show((W.c.critical, "הבדיקה לא הושלמה", e.message)); }
-            catch { show((W.c.critical, "הבדיקה לא הושלמה", "")); }
+            catch (ApiException e) { reply((W.c.critical, "הבדיקה לא הושלמה", e.message)); }
+            catch { reply((W.c.critical, "הבדיקה לא הושלמה", "")); }
             finally
             {
                 // Runs after every outcome, including unexpected exceptions, so the button can't
