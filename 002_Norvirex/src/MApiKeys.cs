@@ -373,7 +373,7 @@ namespace Norvirex
             var n = name.trim();
             // Ids are taken in akScopes order rather than HashSet order, so the request lists
             // permissions in the same order the admin saw them.
-            var sc = akScopes.Select(s => s.Id).Where(scopes.Contains).ToList();
+            var sc = akScopes.Select(s => s.Id).Where(id => scopes.Contains(id) && app.can(id)).ToList();
             var d = days;
             busy = true;
             if (createBtn != null) createBtn.Busy = true;
