@@ -105,8 +105,8 @@ public sealed class MBusinessSettings : Avalonia.Controls.Panel
 
     void changed()
     {
-        // Fields are filled once, on the first change that has a business, so later model changes
-        // do not overwrite what the user is typing.
+        // Fields are filled on the first change that has a business and again when the business
+        // switches, so other model changes do not overwrite what the user is typing.
         if (!loaded) fill();
         drawRows();
         // Whether anyone is left to take on a leaving owner is asked for once, per visit to this screen.
@@ -115,6 +115,7 @@ public sealed class MBusinessSettings : Avalonia.Controls.Panel
         // model changes just redraw the rows.
         if (id == taskFor) return;
         taskFor = id;
+        fill();
         app.refreshInactive();
         Job.launch(async () =>
         {

@@ -39,10 +39,14 @@ public class SettingsTests(SignedIn s)
     public async Task ABusinessAddedOpensInItAndTheMenuSwitchesBack()
     {
         var first = await s.ui(() => s.app.business!.id);
+        var page = await shown(t => new MBusinessSettings(t));
         await s.act(() => s.app.createBusiness("נגריית העמק בע״מ", "", "516000017", "company"));
         await s.until(() => s.app.phase == Phase.ready && s.app.business?.id != first && !s.app.switchingBusiness);
         var second = await s.ui(() => s.app.business!.id);
         Assert.Equal("516000017", await s.ui(() => s.app.business!.taxId));
+        // The settings page left open shows the business it is now in, so its save writes that one's details.
+        await s.until(() => (field(page, "set.trade").Text, field(page, "set.phone").Text) == (s.app.business!.tradeName, s.app.business.phone));
+        await s.act(() => ((Window)TopLevel.GetTopLevel(page)!).Close());
 
         await s.act(() => s.app.createBusiness("נגריית העמק בע״מ", "", "516000017", "company"));
         await s.until(() => s.app.taxIdYours != null);
