@@ -233,8 +233,8 @@ public sealed class MCaseForm : Decorator {
         // Validation stops before busy is set, so the save button stays usable.
         if (miss != null) { error = I18n.t(miss); body.Redraw(); return; }
         busy = true; error = null; body.Redraw();
-        // The copy sent to the server has a trimmed name and amounts passed through G.amountText.
-        // The input shown on screen keeps the user's own text.
+        // The copy sent to the server has a trimmed name and amounts passed through G.amountText,
+        // the milestones' and per-lawyer rates' too. The input shown on screen keeps the user's own text.
         var clean = input with {
             name = input.name.Trim(),
             rate = G.amountText(input.rate),
@@ -243,6 +243,8 @@ public sealed class MCaseForm : Decorator {
             totalFee = G.amountText(input.totalFee),
             percent = G.amountText(input.percent),
             percentMin = G.amountText(input.percentMin),
+            milestones = input.milestones.Select(m => m with { amount = G.amountText(m.amount), pct = G.amountText(m.pct) }).ToList(),
+            rates = input.rates?.Select(r => r with { rate = G.amountText(r.rate) }).ToList(),
         };
         try {
             var reply = baseCase == null ? await app.api.createCase(clean) : await app.api.updateCase(baseCase.id, clean);
