@@ -180,8 +180,8 @@ public sealed class MDeskTable<R> : Grid
         {
             // A column with no width of its own starts the drag from 100.
             from = width(c) ?? 100;
-            // The position is taken relative to the table, not the grip, because build replaces
-            // the header and its grips on every move.
+            // The position is taken relative to the table, not the grip, which sits on the
+            // moving seam.
             start = e.GetPosition(this);
             e.Pointer.Capture(grip);
             e.Handled = true;
@@ -194,9 +194,9 @@ public sealed class MDeskTable<R> : Grid
             // The new width is clamped to the range 44–520. For example, from 120 a drag of +50
             // gives 170, and a drag of −100 gives 44 rather than 20.
             widths[c.id] = Math.Max(44, Math.Min(520, w + (pos - start.X)));
-            // The whole table is rebuilt on each move so the header and every row share the new
-            // column definitions.
-            build();
+            // The header and every row get the new column definitions on each move, keeping
+            // this grip and its capture in place.
+            relayout();
         };
         grip.PointerReleased += (_, e) =>
         {
@@ -206,6 +206,12 @@ public sealed class MDeskTable<R> : Grid
             // The widths are persisted only when the drag is released, not on every move.
             save();
         };
+    }
+
+    void relayout()
+    {
+        if (header.Child is Border { Child: Grid g }) g.ColumnDefinitions = colDefs();
+        foreach (var (b, _, _) in rowViews.Values) if (b.Child is Grid rg) rg.ColumnDefinitions = colDefs();
     }
 
     void sortBy(DeskCol<R> c)
@@ -425,7 +431,7 @@ public sealed class MDeskTable<R> : Grid
                 // stop at the ends instead of wrapping.
                 var ni = e.Key == Key.Down ? Math.Min(i + 1, flat.Count - 1) : Math.Max((i < 0 ? flat.Count : i) - 1, 0);
                 var id = idOf(flat[ni]);
-                if (e.KeyModifiers.HasFlag(KeyModifiers.Shift)) setSel(sel.Append(id));
+                if (e.KeyModifiers.HasFlag(KeyModifiers.Shift)) setSel(sel.Append(id).ToList());
                 else setSel([id]);
                 anchor = this.anchor = id;
                 if (rowViews.TryGetValue(id, out var nr)) nr.row.BringIntoView();
