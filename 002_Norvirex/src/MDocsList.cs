@@ -564,8 +564,8 @@ public sealed class MDocsList : Decorator {
     }
 
     /// <summary>
-    /// This key decides when the live view rebuilds: a change in row count, error, more flag or
-    /// loading state. Selection changes use Redraw or selectionChanged instead.
+    /// This key decides when the live view rebuilds: a change in the rows shown or their data,
+    /// error, more flag or loading state. Selection changes use Redraw or selectionChanged instead.
     /// </summary>
-    object show() => $"{m.shown?.Count}|{m.error}|{m.more}|{m.loadingOlder}";
+    object show() => (m.shown?.toVList(), m.error, m.more, m.loadingOlder);
 }

@@ -57,7 +57,18 @@ public class PagesTests(SignedIn s)
         var before = await s.ui(() => MRouter.shared.current);
         await s.act(() => MRouter.shared.acts[tab].First(x => x.id == "receipt").run());
         await s.until(() => MRouter.shared.current is { Kind: "editor" } now && !ReferenceEquals(now, before));
-        var receipt = await s.ui(() => { window.Close(); return MRouter.shared.current.Arg!; });
+        var receipt = await s.ui(() => MRouter.shared.current.Arg!);
+
+        // A document voided while the list is open shows so in its row, though the count of rows stays.
+        var voided = await invoice(await client("מסגריית הכרמל"), "2013-01-15", 50);
+        string row() => string.Join("|", window.GetVisualDescendants().OfType<TextBlock>().FirstOrDefault(t => t.Text == "מסגריית הכרמל")
+            ?.FindAncestorOfType<Grid>()?.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text) ?? []);
+        await s.act(s.app.bump);
+        await s.until(() => row().Contains(G.statusOf(voided).text));
+        await s.call(async () => { await s.api.@void(voided.id, "טעות"); return 0; });
+        await s.act(s.app.bump);
+        await s.until(() => row().Contains(G.statusOf(voided with { status = "cancelled" }).text));
+        await s.act(window.Close);
         var issued = (await s.call(() => s.api.issue(receipt, "2013-02-10", false, false, "", false))).doc;
         Assert.Equal((708m, 3), (issued.paidTotal, issued.receiptOf.Count));
         Assert.DoesNotContain((await s.call(() => s.api.documents(c))), G.isOpen);
