@@ -17,7 +17,7 @@ public static class MMinusPairRow
     {
         // The receipt side shows its credit reason, the cancelled side its void reason; a missing
         // reason counts as empty.
-        var reason = (d.isMinusReceipt ? d.creditReason : d.voidReason ?? "").Trim();
+        var reason = ((d.isMinusReceipt ? d.creditReason : d.voidReason) ?? "").Trim();
         var which = (other.typeName.Length > 0 ? I18n.t(other.typeName) : I18n.t("קבלה")) + (other.number.Length > 0 ? " | " + other.number : "");
 
         // The other document is named inside the line, in the series colour.
