@@ -19,6 +19,7 @@ namespace Norvirex
     /// </summary>
     YearMonth s => start ?? G.previousPeriod(months);
     YearMonth? loadedFor;
+    int loadedMonths;
     readonly Live live;
     protected override void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e)
     {
@@ -52,10 +53,11 @@ namespace Norvirex
     void load()
     {
       drawnMonths = months;
-      // Skips reloading when the same start month is already loaded, e.g. on re-attaching to the
+      // Skips reloading when the same start month and length are already loaded, e.g. on re-attaching to the
       // visual tree.
-      if (loadedFor == s) return;
+      if (loadedFor == s && loadedMonths == months) return;
       loadedFor = s;
+      loadedMonths = months;
       m.load(s.toString(), months);
     }
     /// <summary>
