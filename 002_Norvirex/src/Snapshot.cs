@@ -231,7 +231,8 @@ public static class Snapshot
         Job.launch(async () => { cOut = await cm.issue(); });
         spin(40, () => cOut != null);
         Console.WriteLine($"credit: {cOut} total {cm.detail?.doc.total}");
-        // Only an outright failure fails here; a pending credit note still passes.
+        // A failure or a timeout fails here; a pending credit note still passes.
+        if (cOut == null) return fail("credit issue: timeout");
         if (cOut is EditorModel.IssueOutcome.failed f) return fail("credit issue: " + f.message);
 
         Console.WriteLine("OK");
