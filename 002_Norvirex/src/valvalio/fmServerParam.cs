@@ -305,10 +305,16 @@ namespace valvalio
                 }
                 this.cbServerPath.Checked = (*param).setServerPath;
                 this.edServerPath.Enabled = (*param).setServerPath;
-                this.edServerPath.Text = this.edServerName.Text;
+                if (!(*param).setServerPath)
+                {
+                    this.edServerPath.Text = "Clik edit to change";
+                }
                 this.cbServerPort.Checked = (*param).setServerPort;
                 this.edServerPort.Enabled = (*param).setServerPort;
-                this.edServerPort.Text = this.edServerName.Text;
+                if (!(*param).setServerPort)
+                {
+                    this.edServerPort.Text = "Clik edit to change";
+                }
                 this.lblDeviceInfo.Text = "";
             }
         }
@@ -537,9 +543,13 @@ namespace valvalio
                     string newText = (before + typed) + after;
                     if (newText != "")
                     {
-                        // newText holds only digits here, but a long run of them can exceed Int32
-                        // range and make Convert.ToInt32 throw.
-                        port = Convert.ToInt32(newText);
+                        // newText holds only digits here, but a long run of them or non-Latin
+                        // digits cannot be parsed; such a key is swallowed.
+                        if (!int.TryParse(newText, out port))
+                        {
+                            e.Handled = true;
+                            return;
+                        }
                         char[] trimChars = new char[] { '0' };
                         string trimmed = newText.TrimStart(trimChars);
                         // Leading zeros are stripped and the key swallowed. Example: "0" followed
@@ -574,6 +584,7 @@ namespace valvalio
             if (this.ok && !this.ValidateBoxes())
             {
                 e.Cancel = true;
+                this.ok = false;
             }
         }
     }
