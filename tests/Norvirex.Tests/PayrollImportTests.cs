@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Norvirex.Tests;
 
-/// <summary>A payroll month and an import from other software (issue 9's screens) doing their jobs
+/// <summary>A payroll month and an import from other software doing their jobs
 /// against the stand-in, through the stores and models the pages use.</summary>
 [Collection(SignedIn.Name)]
 public class PayrollImportTests(SignedIn s)

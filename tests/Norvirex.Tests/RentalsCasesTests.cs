@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Norvirex.Tests;
 
-/// <summary>The tenants and the law office's matters (issue 9's screens) doing their jobs against the
+/// <summary>The tenants and the law office's matters doing their jobs against the
 /// stand-in, through the calls and models the pages use, each module switched on as the market does.</summary>
 [Collection(SignedIn.Name)]
 public class RentalsCasesTests(SignedIn s)
