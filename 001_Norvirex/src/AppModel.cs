@@ -772,17 +772,17 @@ public sealed class AppModel : Observable
             detached(() => api.mailAlertSeen(at));
         }
 
-        var now = alertIds.Where(id => !alertsSeenHere.Contains(id)).ToList();
+        var unseenIds = alertIds.Where(id => !alertsSeenHere.Contains(id)).ToList();
         var ships = shipUnseen.Where(s => !alertsSeenHere.Contains(s.key)).ToList();
         // The badge goes to 0 even when the lists below are empty.
         alerts = 0;
-        if (now.Count == 0 && ships.Count == 0) return;
+        if (unseenIds.Count == 0 && ships.Count == 0) return;
         // Marked on this device before the requests go out, so a failed request still leaves them
         // seen here.
-        alertsSeenHere.UnionWith(now);
+        alertsSeenHere.UnionWith(unseenIds);
         alertsSeenHere.UnionWith(ships.Select(s => s.key));
         // Sent in batches of 1000 ids, each request fire-and-forget.
-        foreach (var part in now.chunked(1000))
+        foreach (var part in unseenIds.chunked(1000))
             detached(() => api.alertsSeen(part, null));
         if (ships.Count > 0)
             detached(() => api.alertsSeen(Array.Empty<string>(), ships.Select(s => s.mark).ToList()));
@@ -2242,8 +2242,8 @@ public sealed class AppModel : Observable
         if (suggestions == null)
         {
             // Shows the cached answer at once while the fresh request runs.
-            var fromDisk = api.peek<Suggestions>(source => source.suggestions());
-            if (fromDisk != null) suggestions = fromDisk;
+            var cached = api.peek<Suggestions>(source => source.suggestions());
+            if (cached != null) suggestions = cached;
         }
         suggestJob = Job.start(async () =>
         {

@@ -63,7 +63,7 @@ public sealed record CaseInput
         ("rates", feeKind == "hourly" && rates is not null ? rates.Select(r => JsonText.obj(("userId", r.userId), ("rate", r.rate.isBlank() ? "0" : r.rate))).ToList() : null));
 
     /// <summary>Rehydrates a draft for edit: amounts as plain text with trailing zeros stripped.</summary>
-    static string s(decimal? v) => v is { } x ? x.stripTrailingZeros().toPlainString() : "";
+    static string plain(decimal? v) => v is { } x ? x.stripTrailingZeros().toPlainString() : "";
 
     /// <summary>
     /// Round-trips json(): a null retainerDay comes back as 1, the same default a new draft starts
@@ -72,10 +72,10 @@ public sealed record CaseInput
     public static CaseInput of(LegalCase k) => new()
     {
         clientId = k.clientId, name = k.name, field = k.field, caseNumber = k.caseNumber, court = k.court,
-        opposing = k.opposing, opposingId = k.opposingId, feeKind = k.feeKind, rate = s(k.rate), unitMinutes = k.unitMinutes,
-        retainerAmount = s(k.retainerAmount), retainerHours = s(k.retainerHours), retainerDay = k.retainerDay ?? 1, totalFee = s(k.totalFee),
-        milestones = k.steps.Select(st => new MilestoneInput { id = st.id, title = st.title, pct = s(st.pct), amount = s(st.amount) }).ToList(),
-        percent = s(k.percent), percentMin = s(k.percentMin), feeDoc = k.feeDoc, trustOn = k.trustOn, pageTrust = k.pageTrust, remind = k.remind,
+        opposing = k.opposing, opposingId = k.opposingId, feeKind = k.feeKind, rate = plain(k.rate), unitMinutes = k.unitMinutes,
+        retainerAmount = plain(k.retainerAmount), retainerHours = plain(k.retainerHours), retainerDay = k.retainerDay ?? 1, totalFee = plain(k.totalFee),
+        milestones = k.steps.Select(st => new MilestoneInput { id = st.id, title = st.title, pct = plain(st.pct), amount = plain(st.amount) }).ToList(),
+        percent = plain(k.percent), percentMin = plain(k.percentMin), feeDoc = k.feeDoc, trustOn = k.trustOn, pageTrust = k.pageTrust, remind = k.remind,
         rates = k.rates.Count > 0 ? k.rates.ToList() : null,
     };
 }

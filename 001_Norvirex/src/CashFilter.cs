@@ -34,18 +34,18 @@ public sealed record CashFilter {
     /// values are left out.</summary>
     public string query(LocalDate today) {
         (string? from, string? to) = range(today);
-        // Parts is a struct passed by ref, so every atb call adds to the same list field.
+        // Parts is a struct passed by ref, so every addParam call adds to the same list field.
         Parts a;
         a.list = new List<string>();
-        atb("from", from, ref a);
-        atb("to", to, ref a);
+        addParam("from", from, ref a);
+        addParam("to", to, ref a);
         // An empty account set sends no accounts key at all, never an empty one.
         if(accounts.Count > 0)
-            atb("accounts", string.Join(",", accounts.OrderBy(x => x, System.StringComparer.Ordinal)), ref a);
-        atb("status", status, ref a);
-        atb("class", cls, ref a);
-        atb("type", type, ref a);
-        atb("q", trimWhitespaces(q), ref a);
+            addParam("accounts", string.Join(",", accounts.OrderBy(x => x, System.StringComparer.Ordinal)), ref a);
+        addParam("status", status, ref a);
+        addParam("class", cls, ref a);
+        addParam("type", type, ref a);
+        addParam("q", trimWhitespaces(q), ref a);
         return string.Join("&", a.list);
     }
 
@@ -57,13 +57,13 @@ public sealed record CashFilter {
         int a = 0, b = s.Length;
         while(a < b && ws(s[a])) a++;
         while(b > a && ws(s[b - 1])) b--;
-        // When every character is whitespace, a meets b and the result is empty, which atb then
+        // When every character is whitespace, a meets b and the result is empty, which addParam then
         // omits.
         return s.Substring(a, b - a);
     }
 
     /// <summary>Omits, never sends empty.</summary>
-    static void atb(string k, string? v, ref Parts a) {
+    static void addParam(string k, string? v, ref Parts a) {
         if(v == null || v.isBlank())
             return;
         a.list.Add(k + "=" + G.formEncode(v));

@@ -104,7 +104,7 @@ public sealed record BankAccount
     /// <summary>
     /// ספרות בלבד, בלי אפסים מובילים. חשבון קיים כשבבנק ובחשבון נשארת ספרה.
     /// </summary>
-    private static string trim(string? s) => G.modelsDigits(s).TrimStart('0');
+    private static string trim(string? s) => G.digitsAsAscii(s).TrimStart('0');
     /// <summary>
     /// The branch is not required. Digits of only zeros trim to empty, so "000" counts as no bank.
     /// </summary>
@@ -113,8 +113,8 @@ public sealed record BankAccount
     /// <summary>
     /// מזהה החשבון (בנק|סניף|חשבון) בספרות בלבד ובלי אפסים מובילים; ריק כשאין חשבון.
     /// </summary>
-    public string key() => has ? string.Join("|", G.modelsDigits(bank).TrimStart('0'),
-        G.modelsDigits(branch).TrimStart('0'), G.modelsDigits(account).TrimStart('0')) : "";
+    public string key() => has ? string.Join("|", G.digitsAsAscii(bank).TrimStart('0'),
+        G.digitsAsAscii(branch).TrimStart('0'), G.digitsAsAscii(account).TrimStart('0')) : "";
 
     public string text() =>
         "בנק " + bank + (branch.isNotBlank() ? " · סניף " + branch : "") + " · חשבון " + account;

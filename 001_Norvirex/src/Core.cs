@@ -94,11 +94,11 @@ public static class RentalWords
     {
         string basis = kindName(kind);
         string basisText = basis is { Length: > 0 } ? basis : "דירה";
-        string his = I18n.t(basisText);
+        string label = I18n.t(basisText);
         HashSet<string> taken = names.ToHashSet();
         int i = 1;
-        while (taken.Contains($"{his} {i}")) i++;
-        return $"{his} {i}";
+        while (taken.Contains($"{label} {i}")) i++;
+        return $"{label} {i}";
     }
 
     /// <summary>

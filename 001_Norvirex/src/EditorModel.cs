@@ -901,14 +901,14 @@ public sealed class EditorModel: Observable
         t ??= type;
         // An unknown type is treated as having lines, so lines are not dropped from the body while
         // the catalog is missing.
-        var head = t?.hasLines ?? true;
+        var hasLines = t?.hasLines ?? true;
         var noTerms = t != null && G.NO_TERMS_TYPES.Contains(t.key);
         /* The date the payment is owed, from the day of the issue and the terms: a type that
            doesn't work with terms is not given one. */
-        string? due = head && !noTerms && issueDate is { } d ? G.dueFrom(d, terms).toString() : null;
+        string? due = hasLines && !noTerms && issueDate is { } d ? G.dueFrom(d, terms).toString() : null;
         /* A rate that isn't a positive number is sent as 1. */
         var rate = G.parseDecimal(this.rate) is { } r && r.signum() > 0 ? r : 1m;
-        var ls = head ? (lines ?? this.lines).Select(l => l.toJson()).ToList() : [];
+        var ls = hasLines ? (lines ?? this.lines).Select(l => l.toJson()).ToList() : [];
         // Payments are sent only when the type is known to take them. Otherwise an empty list is
         // sent.
         var ps = t?.hasPayments == true ? (payments ?? this.payments).Select(p => p.toJson()).ToList() : [];
@@ -1701,11 +1701,11 @@ public sealed class EditorModel: Observable
     public void commitPay()
     {
         var b = payBuf;
-        var etc = G.parseDecimal(b.amount);
+        var parsedAmount = G.parseDecimal(b.amount);
         var m = app.catalog?.method(b.method);
         // Checks run in order and only the first problem is shown.
         if (m == null) payError = "יש לבחור אמצעי תשלום";
-        else if (etc is not { } a || a.signum() <= 0) payError = "יש להזין סכום";
+        else if (parsedAmount is not { } a || a.signum() <= 0) payError = "יש להזין סכום";
         else if (G.parseIso(b.date) == null) payError = "יש לבחור תאריך";
         else if (m.needsCheque && StringExt.isBlank(b.cheque)) payError = "יש להזין מספר שיק";
         else if (StringExt.isNotBlank(b.last4) && (b.last4.Length != 4 || !b.last4.All(CharExt.isDigit)))
@@ -1714,7 +1714,7 @@ public sealed class EditorModel: Observable
         var p = payError == null && m != null ? new Payment
         {
             methodKey = b.method,
-            amount = etc,
+            amount = parsedAmount,
             paidDate = b.date,
             bankCode = m.needsBank ? StringExt.trim(b.bank) : "",
             branchCode = m.needsBank ? StringExt.trim(b.branch) : "",
@@ -1784,8 +1784,8 @@ public sealed class EditorModel: Observable
         if (t.hasLines && t.hasPayments && d.paidTotal != d.total) return "סכום התשלומים אינו שווה לסכום המסמך";
         if (d.clientId == null && !isPractice) return "לפני ההפקה בוחרים לקוח";
         /* The issue date: chosen, not in the future, and inside the window the books allow. */
-        var siDate = dateBlocker();
-        if (siDate != null) return siDate;
+        var dateProblem = dateBlocker();
+        if (dateProblem != null) return dateProblem;
         // Needs at least one address, and every typed address must be valid.
         if (sendEmail && (!emailRecipients.Contains('@') || G.mailSplit(emailTyped).Any(a => !G.mailOk(a))))
             return "כתובת המייל אינה תקינה";
@@ -1862,13 +1862,13 @@ public sealed class EditorModel: Observable
                 return new IssueOutcome.practiced();
             }
             if (issueDate is not { } date) return new IssueOutcome.failed("לא נבחר תאריך למסמך. בוחרים אותו ב״פרטי מסמך״", false);
-            var credit = detail?.doc.basedOnId;
-            var cancelBase = credit != null && detail?.doc.type == "credit_invoice" && cancelOriginal;
+            var baseId = detail?.doc.basedOnId;
+            var cancelBase = baseId != null && detail?.doc.type == "credit_invoice" && cancelOriginal;
             var r = await app.grave(() => api.issue(docId, date.toString(), allocLater, sendEmail,
                 emailRecipients, attachPdf, cancelBase, earlierOn(), noAllocation));
             var extra = "";
             var many = (detail?.doc.creditOf.Count ?? 0) > 1;
-            if (credit != null && r.doc.type == "credit_invoice" && cancelBase)
+            if (baseId != null && r.doc.type == "credit_invoice" && cancelBase)
             {
                 if (r.original is { } orig && many)
                     extra = orig.cancelled ? " · החשבוניות המקוריות סומנו כמבוטלות"
@@ -1879,7 +1879,7 @@ public sealed class EditorModel: Observable
                 {
                     // The server said nothing about the original, so it is cancelled here. A
                     // refusal is reported, not thrown.
-                    try { await app.grave(() => api.cancel(credit, docId)); extra = " · המסמך המקורי סומן כמבוטל"; }
+                    try { await app.grave(() => api.cancel(baseId, docId)); extra = " · המסמך המקורי סומן כמבוטל"; }
                     catch (ApiException e) { extra = " · המסמך המקורי לא סומן כמבוטל: " + e.message; }
                 }
             }
@@ -2128,11 +2128,11 @@ public sealed class EditorModel: Observable
         if (list.Count == 0) return true;
         // One invalid address refuses the whole paste, and nothing of it is added.
         if (list.Any(a => !G.mailOk(a))) return false;
-        var now = new List<string>(G.mailSplit(emailTo));
+        var recipients = new List<string>(G.mailSplit(emailTo));
         foreach (var a in list)
-            if (now.All(x => x.ToLowerInvariant() != a.ToLowerInvariant())) now.Add(a);
+            if (recipients.All(x => x.ToLowerInvariant() != a.ToLowerInvariant())) recipients.Add(a);
         // The list is capped at five; addresses past that are dropped.
-        emailTo = string.Join(", ", now.Take(5));
+        emailTo = string.Join(", ", recipients.Take(5));
         if (send) sendEmail = true;
         touchDelivery();
         return true;

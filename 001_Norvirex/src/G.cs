@@ -83,7 +83,7 @@ public static class G
     public static string asciiDigitsOf(string? s) => (s ?? "").filterChars(CharExt.isDigit);
 
     /// <summary>The digits of any script, as ASCII digits, so "١٢٣" reads as "123".</summary>
-    public static string modelsDigits(string? s) =>
+    public static string digitsAsAscii(string? s) =>
         new((s ?? "").Where(char.IsDigit).Select(c => (char)('0' + (int)char.GetNumericValue(c))).ToArray());
 
     /// <summary>

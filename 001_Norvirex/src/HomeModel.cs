@@ -156,11 +156,11 @@ public sealed record HomeFigures(
         var last12 = Enumerable.Range(0, 12).Select(k => thisMonth.minusMonths(k).toString()).ToHashSet();
         // Expenses are used only when at least one falls in the current month or the eleven
         // before; otherwise, or for sample data, every expense figure is null rather than zero.
-        var lb = expenses is { Count: > 0 } && !sample && expenses.Any(e => last12.Contains(e.date.take(7)))
+        var recentExpenses = expenses is { Count: > 0 } && !sample && expenses.Any(e => last12.Contains(e.date.take(7)))
             ? expenses : null;
         var now7 = thisMonth.toString();
         // expenses dated from the first day of the period up to the current month
-        var expInPeriod = lb?.Where(e => string.CompareOrdinal(e.date, first) >= 0
+        var expInPeriod = recentExpenses?.Where(e => string.CompareOrdinal(e.date, first) >= 0
             && string.CompareOrdinal(e.date.take(7), now7) <= 0).ToList();
         var expMonthly = expInPeriod == null ? null :
             months.Select(ym => expInPeriod.Where(e => e.date.StartsWith(ym.toString(), StringComparison.Ordinal))
@@ -168,7 +168,7 @@ public sealed record HomeFigures(
         var expTotal = expMonthly?.Aggregate(decimal.Zero, (a, b) => a + b);
         // the VAT claimed is filtered by report month (the date's month when
         // unset); an unreported expense claims nothing
-        var vatClaimed = lb?.Where(e =>
+        var vatClaimed = recentExpenses?.Where(e =>
         {
             // A blank report month falls back to the date's month, so the window check always has
             // a month to compare.

@@ -798,11 +798,11 @@ public sealed class ImportModel : Observable
         {
             try
             {
-                var (now, locked) = await app.api.importSetReports(r.import, inReports, r.business);
+                var (inReportsNow, locked) = await app.api.importSetReports(r.import, inReports, r.business);
                 // Only the item with this import changes. It takes the value the server reports,
                 // which can differ from the one asked for.
-                if (auto is { } a) keepAuto(a with { items = a.items.Select(it => it.import == r.import ? it with { inReports = now } : it).toVList() });
-                app.toast(reportsToast(now, locked));
+                if (auto is { } a) keepAuto(a with { items = a.items.Select(it => it.import == r.import ? it with { inReports = inReportsNow } : it).toVList() });
+                app.toast(reportsToast(inReportsNow, locked));
             }
             catch (ApiException e) { if (e.code != "cancelled") app.toast(e.message); }
             busy = false;
@@ -818,10 +818,10 @@ public sealed class ImportModel : Observable
         {
             try
             {
-                var (now, locked) = await app.api.importSetReports(h.id, inReports);
+                var (inReportsNow, locked) = await app.api.importSetReports(h.id, inReports);
                 // The history row takes the server's value, in the same way.
-                history = history.Select(it => it.id == h.id ? it with { inReports = now } : it).toVList();
-                app.toast(reportsToast(now, locked));
+                history = history.Select(it => it.id == h.id ? it with { inReports = inReportsNow } : it).toVList();
+                app.toast(reportsToast(inReportsNow, locked));
             }
             catch (ApiException e) { if (e.code != "cancelled") app.toast(e.message); }
             busy = false;

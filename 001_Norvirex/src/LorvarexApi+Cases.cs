@@ -43,9 +43,9 @@ public sealed partial class LorvarexApi
         (await http.put("/api/cases/switch", JsonText.obj(("on", on)))).@bool("on");
 
     /// <summary>Possible conflicts of interest for a client and opposing party.</summary>
-    public async Task<List<CaseConflict>> caseConflicts(string client, string opposing, string opposingId, string lcase) =>
+    public async Task<List<CaseConflict>> caseConflicts(string client, string opposing, string opposingId, string caseId) =>
         (await http.get(
-            $"/api/cases/conflicts?client={enc(client)}&opposing={enc(opposing)}&opposingId={enc(opposingId)}&case={enc(lcase)}"))
+            $"/api/cases/conflicts?client={enc(client)}&opposing={enc(opposing)}&opposingId={enc(opposingId)}&case={enc(caseId)}"))
             .objs("conflicts").Select(CaseConflict.of).ToList();
 
     /// <param name="worker">Whose time this is; left empty, it is one's own.</param>

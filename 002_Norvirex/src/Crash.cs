@@ -30,8 +30,8 @@ public static class Crash
             // Past about 200 KB the log is dropped and restarted, not trimmed, so older entries
             // are lost.
             if (File.Exists(path) && new FileInfo(path).Length > 200_000) File.Delete(path);
-            string app = Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "";
-            File.AppendAllText(path, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {where} {app} {RuntimeInformation.ProcessArchitecture}\r\n{e}\r\n\r\n");
+            string version = Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "";
+            File.AppendAllText(path, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {where} {version} {RuntimeInformation.ProcessArchitecture}\r\n{e}\r\n\r\n");
         }
         catch { }
     }

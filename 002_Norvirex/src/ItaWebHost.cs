@@ -123,13 +123,13 @@ internal sealed class ItaWebHost : NativeControlHost
     void Fit()
     {
         if (ctl == null || hwnd == 0 || !OperatingSystem.IsWindows()) return;
-        double dpi = TopLevel.GetTopLevel(this)?.RenderScaling ?? 1;
-        int width = (int)Math.Ceiling(Bounds.Width * dpi), height = (int)Math.Ceiling(Bounds.Height * dpi);
+        double scale = TopLevel.GetTopLevel(this)?.RenderScaling ?? 1;
+        int width = (int)Math.Ceiling(Bounds.Width * scale), height = (int)Math.Ceiling(Bounds.Height * scale);
         // Before layout the bounds can be zero, and an empty region would hide the whole window.
         if (width <= 0 || height <= 0) return;
         ctl.Bounds = new Rectangle(0, 0, width, height);
         // Round off the bottom corners of the window.
-        int round = (int)Math.Round(16 * dpi);
+        int round = (int)Math.Round(16 * scale);
         // With round 16 at scale 1.5 this becomes 24, so the rectangle covers all but the bottom
         // 24 pixels.
         IntPtr keep = CreateRectRgn(0, 0, width, Math.Max(0, height - round));

@@ -191,7 +191,7 @@ static class LwSheets
   {
     var key = Guid.NewGuid().ToString();
     string kind = prefill?.kind ?? (kind0.Length > 0 ? kind0 : deposit ? "deposit" : "third");
-    var checkd = app.lawyersChecked;
+    var lawyersChecked = app.lawyersChecked;
     var has = LawWords.PURPOSES.Select(p => p.Item1).Where(p => x.trustOf(p) > 0).ToList();
     string purpose = prefill?.purpose ?? (!deposit ? has.FirstOrDefault() ?? "fees" : "fees");
     string amount = prefill?.amount ?? "", party = prefill?.party ?? "", reference = "";
@@ -207,7 +207,7 @@ static class LwSheets
 
     // The categories the money can come out of: none for a deposit or when not checked,
     // only fees for a fee or an offset.
-    List<string> cats() => (!checkd | deposit) ? new List<string>()
+    List<string> cats() => (!lawyersChecked | deposit) ? new List<string>()
       : kind is "fee" or "offset" ? ["fees"]
       : has.Count > 0 ? has : ["fees"];
     string pick()
@@ -218,7 +218,7 @@ static class LwSheets
       return !deposit && c.Count != 0 && !c.Contains(purpose) ? c[0] : purpose;
     }
     // When lawyers are not checked there are no categories, and the whole trust balance applies.
-    decimal balance() => checkd ? x.trustOf(pick()) : x.trust;
+    decimal balance() => lawyersChecked ? x.trustOf(pick()) : x.trust;
     // Until the user types, the offset defaults to the lower of the category balance and the fee
     // due, floored at 0. With a balance of 3,000 and 1,200 unbilled plus 800 waiting, it shows
     // 2,000.
@@ -266,11 +266,11 @@ static class LwSheets
       var panel = Ui.VS(12, HorizontalAlignment.Stretch);
       if (!deposit)
       {
-        panel.Children.Add(Lw.choice(new[] { ("third", I18n.t("העברה לצד ג׳")), ("refund", I18n.t("החזר ללקוח")), ("fee", I18n.t("אגרה / הוצאה")) }.Concat(checkd ? [("offset", I18n.t("קיזוז שכר טרחה"))] : new (string, string)[0]).ToList(), kind, k => { kind = k; offAmt = null; body?.Redraw(); acts?.Redraw(); }));
+        panel.Children.Add(Lw.choice(new[] { ("third", I18n.t("העברה לצד ג׳")), ("refund", I18n.t("החזר ללקוח")), ("fee", I18n.t("אגרה / הוצאה")) }.Concat(lawyersChecked ? [("offset", I18n.t("קיזוז שכר טרחה"))] : new (string, string)[0]).ToList(), kind, k => { kind = k; offAmt = null; body?.Redraw(); acts?.Redraw(); }));
       }
-      if (deposit & checkd) { panel.Children.Add(Ui.T("הכסף הוא בשביל", 13.8, 400, W.c.inkMuted)); panel.Children.Add(Lw.choice(LawWords.PURPOSES.Select(p => (p.Item1, I18n.t(p.Item2))).ToList(), purpose, v => { purpose = v; body?.Redraw(); })); }
+      if (deposit & lawyersChecked) { panel.Children.Add(Ui.T("הכסף הוא בשביל", 13.8, 400, W.c.inkMuted)); panel.Children.Add(Lw.choice(LawWords.PURPOSES.Select(p => (p.Item1, I18n.t(p.Item2))).ToList(), purpose, v => { purpose = v; body?.Redraw(); })); }
       var c = cats();
-      if (!checkd) panel.Children.Add(Ui.TV(Lw.fill("יתרה בנאמנות: {0}", Lw.money(x.trust)), 13.8, 400, W.c.inkMuted));
+      if (!lawyersChecked) panel.Children.Add(Ui.TV(Lw.fill("יתרה בנאמנות: {0}", Lw.money(x.trust)), 13.8, 400, W.c.inkMuted));
       else if (c.Count == 1) panel.Children.Add(Ui.Fill(Ui.Row(8, Ui.TV(Lw.fill("מתוך: {0}", I18n.t(LawWords.purposeName(c[0]))), 15.4, 400), Ui.Spring(8), MAmount.Make(Lw.money(x.trustOf(c[0])), 15.4, 700))));
       else if (c.Count > 1)
       {
@@ -300,7 +300,7 @@ static class LwSheets
         panel.Children.Add(Lw.two(Lw.field("סכום *", amount, v => amount = v, number: true), new MDateField("תאריך", date, onChange: d => date = d)));
         panel.Children.Add(Ui.Fill(Lw.field(pLabel, party, v => party = v, last: false)));
         panel.Children.Add(Ui.Fill(Lw.field("אסמכתא", reference, v => reference = v, last: true)));
-        if (deposit & checkd)
+        if (deposit & lawyersChecked)
           panel.Children.Add(Ui.T("אפשר לקזז שכר טרחה רק מכסף לשכר טרחה ולהוצאות.", 13.2, 400, W.c.inkMuted));
 
         if (!deposit) panel.Children.Add(Ui.Fill(new Border { Child = Ui.T("תירשם משיכת פיקדון, בלי השפעה על הכנסות המשרד או על המע״מ.", 13.2, 400, Lw.TRUST_INK), Padding = new Thickness(10), CornerRadius = new CornerRadius(10), Background = Lw.TRUST_BG }));
@@ -333,12 +333,12 @@ static class LwSheets
       {
         // An offset equal to the whole amount due is sent without an amount, so the amount is left
         // out of the request; any smaller offset sends the typed figure.
-        JObj body_ = offset
+        JObj request = offset
           ? (n == due ? JsonText.obj(("kind", "offset"), ("notify", notify), ("key", key)) : JsonText.obj(("kind", "offset"), ("amount", n.toPlainString()), ("notify", notify), ("key", key)))
-          : checkd
+          : lawyersChecked
               ? JsonText.obj(("kind", kind), ("amount", raw), ("movedOn", date.toString()), ("party", byParty), ("note", byNote), ("reference", reference.Trim()), ("key", key), ("purpose", pick()))
               : JsonText.obj(("kind", kind), ("amount", raw), ("movedOn", date.toString()), ("party", byParty), ("note", byNote), ("reference", reference.Trim()), ("key", key));
-        var r = await app.api.caseTrust(x.id, body_);
+        var r = await app.api.caseTrust(x.id, request);
         app.toast(r.notifyError.Length > 0 ? r.notifyError : r.docs.Count == 0 ? I18n.t("נרשם בפיקדון") : I18n.t("הטיוטה מוכנה להפקה") + (r.notified.Length > 0 ? " · " + I18n.t("פירוט הקיזוז נשלח ללקוח") : ""));
         if (r.docs.Count > 0) app.bump();
         onDone(r);

@@ -83,9 +83,9 @@ public sealed class MAlerts : Panel {
     /// <summary>The alert rows themselves: what the app's state says right now, in one list. The panel body and
     /// its cache key read from the same values, so the two cannot fall out of step.</summary>
     private Rows rows() {
-        var gos = emptyForCheck ? VList<Doc>.Empty : m.docs ?? VList<Doc>.Empty;
-        var ship = G.shipAlerts(gos, null);
-        var suggested = gos.Where(d => d.isDraft && d.suggested).ToList();
+        var docs = emptyForCheck ? VList<Doc>.Empty : m.docs ?? VList<Doc>.Empty;
+        var ship = G.shipAlerts(docs, null);
+        var suggested = docs.Where(d => d.isDraft && d.suggested).ToList();
         var lit = new List<(string key, string? at)>();
         // Notices come first. They join this panel and the newest-unread dot just like the delivery rows do,
         // tinted until the alert is opened.

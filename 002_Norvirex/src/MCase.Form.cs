@@ -201,7 +201,7 @@ public sealed class MCaseForm : Decorator {
         // A milestone whose step is past "future" or "ready" sits in locked, so its fields are
         // disabled, dimmed and cannot be removed. New milestones have an empty id and are never
         // locked.
-        var sent = m.id.Length > 0 && locked.Contains(m.id);
+        var isLocked = m.id.Length > 0 && locked.Contains(m.id);
         var title = Lw.field("", m.title, v => m.title = v, "שם אבן הדרך");
         var amt = Lw.field("", m.amount, v => m.amount = v, "₪", number: true, amount: true);
         var pct = Lw.field("", m.pct, v => {
@@ -214,17 +214,17 @@ public sealed class MCaseForm : Decorator {
                 && decimal.TryParse(v, NumberStyles.Number, CultureInfo.InvariantCulture, out var p) && p > 0)
                 amt.box.Text = DecimalExt.stripTrailingZeros(Math.Round(total * p / 100, 2, MidpointRounding.AwayFromZero)).toPlainString();
         }, "%", number: true);
-        foreach (var f in new[] { title, pct, amt }) f.IsEnabled = !sent;
+        foreach (var f in new[] { title, pct, amt }) f.IsEnabled = !isLocked;
         pct.Width = 70; amt.Width = 110;
         // The last remaining milestone cannot be removed. Removal matches on uid, so new rows with
         // no id still delete the right one.
-        Control remove = sent ? new Panel { Width = 26 } : input.milestones.Count == 1 ? new Panel { Width = 26 } : Ui.Button(new Border {
+        Control remove = isLocked ? new Panel { Width = 26 } : input.milestones.Count == 1 ? new Panel { Width = 26 } : Ui.Button(new Border {
             Width = 26, Height = 26, CornerRadius = new CornerRadius(13), Background = W.c.plane,
             Child = Ui.Frame(Ui.Icon(Icons.Close, 12, W.c.critical), double.NaN, double.NaN),
         }, () => { input.milestones.RemoveAll(z => z.uid == m.uid); body.Redraw(); });
         var row = Ui.Row(8, Ext.With(Ui.TV((i + 1).ToString(), 14.3, 600, W.c.inkMuted), t => t.Width = 16), title, pct, amt, remove);
         row.ColumnDefinitions[1].Width = GridLength.Star;
-        row.Opacity = sent ? 0.6 : 1;
+        row.Opacity = isLocked ? 0.6 : 1;
         return Ui.Fill(row);
     }
 

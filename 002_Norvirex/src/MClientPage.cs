@@ -523,13 +523,13 @@ public sealed class MClientPage : Panel {
         var chosen = pickRows().Where(d => picked.Contains(d.id)).ToList();
         if (chosen.Count == 0) return;
         var rcpt = app.can("documents.draft") ? receiptList(chosen) : null;
-        bool canSend = app.can("documents.draft") && G.creditable(chosen) && !G.paturBlocked(app.business?.entityType, "credit_invoice");
+        bool canCredit = app.can("documents.draft") && G.creditable(chosen) && !G.paturBlocked(app.business?.entityType, "credit_invoice");
         var btns = new List<Control>();
         if (rcpt is not null) btns.Add(MPickBar.Button("קבלה", MPickBar.Kind.go, () => receiptFor(rcpt)));
-        if (canSend) btns.Add(MPickBar.Button("זיכוי", MPickBar.Kind.go, () => creditFor(chosen)));
+        if (canCredit) btns.Add(MPickBar.Button("זיכוי", MPickBar.Kind.go, () => creditFor(chosen)));
         // Download becomes a borderless secondary button when a receipt or credit button is
         // present. Otherwise it is the default style.
-        if (app.can("documents.send")) btns.Add(MPickBar.Button("הורדה", rcpt is not null || canSend ? MPickBar.Kind.quiet : MPickBar.Kind.plain, () => download(chosen)));
+        if (app.can("documents.send")) btns.Add(MPickBar.Button("הורדה", rcpt is not null || canCredit ? MPickBar.Kind.quiet : MPickBar.Kind.plain, () => download(chosen)));
         btns.Add(MPickBar.Button("ביטול הבחירה", MPickBar.Kind.quiet, pickClear));
         barHost.Children.Add(MPickBar.Make(chosen.Count == 1 ? I18n.t("נבחר מסמך אחד") : I18n.t("נבחרו {0} מסמכים").Replace("{0}", $"{chosen.Count}"),
             btns.ToArray()));
@@ -688,14 +688,14 @@ public sealed class MClientPage : Panel {
 
     Control overview() {
         // סימן לכל סוג מסמך, לפי הקטלוג.
-        var towers = new Dictionary<string, int>();
+        var signs = new Dictionary<string, int>();
         // With duplicate type keys, the first sign wins.
-        foreach (var t in app.catalog?.types ?? VList<DocType>.Empty) towers.TryAdd(t.key, t.sign);
-        var inv = ClientOverviewFigures.of(m.docs ?? VList<Doc>.Empty, towers, G.today(), 12,
+        foreach (var t in app.catalog?.types ?? VList<DocType>.Empty) signs.TryAdd(t.key, t.sign);
+        var figures = ClientOverviewFigures.of(m.docs ?? VList<Doc>.Empty, signs, G.today(), 12,
             app.business?.entityType == "osek_patur");
         var col = Ui.VS(10, HorizontalAlignment.Left,
             MCardHead.Make("הכנסות לפי חודש", "12 החודשים האחרונים"),
-            Ui.Fill(new MBarChart(inv.months, inv.income) { Height = 220 }));
+            Ui.Fill(new MBarChart(figures.months, figures.income) { Height = 220 }));
         col.Margin = new Thickness(30);
         return Ui.Fill(col);
     }

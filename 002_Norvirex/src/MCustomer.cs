@@ -85,8 +85,8 @@ public static class MCustomer {
     AppModel app = AppModel.instance;
     // A blank name falls back to the team's name, so the sentence never opens with an empty name.
     string who = ask.by.isBlank() ? "התמיכה" : ask.by;
-    string maxim = who + " " + I18n.t("מהתמיכה של Norvirex רוצה לראות את החשבון שלך כדי לעזור לך. רק לראות, בלי לשנות ובלי לשלוח, למשך 30 דקות.");
-    TextBlock body = Ext.Pad(Ui.TV(maxim, 14.3, 400, W.c.ink2, 0, TextAlignment.Start), 0, 10, 0, 10);
+    string message = who + " " + I18n.t("מהתמיכה של Norvirex רוצה לראות את החשבון שלך כדי לעזור לך. רק לראות, בלי לשנות ובלי לשלוח, למשך 30 דקות.");
+    TextBlock body = Ext.Pad(Ui.TV(message, 14.3, 400, W.c.ink2, 0, TextAlignment.Start), 0, 10, 0, 10);
     StackPanel foot = Ui.HS(10,
       new MBtn("לא עכשיו", MBtnKind.grey, onClick: () => app.answerSupportView(ask.id, false)),
       new MBtn("אישור", MBtnKind.blue, onClick: () => app.answerSupportView(ask.id, true)));

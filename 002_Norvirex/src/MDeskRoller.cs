@@ -17,10 +17,10 @@ public static class MDeskRoller {
         lab.MinWidth = 96; lab.TextAlignment = TextAlignment.Center;
         // Only the next arrow can be disabled; the back arrow is always enabled and always calls
         // prev.
-        var row = Ui.HS(2, bdk(ExpenseIcons.Back, true, prev), lab, bdk(ExpenseIcons.Forward, canNext, next));
+        var row = Ui.HS(2, arrow(ExpenseIcons.Back, true, prev), lab, arrow(ExpenseIcons.Forward, canNext, next));
         return new Border { Child = row, Padding = new Thickness(2, 0), CornerRadius = new(6), Background = W.c.deskField };
     }
-    internal static Control bdk(IconDef icon, bool on, System.Action act) {
+    internal static Control arrow(IconDef icon, bool on, System.Action act) {
         var b = new Border {
             Width = 22, Height = 24, Opacity = on ? 1 : 0.35, Background = Brushes.Transparent,
             Child = new IconView(icon, 16, W.c.ink1) { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }

@@ -342,21 +342,21 @@ public sealed class MDeskTable<R> : Grid
             FlowDirection = I18n.rtl ? FlowDirection.RightToLeft : FlowDirection.LeftToRight };
         if (targets.Count == 1)
         {
-            m.Items.Add(atq(I18n.t("פתיחה"), () => open(r, false)));
-            m.Items.Add(atq(I18n.t("פתיחה בלשונית חדשה"), () => open(r, true)));
-            if (space != null) m.Items.Add(atq(I18n.t("תצוגה מקדימה"), () => space(r)));
+            m.Items.Add(menuItem(I18n.t("פתיחה"), () => open(r, false)));
+            m.Items.Add(menuItem(I18n.t("פתיחה בלשונית חדשה"), () => open(r, true)));
+            if (space != null) m.Items.Add(menuItem(I18n.t("תצוגה מקדימה"), () => space(r)));
             m.Items.Add(new Separator());
         }
         var acts = menu(targets);
-        foreach (var a in acts.Where(a => !a.danger)) m.Items.Add(atq(I18n.t(a.label), a.run));
+        foreach (var a in acts.Where(a => !a.danger)) m.Items.Add(menuItem(I18n.t(a.label), a.run));
         var bad = acts.Where(a => a.danger).ToList();
-        if (bad.Count > 0) { m.Items.Add(new Separator()); foreach (var a in bad) m.Items.Add(atq(I18n.t(a.label), a.run, danger: true)); }
+        if (bad.Count > 0) { m.Items.Add(new Separator()); foreach (var a in bad) m.Items.Add(menuItem(I18n.t(a.label), a.run, danger: true)); }
         // Never a separator dangling at the foot.
         if (m.Items.Count > 0 && m.Items[^1] is Separator) m.Items.RemoveAt(m.Items.Count - 1);
         m.Open(at);
     }
 
-    internal static MenuItem atq(string t, System.Action run, bool danger = false)
+    internal static MenuItem menuItem(string t, System.Action run, bool danger = false)
     {
         var i = new MenuItem { Header = t };
         if (danger) i.Foreground = W.c.critical;

@@ -164,10 +164,10 @@ public sealed class MExpenseSheet: Panel {
         } else {dupHost.Child=null;}
         dupHost.IsVisible=dupHost.Child is not null;
         //A new expense that repeats one hides the save button; the note offers saving anyway.
-        bool standing=expense is null && f.dupOf is not null;
+        bool newDuplicate=expense is null && f.dupOf is not null;
         // Both checks guard against drawNotes running before the constructor has made the button
         // and the bar.
-        if(saveBtn is not null){saveBtn.IsVisible=!standing;}
+        if(saveBtn is not null){saveBtn.IsVisible=!newDuplicate;}
         if(acts is not null){
             // The bar hides when none of its buttons are visible, for instance a new expense that
             // repeats one and has no mail item.

@@ -19,12 +19,12 @@ public sealed record MFoundAddon(string id, string name, string desc, bool on = 
 	public static List<MFoundAddon> all(AppModel app)
 	{
 		// only a user who may change business settings is offered to switch a built-in on
-		var confige = app.can("settings.business");
+		var canConfigure = app.can("settings.business");
 		var made = new List<MFoundAddon>();
 		// a built-in is listed only when the server has it and the user may view documents;
 		// addable only while off
-		if (app.rentalsServer && app.can("documents.view")) made.Add(new("rentals", "שוכרים", TENANTS_DESC, app.rentalsOn, confige && !app.rentalsOn));
-		if (app.lawyersServer && app.can("documents.view")) made.Add(new("lawyers", "עורכי דין", LAWYERS_DESC, app.lawyersOn, confige && !app.lawyersOn));
+		if (app.rentalsServer && app.can("documents.view")) made.Add(new("rentals", "שוכרים", TENANTS_DESC, app.rentalsOn, canConfigure && !app.rentalsOn));
+		if (app.lawyersServer && app.can("documents.view")) made.Add(new("lawyers", "עורכי דין", LAWYERS_DESC, app.lawyersOn, canConfigure && !app.lawyersOn));
 		// pool hits carry on and addable as false, so they only ever open their own page
 		made.AddRange(MMarket.poolFor(app, false, false, false, false).Select(a => new MFoundAddon(a.id, a.name, a.desc)));
 		return made;

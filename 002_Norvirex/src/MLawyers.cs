@@ -12,7 +12,7 @@ namespace Norvirex;
 /// </summary>
 public static class MLawyers {
 	public static Control addonCard(AppModel app, MRouter router, System.Action<Control> sheet) {
-		var add = app.lawyersOn;
+		var active = app.lawyersOn;
 		// Saves the switch, closes any open sheet and rebuilds the menu before the toast, so the
 		// cases screen pushed after an add is already in it.
 		async Task save(bool value) {
@@ -36,7 +36,7 @@ public static class MLawyers {
 		Border? badge;
 		// The "new" badge shows only while the module is off; a null badge is passed to the row as
 		// it stands.
-		if (!add) {
+		if (!active) {
 			badge = new Border {
 				Padding = new Thickness(7.0, 2.0),
 				CornerRadius = new CornerRadius(999.0),
@@ -55,11 +55,11 @@ public static class MLawyers {
 		Grid grid = new Grid();
 		grid.ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto");
 		grid.Margin = new Thickness(0.0, 4.0, 0.0, 0.0);
-		grid.Children.Add(Addon.chip(add ? "פעיל" : "לא פעיל", add, null));
+		grid.Children.Add(Addon.chip(active ? "פעיל" : "לא פעיל", active, null));
 		// Without the business-settings permission the card shows its status chip but no add or
 		// remove button.
 		if (app.can("settings.business")) {
-			MBtn button = add ? new MBtn("הסרה", MBtnKind.ghost, true, null, false, false, false, delegate {
+			MBtn button = active ? new MBtn("הסרה", MBtnKind.ghost, true, null, false, false, false, delegate {
 				// Removing asks first in a sheet; adding saves at once.
 				sheet(new MSheet(I18n.t("הסרת עורכי דין"), delegate {
 					sheet(null);
@@ -93,7 +93,7 @@ public static class MLawyers {
 		};
 		TextElement.SetForeground(card, W.c.ink1);
 		// Only an active module makes the whole card a link to the cases screen.
-		if (add) {
+		if (active) {
 			card.Cursor = Ui.Hand;
 			Ui.OnClick(card, delegate {
 				router.push(MScreen.cases);

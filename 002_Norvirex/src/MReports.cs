@@ -36,10 +36,10 @@ public sealed class MReports : Panel {
         this.open = open; this.tab = tab;
         // An old record is trusted only while the router still knows the tab, since a reused id
         // with no title belongs to a closed tab.
-        bool tabewasthere = router.titles.ContainsKey(tab) && sheets.ContainsKey(tab);
+        bool tabWasThere = router.titles.ContainsKey(tab) && sheets.ContainsKey(tab);
         Children.Add(MPage.Make("הפקת דוחות", tab, body()));
         Children.Add(sheetHost);
-        if (tabewasthere) show(sheets[tab]); else {
+        if (tabWasThere) show(sheets[tab]); else {
             sheets.Remove(tab);
             // VAT has its own screen, so no sheet opens here. The route change is posted so that
             // it runs after this constructor is done.

@@ -15,7 +15,7 @@ public static class RowActions
 
     public static List<RowAct> doc(Doc d, MRouter router)
     {
-        var meW = app.can("documents.draft");
+        var canDraft = app.can("documents.draft");
         // The client id is kept only if it is non-empty and the user may view clients. Every
         // "client" action below depends on it.
         var c = d.clientId; var client = !string.IsNullOrEmpty(c) && app.can("clients.view") ? c : null;
@@ -29,23 +29,23 @@ public static class RowActions
             of.Add(new("preview", "תצוגה מקדימה", Icons.Eye, () => preview(d)));
             // Sharing a draft for filling needs draft permission and is never offered for a credit
             // invoice. It also needs a linked client or permission to edit clients.
-            if (meW && d.type != "credit_invoice" && (client != null || app.can("clients.edit")))
+            if (canDraft && d.type != "credit_invoice" && (client != null || app.can("clients.edit")))
                 of.Add(new("fillshare", "שיתוף למילוי", Icons.Share, () => fillShare(d)));
-            if (meW) of.Add(new("remove", "מחיקה", Icons.Trash, () => removeDraft(d)) { danger = true });
+            if (canDraft) of.Add(new("remove", "מחיקה", Icons.Trash, () => removeDraft(d)) { danger = true });
             return of;
         }
         var acts = new List<RowAct> { new("view", "צפייה במסמך", Icons.Eye, () => router.push(MScreen.doc(d.id))) };
         if (client != null) acts.Add(new("client", "צפייה בכרטיס הלקוח", Icons.Client, () => router.push(MScreen.client(client))));
-        if (meW && G.canFollow(d)) acts.Add(new("follow", "הפקה מהמסמך", Icons.DocPlus, () => followMenu(d, router)));
-        if (meW && G.canInvoiceReceipt(d, app.business?.entityType)) acts.Add(new("rcinv", "חשבונית מס", Icons.DocPlus, () => receiptInvoice(d, router)));
+        if (canDraft && G.canFollow(d)) acts.Add(new("follow", "הפקה מהמסמך", Icons.DocPlus, () => followMenu(d, router)));
+        if (canDraft && G.canInvoiceReceipt(d, app.business?.entityType)) acts.Add(new("rcinv", "חשבונית מס", Icons.DocPlus, () => receiptInvoice(d, router)));
         // Duplication is not offered for a donation cancellation or a minus receipt.
-        if (meW && d.type != "donation_cancel" && !d.isMinusReceipt)
+        if (canDraft && d.type != "donation_cancel" && !d.isMinusReceipt)
             acts.Add(new("copy", "שכפול", Icons.Copy, () => draft(d, router, $"עותק של {d.typeName} | {d.shownNumber}: טיוטה חדשה", f => G.duplicateDraft(f, app.business))));
         // The pattern groups as status is ("issued" or "cancelled"), so download needs send
         // permission and one of those two statuses.
         if (app.can("documents.send") && d.status is "issued" or "cancelled")
             acts.Add(new("download", "הורדת המסמך", Icons.Download, () => download(d)));
-        if (meW && !d.rcDone)
+        if (canDraft && !d.rcDone)
             acts.Add(new("cancel", "ביטול המסמך", Icons.DocCancel, () => cancel(d, router)) { danger = true });
         return acts;
     }
@@ -71,11 +71,11 @@ public static class RowActions
             try
             {
                 var full = await app.api.document(d.id);
-                var jd = await app.api.createDocument(body(full));
+                var draftId = await app.api.createDocument(body(full));
                 // The bump comes after creation and before navigation, so lists reflect the new
                 // draft.
                 app.bump();
-                router.push(MScreen.editor(jd));
+                router.push(MScreen.editor(draftId));
                 app.toast(done);
             }
             catch (ApiException e) { app.toast(e.message); }
@@ -141,9 +141,9 @@ public static class RowActions
     {
         try
         {
-            var jd = await app.api.createDocument(G.receiptInvoiceDraft(full, pays));
+            var draftId = await app.api.createDocument(G.receiptInvoiceDraft(full, pays));
             app.bump();
-            router.push(MScreen.editor(jd));
+            router.push(MScreen.editor(draftId));
             app.toast("חשבונית מס מתוך קבלה | " + full.doc.shownNumber);
             return true;
         }

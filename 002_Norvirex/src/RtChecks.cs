@@ -66,9 +66,9 @@ public static class RtChecks
     {
         var open1 = x.checks.Where(k => k.status == "wait").ToList();
         var closed = x.checks.Where(k => k.status != "wait").ToList();
-        Control fig(string bg, int by, IBrush? ink) => Ui.VS(4, HorizontalAlignment.Left,
-            Ui.T(bg, 13.4, 400, W.c.inkMuted, 0, TextAlignment.Start),
-            Ui.TV(by.ToString(), 24, 600, ink, 0, TextAlignment.Start));
+        Control fig(string label, int count, IBrush? ink) => Ui.VS(4, HorizontalAlignment.Left,
+            Ui.T(label, 13.4, 400, W.c.inkMuted, 0, TextAlignment.Start),
+            Ui.TV(count.ToString(), 24, 600, ink, 0, TextAlignment.Start));
 
         var col = new StackPanel { Spacing = 14, HorizontalAlignment = HorizontalAlignment.Stretch,
             Margin = new(44, 36, 44, 42) };

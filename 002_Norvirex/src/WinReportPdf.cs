@@ -93,9 +93,9 @@ public static class WinReportPdf
                     }).ToList();
                     // Row height follows its tallest wrapped cell; a row with no cells still gets
                     // the vertical padding.
-                    var lines = laid.Count == 0 ? 0 : laid.Max(v => v.laid.height);
+                    var tallest = laid.Count == 0 ? 0 : laid.Max(v => v.laid.height);
                     double pad = r.kind == PdfBlock.Kind.total ? 8 : 6, over = r.kind == PdfBlock.Kind.total ? 12.0 : 0;
-                    double rowH = lines + 2 * pad;
+                    double rowH = tallest + 2 * pad;
                     // The 12pt lead above a summary is reserved together with the row so the ink
                     // rule never sits alone at a page bottom.
                     fit(over + rowH);
