@@ -120,25 +120,25 @@ public static class Sample
         return rows.Select((r, i) =>
         {
             // The row's gross figure becomes the document total.
-            var net = (decimal)r.gross;
+            var total = (decimal)r.gross;
             // Summed line nets; a row without lines gets a zero subtotal.
-            var gross = r.lines.Length == 0 ? 0 : r.lines.Aggregate(0m, (a, l) => a + dec(l.Item3) * l.Item2).setScale(2, DecimalRounding.halfUp);
+            var subtotal = r.lines.Length == 0 ? 0 : r.lines.Aggregate(0m, (a, l) => a + dec(l.Item3) * l.Item2).setScale(2, DecimalRounding.halfUp);
             // VAT is the total less the line nets, so 708 over a 600 net gives 108.
-            var vat = r.lines.Length == 0 ? 0 : net - gross;
+            var vat = r.lines.Length == 0 ? 0 : total - subtotal;
             var due = r.dueIn == null ? null : now.plusDays(r.dueIn.Value).ToString();
             var invoiced = r.type == "tax_invoice" && !r.paid;
             // Unpaid tax invoices and quotes show nothing paid; every other type shows its full
             // total as paid.
-            var paid = invoiced || r.type == "quote" ? 0 : net;
+            var paid = invoiced || r.type == "quote" ? 0 : total;
             // Numbers count down from 10018, so the first row is the newest.
             var n = 10018 - i;
             var json = $$"""
             {"id":"sample-d{{i + 1}}","type":"{{r.type}}","typeName":"{{typeNames.GetValueOrDefault(r.type, "")}}","status":"issued",
              "number":{{n}},"numberText":"{{n}}","issueDate":"{{now.minusDays(r.ago)}}","dueDate":{{q(due)}},
              "clientId":"{{r.client}}","clientName":"{{clientName(r.client)}}","currency":"ILS","vatRate":"0.18",
-             "subtotal":"{{gross.toPlainString()}}","discountTotal":"0","vatTotal":"{{vat.toPlainString()}}",
-             "total":"{{(r.type == "receipt" ? "0" : net.toPlainString())}}",
-             "paidTotal":"{{paid.toPlainString()}}","openAmount":"{{(invoiced ? net : 0).toPlainString()}}",
+             "subtotal":"{{subtotal.toPlainString()}}","discountTotal":"0","vatTotal":"{{vat.toPlainString()}}",
+             "total":"{{(r.type == "receipt" ? "0" : total.toPlainString())}}",
+             "paidTotal":"{{paid.toPlainString()}}","openAmount":"{{(invoiced ? total : 0).toPlainString()}}",
              "issuedOn":"{{now.minusDays(r.ago)}}",
              "issuedAt":"{{now.minusDays(r.ago)}}T09:00:00+03:00"}
             """;

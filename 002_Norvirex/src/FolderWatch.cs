@@ -246,9 +246,9 @@ public sealed class FolderWatch : Observable
         }
         var wasProblem = problem;
         problem = false;
-        // FolderScan.fresh decides which entries count as new given the current time; done asks
+        // FolderScan.fresh decides which entries count as new given the current time; stillWriting asks
         // for a follow-up scan.
-        var (fresh, done) = FolderScan.fresh(files, seen, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+        var (fresh, stillWriting) = FolderScan.fresh(files, seen, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
         for (var i = 0; i < fresh.Count; i++)
         {
             var e = fresh[i];
@@ -273,7 +273,7 @@ public sealed class FolderWatch : Observable
             saveWaiting();
         }
         if (fresh.Count > 0 || wasProblem) notify();
-        if (done)
+        if (stillWriting)
         {
             // A single two-second retry is kept; a new request replaces any pending one instead of
             // stacking timers.

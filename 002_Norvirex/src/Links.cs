@@ -17,22 +17,22 @@ public static class Links {
 	private static string pipe => "Norvirex-" + (Program.DevServer ? "dev-" : "") + Environment.UserName;
 	public static string? linkIn(string[] args) {
 		// A ixtelor link wins over files when both are in the arguments.
-		var an = args.FirstOrDefault(a => a.StartsWith("ixtelor:", StringComparison.OrdinalIgnoreCase));
-		if (an != null) {
-			return an;
+		var link = args.FirstOrDefault(a => a.StartsWith("ixtelor:", StringComparison.OrdinalIgnoreCase));
+		if (link != null) {
+			return link;
 		}
-		var num = Array.IndexOf(args, "--files");
-		if (num < 0) {
+		var filesAt = Array.IndexOf(args, "--files");
+		if (filesAt < 0) {
 			return null;
 		}
 		// Only paths that exist are kept; "--files" with none left still yields "activate", so the
 		// running copy is brought forward.
-		var list = args.Skip(num + 1).Where(File.Exists).ToList();
-		if (list.Count <= 0) {
+		var files = args.Skip(filesAt + 1).Where(File.Exists).ToList();
+		if (files.Count <= 0) {
 			return "activate";
 		}
 		// Paths are joined with '|', which arrived splits on again, dropping empty entries.
-		return "files:" + string.Join("|", list);
+		return "files:" + string.Join("|", files);
 	}
 	public static bool handOver(string? link) {
 		// The pipe shows up as a file only while a running copy listens on it; false here means
@@ -102,8 +102,8 @@ public static class Links {
 			using var registryKey = Registry.CurrentUser.CreateSubKey("Software\\Classes\\ixtelor");
 			registryKey.SetValue("", "URL:Norvirex");
 			registryKey.SetValue("URL Protocol", "");
-			using var registryKey2 = registryKey.CreateSubKey("shell\\open\\command");
-			registryKey2.SetValue("", "\"" + processPath + "\" \"%1\"");
+			using var command = registryKey.CreateSubKey("shell\\open\\command");
+			command.SetValue("", "\"" + processPath + "\" \"%1\"");
 		}
 		catch {
 		}
@@ -130,9 +130,9 @@ public static class Links {
 			log("given to the waiting sign-in");
 		}
 		else if (u.Scheme.Equals("ixtelor", StringComparison.OrdinalIgnoreCase) && u.Host == "auth") {
-			var src = query(u, "code");
-			if (src != null) {
-				AppModel.instance.googleReturn(src, query(u, "error"));
+			var code = query(u, "code");
+			if (code != null) {
+				AppModel.instance.googleReturn(code, query(u, "error"));
 			}
 		}
 	}
@@ -170,8 +170,8 @@ public static class Links {
 		var name = query(u, "key");
 		var w = (name != null) ? shared.find(name) : null;
 		// Any non-folder link takes the open path and ends by opening the main window.
-		string? text = (where(u) == "folder") ? query(u, "do") : "open";
-		switch (text) {
+		string? action = (where(u) == "folder") ? query(u, "do") : "open";
+		switch (action) {
 			case "add":
 				if (w != null) {
 					shared.add(w);
@@ -194,17 +194,17 @@ public static class Links {
 		WinBackground.openMain(null);
 	}
 	private static string? query(Uri u, string name) {
-		var array = u.Query.TrimStart('?').Split('&');
-		foreach (var text in array)
+		var pairs = u.Query.TrimStart('?').Split('&');
+		foreach (var pair in pairs)
 		{
-			var num = text.IndexOf('=');
-			if (Uri.UnescapeDataString((num < 0) ? text : text.Substring(0, num)) == name) {
+			var eq = pair.IndexOf('=');
+			if (Uri.UnescapeDataString((eq < 0) ? pair : pair.Substring(0, eq)) == name) {
 				// A name given without '=' yields an empty string, not null; null means the name
 				// is absent.
-				if (num < 0) {
+				if (eq < 0) {
 					return "";
 				}
-				return Uri.UnescapeDataString(text.Substring(num + 1));
+				return Uri.UnescapeDataString(pair.Substring(eq + 1));
 			}
 		}
 		return null;

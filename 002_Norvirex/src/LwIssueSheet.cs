@@ -15,7 +15,7 @@ internal sealed class LwIssueSheet : Decorator
     private string mode;
     private bool busy, report = true;
     private string? error;
-    private string method = "transfer", wh = "", comp = "";
+    private string method = "transfer", withholding = "", compensation = "";
     private LocalDate date = G.today();
 
     public LwIssueSheet(AppModel app, LegalCase x, string mode0, Action onClose, Action<CaseReply> onDone)
@@ -86,10 +86,10 @@ internal sealed class LwIssueSheet : Decorator
         else
             lawLines = new List<(string, string)> { (lawLabel, G.money(lawNet)) };
         if (!x.patur) lawLines.Add((Lw.fill("מע״מ ({0}%)", pct), G.money(x.unbilled - lawNet)));
-        var feeList = costList.Select(c => (c.description + (c.voucher.Length == 0 ? "" : " · " + Lw.fill("שובר {0}", c.voucher)), G.money(c.amount))).ToList();
+        var costLines = costList.Select(c => (c.description + (c.voucher.Length == 0 ? "" : " · " + Lw.fill("שובר {0}", c.voucher)), G.money(c.amount))).ToList();
         // The costs card always ends with an explicit no-VAT line, so the preview shows these
         // amounts carry no tax.
-        feeList.Add((I18n.t("מע״מ"), I18n.t("ללא")));
+        costLines.Add((I18n.t("מע״מ"), I18n.t("ללא")));
 
         var col = Ui.VS(12, HorizontalAlignment.Stretch,
             Lw.choice(new[] { ("paid", I18n.t("התקבל תשלום")), ("demand", I18n.t("דרישת תשלום")), ("costs", I18n.t("אגרות בלבד")) }, mode, m =>
@@ -108,7 +108,7 @@ internal sealed class LwIssueSheet : Decorator
                     x.waiting > 0 ? lawLines.Append((I18n.t("וגם הדרישה הפתוחה בתיק"), Lw.money(x.waiting))) : lawLines,
                     x.unbilled + (x.waiting > 0 ? x.waiting : 0), I18n.t("נכנס לדוח הכנסות, רווח והפסד ודוח מע״מ")));
             if (costAmt > 0)
-                col.Children.Add(docCard(I18n.t("2 · קבלה בלבד (ללא מס)"), I18n.t("החזר הוצאות"), Lw.Tone.pass, feeList, costAmt,
+                col.Children.Add(docCard(I18n.t("2 · קבלה בלבד (ללא מס)"), I18n.t("החזר הוצאות"), Lw.Tone.pass, costLines, costAmt,
                     I18n.t("לא נכנס להכנסות או למע״מ · לא דורש חשבונית מס")));
         }
         else if (mode == "demand")
@@ -119,24 +119,24 @@ internal sealed class LwIssueSheet : Decorator
                 x.patur ? I18n.t("שכר טרחה") : I18n.t("שכר טרחה · + מע״מ"), Lw.Tone.ok, lawLines, x.unbilled,
                 I18n.t("עם קבלת התשלום: חשבונית מס - קבלה")));
             if (costAmt > 0)
-                col.Children.Add(docCard(I18n.t("2 · נספח החזר אגרות"), I18n.t("ללא מס"), Lw.Tone.pass, feeList, costAmt,
+                col.Children.Add(docCard(I18n.t("2 · נספח החזר אגרות"), I18n.t("ללא מס"), Lw.Tone.pass, costLines, costAmt,
                     I18n.t("בהערות של הדרישה. עם קבלת התשלום: קבלה בלבד")));
         }
         else
         {
             col.Children.Add(Ui.T("החזר הוצאות ששולמו בשם הלקוח בלבד (בלי שכר טרחה):", 13.8, color: W.c.inkMuted));
-            col.Children.Add(docCard(I18n.t("קבלה בלבד (ללא חשבונית מס)"), I18n.t("החזר הוצאות"), Lw.Tone.pass, feeList, costAmt,
+            col.Children.Add(docCard(I18n.t("קבלה בלבד (ללא חשבונית מס)"), I18n.t("החזר הוצאות"), Lw.Tone.pass, costLines, costAmt,
                 I18n.t("קבלה בלבד · אין השפעה על רווח והפסד ומע״מ")));
         }
 
         if (x.feeKind == "percent" && mode != "costs")
-            col.Children.Add(Ui.Fill<MField>(Lw.field("סכום הפיצוי שהתקבל (לשכר באחוזים)", comp, s => comp = s, "", true, true)));
+            col.Children.Add(Ui.Fill<MField>(Lw.field("סכום הפיצוי שהתקבל (לשכר באחוזים)", compensation, s => compensation = s, "", true, true)));
         if (mode != "demand")
             col.Children.Add(Lw.two(
                 Lw.select("אמצעי תשלום", method, LawWords.METHODS.Select(m => (m.id, I18n.t(m.text))).ToList(), s => method = s),
                 new MDateField("תאריך", date, onChanged: d => date = d)));
         if (mode == "paid")
-            col.Children.Add(Ui.Fill<MField>(Lw.field("ניכוי מס במקור (₪, אם נוכה)", wh, s => wh = s, "", true, true)));
+            col.Children.Add(Ui.Fill<MField>(Lw.field("ניכוי מס במקור (₪, אם נוכה)", withholding, s => withholding = s, "", true, true)));
         if (mode != "costs" && timed.Count > 0)
         {
             col.Children.Add(Lw.switchRow(I18n.t("לצרף פירוט שעות"), report, true, b => { report = b; redraw(); }));
@@ -161,8 +161,8 @@ internal sealed class LwIssueSheet : Decorator
         // Only the action buttons redraw here, to show the loading state while the body keeps the
         // user's inputs.
         acts.Redraw();
-        var wh2 = G.amountText(wh);
-        var comp2 = G.amountText(comp);
+        var withholdingText = G.amountText(withholding);
+        var compensationText = G.amountText(compensation);
         try
         {
             // This repeats the timed filter from build so the server is asked for an hours report
@@ -170,8 +170,8 @@ internal sealed class LwIssueSheet : Decorator
             var wantsTime = report && mode != "costs" && x.time.Any(t => (t.state == "open" || t.state == "draft") && t.amount > 0);
             var r = await app.api.caseBill(x.id, JsonText.obj(
                 ("mode", mode), ("methodKey", method), ("paidDate", date.toString()),
-                ("withholding", wh2.Length == 0 ? null : wh2),
-                ("compensation", comp2.Length == 0 ? null : comp2),
+                ("withholding", withholdingText.Length == 0 ? null : withholdingText),
+                ("compensation", compensationText.Length == 0 ? null : compensationText),
                 ("hoursReport", wantsTime)));
             app.toast(r.docs.Count > 1
                 ? Lw.fill("נפתחו {0} טיוטות. מפיקים אותן אחת אחרי השנייה", r.docs.Count.ToString())

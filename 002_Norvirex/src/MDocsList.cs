@@ -104,11 +104,11 @@ public sealed class MDocsList : Decorator {
             });
             return MLoading.Make();
         }
-        var base1 = baseRows;
+        var unfiltered = baseRows;
         var rows = rowsNow();
         var grid = new Grid { RowDefinitions = new RowDefinitions("Auto,*"), ColumnDefinitions = new ColumnDefinitions("*,Auto") };
 
-        var bar = filterBar(rows.Count, base1.Count, rows);
+        var bar = filterBar(rows.Count, unfiltered.Count, rows);
         Grid.SetColumnSpan(bar, 2);
         grid.Children.Add(bar);
 
@@ -117,7 +117,7 @@ public sealed class MDocsList : Decorator {
         Control tableView = rows.Count == 0
             ? new Border {
                 Background = W.c.deskTable,
-                Child = DeskText.T(I18n.t(base1.Count == 0 ? (drafts ? "אין טיוטות" : "עוד לא הופקו מסמכים") : "לא נמצאו מסמכים"), 13, 400, W.c.inkMuted).With(t => {
+                Child = DeskText.T(I18n.t(unfiltered.Count == 0 ? (drafts ? "אין טיוטות" : "עוד לא הופקו מסמכים") : "לא נמצאו מסמכים"), 13, 400, W.c.inkMuted).With(t => {
                     t.HorizontalAlignment = HorizontalAlignment.Center;
                     t.VerticalAlignment = VerticalAlignment.Center;
                 }),
@@ -181,13 +181,13 @@ public sealed class MDocsList : Decorator {
     /// title is generated from the documents' types and numbers.
     RowAct? receiptAct(List<Doc> picked) {
         if (drafts || !app.can("documents.draft") || picked.Count < 2) return null;
-        var first0 = picked[0];
+        var firstPick = picked[0];
         // A combined receipt needs one known client and one currency. Every document must be an
         // issued, uncancelled tax invoice or proforma that is still open. If any pick fails this
         // there is no action at all.
-        if (first0.clientId is null ||
+        if (firstPick.clientId is null ||
             picked.Any(d => d.status != "issued" || d.cancelDocId is not null || d.type is not ("tax_invoice" or "proforma")
-                || d.clientId != first0.clientId || d.currency != first0.currency || !G.isOpen(d))) return null;
+                || d.clientId != firstPick.clientId || d.currency != firstPick.currency || !G.isOpen(d))) return null;
         // Orders by issue date, compared ordinally, and then by number, so the first document
         // decides the client, currency, rate and language, and the title lists numbers in date
         // order. A missing date sorts first.
@@ -456,7 +456,7 @@ public sealed class MDocsList : Decorator {
             case 1:
                 return MDeskPanel.Make(one(picked[0]).ToArray());
             case > 1: {
-                var hz = Ui.VS(8, HorizontalAlignment.Left,
+                var buttons = Ui.VS(8, HorizontalAlignment.Left,
                     receiptAct(picked) is { } r ? MDeskPanelBtn.Make(r.label, r.run, compact: true, icon: Icons.Receipt) : null,
                     drafts ? null : MDeskPanelBtn.Make(saving ? "שומרים…" : "הורדה", () => downloadPicked(picked),
                         compact: receiptAct(picked) is null, icon: Icons.Download),
@@ -465,7 +465,7 @@ public sealed class MDocsList : Decorator {
                 return MDeskPanel.Make(
                     DeskText.T(I18n.t("נבחרו {0} מסמכים").Replace("{0}", $"{picked.Count}"), 15, 650),
                     DeskText.T(sumText(picked), 22, 700),
-                    Ui.Fill(hz));
+                    Ui.Fill(buttons));
             }
         }
         var right = Ui.VS(8, HorizontalAlignment.Left,

@@ -289,11 +289,11 @@ public static class MTenants
                         try
                         {
                             // A cleared end date is sent as an empty string.
-                            var done2 = await app.api.renewRental(r.id, from.toString(), to?.toString() ?? "",
+                            var renewed = await app.api.renewRental(r.id, from.toString(), to?.toString() ?? "",
                                 changed ? amt.stripTrailingZeros().toPlainString() : "",
                                 changed ? day : "");
                             app.toast("החוזה חודש");
-                            done(done2);
+                            done(renewed);
                         } catch (Exception e)
                         {
                             err.Text = (e as ApiException)?.message ?? "לא נשמר. אפשר לנסות שוב.";

@@ -21,18 +21,18 @@ public static class RowActions
         var c = d.clientId; var client = !string.IsNullOrEmpty(c) && app.can("clients.view") ? c : null;
         if (d.isDraft)
         {
-            var of = new List<RowAct>
+            var draftActs = new List<RowAct>
             {
                 new("edit", "עריכה", Icons.Edit, () => router.push(MScreen.editor(d.id))),
             };
-            if (client != null) of.Add(new("client", "צפייה בכרטיס הלקוח", Icons.Client, () => router.push(MScreen.client(client))));
-            of.Add(new("preview", "תצוגה מקדימה", Icons.Eye, () => preview(d)));
+            if (client != null) draftActs.Add(new("client", "צפייה בכרטיס הלקוח", Icons.Client, () => router.push(MScreen.client(client))));
+            draftActs.Add(new("preview", "תצוגה מקדימה", Icons.Eye, () => preview(d)));
             // Sharing a draft for filling needs draft permission and is never offered for a credit
             // invoice. It also needs a linked client or permission to edit clients.
             if (canDraft && d.type != "credit_invoice" && (client != null || app.can("clients.edit")))
-                of.Add(new("fillshare", "שיתוף למילוי", Icons.Share, () => fillShare(d)));
-            if (canDraft) of.Add(new("remove", "מחיקה", Icons.Trash, () => removeDraft(d)) { danger = true });
-            return of;
+                draftActs.Add(new("fillshare", "שיתוף למילוי", Icons.Share, () => fillShare(d)));
+            if (canDraft) draftActs.Add(new("remove", "מחיקה", Icons.Trash, () => removeDraft(d)) { danger = true });
+            return draftActs;
         }
         var acts = new List<RowAct> { new("view", "צפייה במסמך", Icons.Eye, () => router.push(MScreen.doc(d.id))) };
         if (client != null) acts.Add(new("client", "צפייה בכרטיס הלקוח", Icons.Client, () => router.push(MScreen.client(client))));
