@@ -1,6 +1,6 @@
 namespace Norvirex;
 
-/// <summary>§from-contact prefill — the onboarding NewBusinessStep's own update type.</summary>
+/// <summary>The new-business form's prefill, taken from a contact.</summary>
 public sealed record NewBusinessDraft
 {
     public string legal { get; set; } = "";

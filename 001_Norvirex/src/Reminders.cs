@@ -1,6 +1,6 @@
 namespace Norvirex;
 
-/// <summary>the compensation cut on a period (`protocol/INSURANCE.md`). differences against its pages.</summary>
+/// <summary>the compensation cut on a period. differences against its pages.</summary>
 public sealed record Compensation(string basis, TurnoverSpan period, TurnoverSpan @base, decimal? drop) {
     /// <summary>
     /// A missing or non-numeric "drop" leaves it null, while the other fields are read directly, so

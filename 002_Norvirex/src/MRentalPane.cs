@@ -12,7 +12,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Input.Platform;
 
-/// <summary>צפייה בשכירות: חשבון, מסמכים, קבלות, צ'קים (מסך 06, 07, 09)</summary>
+/// <summary>צפייה בשכירות: חשבון, מסמכים, קבלות, צ'קים</summary>
 public sealed class MRentalPane : Decorator
 {
 	readonly AppModel app = AppModel.instance;
@@ -404,7 +404,7 @@ public sealed class MRentalPane : Decorator
 		return list;
 	}
 
-	/// <summary>אזור החשבון בכרטיס (מסך 06): דמי שכירות, תשלום הבא, ופעולה חודשית</summary>
+	/// <summary>אזור החשבון בכרטיס: דמי שכירות, תשלום הבא, ופעולה חודשית</summary>
 	List<Control> rent(Rental x)
 	{
 		var canEdit = app.can("documents.draft");
@@ -594,7 +594,7 @@ public sealed class MRentalPane : Decorator
 		return col;
 	}
 
-	/// <summary>טבלת החודשים בכרטיס השכירות (מסך 07)</summary>
+	/// <summary>טבלת החודשים בכרטיס השכירות</summary>
 	Control months(Rental x)
 	{
 		if (x.months.Count == 0)

@@ -175,7 +175,7 @@ public class PagesTests(SignedIn s)
     [Fact]
     public async Task ANewFileInTheChosenFolderIsOffered()
     {
-        var dir = Directory.CreateTempSubdirectory("s10-folder").FullName;
+        var dir = Directory.CreateTempSubdirectory("folder-watch").FullName;
         File.WriteAllText(Path.Combine(dir, "old.pdf"), "%PDF old");
         var w = await s.ui(() => { Startup.ui.set("folder.path", dir); return FolderWatch.shared; });
         Assert.Equal(dir, await s.ui(() => w.path));

@@ -39,7 +39,7 @@ public class PayrollImportTests(SignedIn s)
     [Fact]
     public async Task AnImportBatchIsStartedAndAnsweredAndItsFileKept()
     {
-        var file = Path.Combine(Directory.CreateTempSubdirectory("s9-import").FullName, "BKMVDATA.txt");
+        var file = Path.Combine(Directory.CreateTempSubdirectory("import").FullName, "BKMVDATA.txt");
         File.WriteAllText(file, "A100 uniform file");
         var m = await s.ui(() => WinImport.model);
         await s.ui(() => { m.start(); return 0; });
