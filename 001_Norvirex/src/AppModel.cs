@@ -1982,7 +1982,7 @@ public sealed class AppModel : Observable
     public void dismissNotice(string id)
     {
         // Dismissals are capped at 50 entries.
-        dismissedNotices = SystemNotice.dismiss(dismissedNotices, id, 50);
+        dismissedNotices = SystemNotice.dismiss(dismissedNotices, id, SystemNotice.DISMISSED_MAX);
         store.dismissedNotices = dismissedNotices;
     }
 

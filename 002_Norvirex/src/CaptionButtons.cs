@@ -61,7 +61,7 @@ public static class CaptionButtons
         var glyph = new CaptionGlyph(kind, W.c.ink1);
         var box = new Border
         {
-            Width = 46,
+            Width = Desk.capButton,
             Height = height,
             Background = Brushes.Transparent,
             Child = glyph,

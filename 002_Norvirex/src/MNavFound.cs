@@ -119,7 +119,7 @@ public sealed class MNavFound: Decorator
 	}
 
 	// Whether row `at` came from the recent searches rather than the recently opened rows above them.
-	bool pastSearch(int at) { var n = Math.Min(RecentSearch.load(app.store, biz).qs.Count, 3); return at >= opens.Count - n; }
+	bool pastSearch(int at) { var n = Math.Min(RecentSearch.load(app.store, biz).qs.Count, RecentSearch.show); return at >= opens.Count - n; }
 
 	// Whether the empty-query dropdown has anything to show, so it isn't drawn empty.
 	public static bool HasRecent(AppModel app)
@@ -169,7 +169,7 @@ public sealed class MNavFound: Decorator
 					break;
 			}
 		}
-		var recent = rows.Count; var searches = r.qs.Take(3).ToList();
+		var recent = rows.Count; var searches = r.qs.Take(RecentSearch.show).ToList();
 		if(recent > 0)
 		{
 			v.Children.Add(recentHead("נפתחו לאחרונה", searches.Count == 0));

@@ -38,7 +38,7 @@ public static class MSideNav
             new("טיוטות", MScreen.drafts, Icons.Edit, violet),
             new("לקוחות", MScreen.clients, Icons.People, blue),
             .. AppModel.instance.rentalsOn ? new Item[] { new("שוכרים", MScreen.rentals, Icons.Key, Addon.C(0xFFE2557F)) } : new Item[] { },
-            .. AppModel.instance.lawyersOn ? new Item[] { new("תיקים", MScreen.cases, Icons.Scale, Addon.C(0xFF5856D6)) } : new Item[] { },
+            .. AppModel.instance.lawyersOn ? new Item[] { new("תיקים", MScreen.cases, Icons.Scale, Lw.INDIGO) } : new Item[] { },
             new("תקבולים", MScreen.receipts, Icons.Receipt, green),
             new("חיובים פתוחים", MScreen.due, Icons.Clock, amber),
         ]),

@@ -54,7 +54,7 @@ public sealed class RowActsLayer : Canvas
                 var icon = new IconView(a.icon, 20, a.danger ? W.c.critical : W.c.ink2) { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
                 var pill = new Border
                 {
-                    Child = icon, Width = 38, Height = 38, CornerRadius = new CornerRadius(19),
+                    Child = icon, Width = 2 * RowActsBar.radius, Height = 2 * RowActsBar.radius, CornerRadius = new CornerRadius(RowActsBar.radius),
                     Background = W.c.surface1, Cursor = Ui.Hand,
                     BoxShadow = BoxShadows.Parse("0 2 10 0 #33000000"),
                     Opacity = 0, IsHitTestVisible = false,
@@ -67,7 +67,7 @@ public sealed class RowActsLayer : Canvas
                     new DoubleTransition { Property = OpacityProperty, Duration = TimeSpan.FromMilliseconds(300), Delay = TimeSpan.FromMilliseconds(idx * 40), Easing = fanOut },
                     new TransformOperationsTransition { Property = RenderTransformProperty, Duration = TimeSpan.FromMilliseconds(300), Delay = TimeSpan.FromMilliseconds(idx * 40), Easing = fanOut },
                 };
-                Canvas.SetLeft(pill, bar.center(idx) - 19); Canvas.SetTop(pill, bar.y - 19);
+                Canvas.SetLeft(pill, bar.center(idx) - RowActsBar.radius); Canvas.SetTop(pill, bar.y - RowActsBar.radius);
                 pill.PointerEntered += (_, _) => bar.onBar(idx);
                 pill.PointerExited += (_, _) => bar.offBar();
                 // Clicks are ignored until the bar reports ready, even if a pill already takes
@@ -126,7 +126,7 @@ public sealed class RowActsLayer : Canvas
                 // Centered under the pill but held 8px inside both edges; on a layer narrower than
                 // the label, the left edge wins at 8.
                 Canvas.SetLeft(label, Math.Min(Math.Max(bar.center(cur) - width / 2, 8), Math.Max(8, Bounds.Width - 8 - width)));
-                Canvas.SetTop(label, bar.y + 19 + 6); // below the bar
+                Canvas.SetTop(label, bar.y + RowActsBar.radius + 6); // below the bar
                 Children.Add(label);
             }
         }

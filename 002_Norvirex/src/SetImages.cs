@@ -83,9 +83,9 @@ public static class SetImages
 			using var surface = SkiaSharp.SKSurface.Create(new SkiaSharp.SKImageInfo(src.Width, src.Height, SkiaSharp.SKColorType.Rgba8888, SkiaSharp.SKAlphaType.Premul));
 			// each of r, g and b becomes the same luma sum, and alpha passes through as it was
 			using var paint = new SkiaSharp.SKPaint { ColorFilter = SkiaSharp.SKColorFilter.CreateColorMatrix([
-					0.2126f, 0.7152f, 0.0722f, 0f, 0f,
-					0.2126f, 0.7152f, 0.0722f, 0f, 0f,
-					0.2126f, 0.7152f, 0.0722f, 0f, 0f,
+					R, G, B, 0f, 0f,
+					R, G, B, 0f, 0f,
+					R, G, B, 0f, 0f,
 					0,       0,       0,       1f, 0 ]) };
 			// cleared to transparent so pixels the image leaves alone keep no old content
 			surface.Canvas.Clear(SkiaSharp.SKColors.Transparent);
