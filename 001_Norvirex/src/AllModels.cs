@@ -13,7 +13,7 @@ public sealed class ClientsModel : Observable
     {
         this.app = app;
         // Shows the cached client list before load runs; null when nothing is cached yet.
-        clients = ((VList<Client>?)app.api.peek<VList<Client>>(a => a.clients())) is { } cached ? G.byName(cached) : null;
+        clients = app.api.peek<VList<Client>>(a => a.clients()) is { } cached ? G.byName(cached) : null;
     }
     public void load() => Job.launch(async () =>
     {

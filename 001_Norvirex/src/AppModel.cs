@@ -954,8 +954,7 @@ public sealed class AppModel : Observable
             // An empty businessId means no business is selected yet.
             if (me.businessId.Length == 0)
             {
-                var refs = await api.businesses();
-                businesses = refs;
+                businesses = await api.businesses();
                 var inactive = await orNull(() => api.inactiveBusinesses());
                 inactiveBusinesses = inactive ?? VList<InactiveBusiness>.Empty;
                 var invites = await orNull(() => api.myInvitations());

@@ -623,7 +623,7 @@ public sealed class EditorModel: Observable
             // Removing row i drops that row's marks and moves every later row down by one. After
             // removing row 1, "lines.3.price" becomes "lines.2.price" and "lines.1.qty" is gone.
             // Keys not shaped as prefix.index.field are kept as they are.
-            return n == i ? null : (string?)pre + "." + (n - 1) + "." + p[2];
+            return n == i ? null : pre + "." + (n - 1) + "." + p[2];
         }).OfType<string>().ToHashSet();
     }
 
@@ -1056,9 +1056,7 @@ public sealed class EditorModel: Observable
             readying = (key, work, cts);
             try
             {
-                var draftKey = key;
-                var got = await work;
-                ready = (draftKey, got);
+                ready = (key, await work);
             }
             catch { }
             // Cleared only if no newer render has replaced this one meanwhile.

@@ -425,8 +425,7 @@ public sealed class ImportModel : Observable
                     return;
                 }
                 var parts = await Task.Run(() => files.Select(f => (f.name, readPicked(f.uri))).ToList());
-                var import = await app.grave(() => app.api.importUploadAny(source, kind, parts, ""));
-                take(import);
+                take(await app.grave(() => app.api.importUploadAny(source, kind, parts, "")));
             }
             catch (ApiException e) { if (e.code != "cancelled") err = e.message; }
             catch (OperationCanceledException) { }
@@ -479,8 +478,7 @@ public sealed class ImportModel : Observable
         {
             try
             {
-                var s = await app.grave(() => app.api.importConnect(src.source, creds));
-                set(s);
+                set(await app.grave(() => app.api.importConnect(src.source, creds)));
                 // The values are removed only after the server accepted the connection. A failure
                 // leaves them typed in.
                 foreach (var f in src.fields) values.Remove(src.source + ":" + f.key);

@@ -96,8 +96,7 @@ public readonly record struct LocalDate(int year, int monthValue, int dayOfMonth
         // DateTime throws ArgumentOutOfRangeException for years outside 1–9999 or for a day past
         // the end of the month.
         var local = new DateTime(year, monthValue, dayOfMonth, 0, 0, 0, DateTimeKind.Unspecified);
-        var unspecified = new DateTimeOffset(local, z.GetUtcOffset(local));
-        return unspecified;
+        return new DateTimeOffset(local, z.GetUtcOffset(local));
     }
 
     public int CompareTo(LocalDate b) =>

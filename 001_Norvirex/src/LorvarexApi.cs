@@ -1472,11 +1472,10 @@ public sealed partial class LorvarexApi
     public async Task<ReceiptFile> readMore(string upload)
     {
         // The caller's id is kept because this reply does not carry the upload id.
-        var uploadId = upload;
         // Reads the next doc of the same upload.
         var j = await http.post("/api/expense-uploads/" + enc(upload) + "/read");
         // Built with the id passed in.
-        return receiptFile(uploadId, j);
+        return receiptFile(upload, j);
     }
 
     /// <summary>Several uploads joined and read as one.</summary>

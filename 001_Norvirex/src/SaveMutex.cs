@@ -53,8 +53,7 @@ namespace Norvirex
                 return;
             }
             // Ownership moves to the dequeued waiter without clearing locked.
-            TaskCompletionSource next = waiters.Dequeue();
-            next.SetResult();
+            waiters.Dequeue().SetResult();
         }
 
     }

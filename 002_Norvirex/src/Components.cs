@@ -73,9 +73,8 @@ public static class MReportsTabs {
         var set = seg("הגדרות הנהלת חשבונות", at == "settings", () => router.go(MScreen.acctsettings));
         Grid.SetColumn(set, 1);
         grid.Children.Add(all); grid.Children.Add(set);
-        var box = new Border { Child = grid, Padding = new Thickness(3), Width = 480, HorizontalAlignment = HorizontalAlignment.Left,
+        return new Border { Child = grid, Padding = new Thickness(3), Width = 480, HorizontalAlignment = HorizontalAlignment.Left,
             CornerRadius = new CornerRadius(10), Background = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(W.c.Dark ? 0xFF0A0A0Au : 0xFFF0F0F0u), 1) };
-        return box;
     }
 
     private static Control seg(string t, bool on, Action action) {

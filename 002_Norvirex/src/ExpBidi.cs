@@ -43,7 +43,7 @@ public static class ExpBidi {
         }
         // The child list is copied first, since each child is changed while the walk is still
         // going.
-        foreach (var ch in ((Control)c).GetLogicalChildren().OfType<Control>().ToList()) keepLastTwo(ch);
+        foreach (var ch in c.GetLogicalChildren().OfType<Control>().ToList()) keepLastTwo(ch);
         return c;
     }
 }

@@ -19,7 +19,7 @@ public sealed class LineIconBtn : Avalonia.Controls.Border
         // The hover wash is chosen from the dark flag on each entry, so it follows a theme change
         // without rebuilding the button.
         PointerEntered += (_, _) =>
-        { Background = new Avalonia.Media.Immutable.ImmutableSolidColorBrush(Avalonia.Media.Color.FromUInt32((uint)(W.c.Dark ? 0xFF4A4A4A : 0xFFDEDEDE)))
+        { Background = new Avalonia.Media.Immutable.ImmutableSolidColorBrush(Avalonia.Media.Color.FromUInt32(W.c.Dark ? 0xFF4A4A4A : 0xFFDEDEDE))
         ; iv.Tint = danger ? W.c.critical : W.c.ink1; };
         PointerExited += (_, _) => { Background = Brushes.Transparent; iv.Tint = W.c.inkMuted; 
         };

@@ -64,12 +64,11 @@ internal static class ListsBits {
 
 	public static Control Waiting(string? error, System.Action? retry = null) {
 		// A null error shows the loading spinner; any error shows the centered error with retry.
-		var text = (error != null) ? error : null;
 		Control result;
-		if (text == null) {
+		if (error == null) {
 			result = MLoading.Make();
 		} else {
-			result = Ext.With<Control>(MError.Make(text, retry), delegate (Control c) {
+			result = Ext.With<Control>(MError.Make(error, retry), delegate (Control c) {
 				c.HorizontalAlignment = HorizontalAlignment.Center;
 				c.VerticalAlignment = VerticalAlignment.Center;
 			});

@@ -533,7 +533,7 @@ static class LwSheets
         var l = await app.api.caseLinkUntil(x.id);
         url = l.Item1; until = l.Item2;
         // A failed case refresh is ignored, because the link itself was already created.
-        try { var c = await app.api.lcase(x.id); onChanged(c); } catch { }
+        try { onChanged(await app.api.lcase(x.id)); } catch { }
       }
       catch (Exception e) { error = (e as ApiException)?.message ?? e.Message; }
       body!.Redraw(); acts?.Redraw();

@@ -143,8 +143,7 @@ namespace Norvirex
         private static string date(string? iso)
         {
             if (iso == null) return "";
-            var v = iso;
-            return G.heDate(v.Length > 10 ? v.Substring(0, 10) : v);
+            return G.heDate(iso.Length > 10 ? iso.Substring(0, 10) : iso);
         }
 
         private Control build()

@@ -29,7 +29,7 @@ public sealed class MCaseForm : Decorator {
             conflicts = existing.conflicts.ToList();
             foreach (var s in existing.steps.Where(s => s.state != "future" && s.state != "ready")) locked.Add(s.id);
         }
-        conflictsBox = new Live(() => conflicts.Count == 0 ? (Control)new Panel()
+        conflictsBox = new Live(() => conflicts.Count == 0 ? new Panel()
             : Lw.note(I18n.t("ניגוד עניינים אפשרי"), string.Join("\n", conflicts.Select(c => c.text())), Lw.YEL_BG, Lw.YEL_INK));
         body = new Live(build);
         Child = MPage.Make(baseCase == null ? "תיק חדש" : "עריכת התיק", tab, body);

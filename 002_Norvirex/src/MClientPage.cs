@@ -250,10 +250,9 @@ public sealed class MClientPage : Panel {
     // ---------------------------------------------------------------- מסמכים
 
     Control docsTab() {
-        var dateSort = StringComparer.Ordinal;
         var docs = (m.docs ?? VList<Doc>.Empty)
             .Where(d => d.status != "draft")
-            .OrderByDescending(d => d.issueDate ?? "", dateSort).ToList();
+            .OrderByDescending(d => d.issueDate ?? "", StringComparer.Ordinal).ToList();
         // Revenue uses the catalog sign of each type, so credit-like types subtract. Unknown types
         // get sign 0 and add nothing.
         decimal revenue = docs.Aggregate(0m, (a, d) => a + G.revenueOf(d, app.catalog?.type(d.type)?.sign ?? 0, true));

@@ -150,8 +150,7 @@ public sealed class MDocSettings : Panel {
             Ui.Fill(Ui.T("תצוגה מקדימה", 15.4, 400, pad: new(), align: TextAlignment.Center)),
             Ui.Fill(preview));
         right.VerticalAlignment = VerticalAlignment.Top;
-        var view = SettingsMac.Columns("392,34,*", left, right);
-        designView = Ui.Fill(view);
+        designView = Ui.Fill(SettingsMac.Columns("392,34,*", left, right));
 
         drawLogo();
         drawColors();

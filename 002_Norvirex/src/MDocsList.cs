@@ -302,9 +302,7 @@ public sealed class MDocsList : Decorator {
         // The search box is reused across rebuilds. It has to be taken out of its old panel first,
         // since a control can have only one parent.
         if (search.Parent is Panel oldHost) oldHost.Children.Remove(search);
-        Control searchBox = search;
-
-        var period = Ui.HS(8, searchBox,
+        var period = Ui.HS(8, search,
             MDeskFilter.Make(G.docPeriods().FirstOrDefault(x => x.key == this.period).label ?? "כל התקופות",
                 this.period.Length > 0, () => G.docPeriods().Where(x => x.key != "range").Select(x =>
                     MDeskFilter.Item(x.label, () => { this.period = x.key; refilter(); })).ToList()),

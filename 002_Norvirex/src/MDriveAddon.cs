@@ -38,7 +38,7 @@ public sealed class MDriveAddon : Panel {
         this.lastRevision = app.revision;
         // The tuple is what Live compares to decide on a redraw, so any field that build reads has
         // to appear in it.
-        this.live = new Live(build, () => (object)(st, error, busy, month, app.business?.name, app.can("vat.view")), new Observable[] {app});
+        this.live = new Live(build, () => (st, error, busy, month, app.business?.name, app.can("vat.view")), new Observable[] {app});
         Children.Add(MPage.Make("Google Drive", tab, live));
     }
 

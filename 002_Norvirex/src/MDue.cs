@@ -66,7 +66,7 @@ public sealed class MDue : Avalonia.Controls.Decorator
         if (open == null) return;
         // Totals are reckoned against today's date, so the overdue amount can change between days
         // with no reload.
-        var totals = G.dueTotals((System.Collections.Generic.IReadOnlyList<Doc>)open, G.today());
+        var totals = G.dueTotals(open, G.today());
         // Marks whose documents are no longer open are ignored here, so the panel and actions
         // follow only visible rows.
         var picked = open.Where(d => sel.Contains(d.id)).ToList();

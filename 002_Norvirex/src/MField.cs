@@ -48,7 +48,7 @@ public sealed class MField : StackPanel {
 		};
 		if (secure) box.PasswordChar = '•';
 		if (ltr) {
-			((Visual)box).FlowDirection = FlowDirection.LeftToRight;
+			box.FlowDirection = FlowDirection.LeftToRight;
 			box.TextAlignment = Avalonia.Media.TextAlignment.Left;
 		}
 
@@ -246,7 +246,6 @@ public static class MTh {
 /// 1px full-width divider in the `rowline` separator colour.
 public static class MRowLine {
 	public static Border Make() {
-		var b = new Border { Height = 1, Background = W.c.rowline };
-		return Ui.Fill(b);
+		return Ui.Fill(new Border { Height = 1, Background = W.c.rowline });
 	}
 }

@@ -26,7 +26,7 @@ public sealed class MFolder : Panel {
         text.VerticalAlignment = VerticalAlignment.Center;
         Grid.SetColumn(text, 2);
         cfg.Children.Add(text);
-        var choose = Ext.With((Control)MLink.Make("החלפה", w.choose), x => x.VerticalAlignment = VerticalAlignment.Center);
+        var choose = Ext.With(MLink.Make("החלפה", w.choose), x => x.VerticalAlignment = VerticalAlignment.Center);
         Grid.SetColumn(choose, 3);
         cfg.Children.Add(choose);
 

@@ -54,7 +54,7 @@ public sealed class MMenuPanel : Border
       rail.Children.Add(logout);
     }
     return Ui.Fill(Ui.VS(12, HorizontalAlignment.Left, Ui.Fill(header),
-      app.phase == Phase.ready ? (Control)ready() : null, MRowLine.Make(), Ui.Fill(rail)));
+      app.phase == Phase.ready ? ready() : null, MRowLine.Make(), Ui.Fill(rail)));
   }
 
   private Control ready()

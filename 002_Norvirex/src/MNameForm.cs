@@ -230,7 +230,7 @@ namespace Norvirex
                 {
                     // A new name is created first, so the logo upload below has an id to attach
                     // to.
-                    if (isNew) { string created = await app.api.createBrand(n, en, a, ph, em, bp); savedId = created; }   else { await app.api.updateBrand(savedId, n, en, a, ph, em, bp); }
+                    if (isNew) { savedId = await app.api.createBrand(n, en, a, ph, em, bp); }   else { await app.api.updateBrand(savedId, n, en, a, ph, em, bp); }
                     string logoErr = null;
                     Bitmap img = logo;
                     if (img != null)

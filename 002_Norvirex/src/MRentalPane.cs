@@ -588,8 +588,7 @@ public sealed class MRentalPane : Decorator
 				sheets();
 			}).With(b => { b.HorizontalAlignment = HorizontalAlignment.Left; b.Margin = new(46, 0, 46, 16); }));
 		}
-		var line = new Border { Height = 1, Background = W.c.border };
-		col.Add(line);
+		col.Add(new Border { Height = 1, Background = W.c.border });
 		col.Add(months(x));
 		return col;
 	}

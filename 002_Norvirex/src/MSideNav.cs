@@ -247,9 +247,8 @@ public static class MSideNav
                 Background = W.c.critical, CornerRadius = new CornerRadius(8), MinWidth = 18,
                 MinHeight = 16, Padding = new Thickness(6, 0), Child = Ui.Verbatim(n.ToString(), 11, 600, Avalonia.Media.Brushes.White).Centered(),
             });
-        var row = Ui.Button(Ext.Pad(Ui.Row(8, kids.ToArray()), 8, 0), () => router.alertsOpen = !router.alertsOpen,
+        return Ui.Button(Ext.Pad(Ui.Row(8, kids.ToArray()), 8, 0), () => router.alertsOpen = !router.alertsOpen,
             wash: current ? null : W.c.wash, sel: current ? W.c.deskSel : null).WithHeight(26);
-        return row;
     }
 
     static Avalonia.Controls.Control SectionView(MRouter router, Section s)

@@ -89,7 +89,7 @@ public sealed class MYearEnd : Avalonia.Controls.Panel
     Control build()
     {
         var child = data is { } d ? content(d)
-                  : err != null ? (Control)MError.Make(err, load)
+                  : err != null ? MError.Make(err, load)
                   : MLoading.Make();
         var column = Ui.VS(16, children: [Ui.Fill(child)]);
         column.MaxWidth = 980;

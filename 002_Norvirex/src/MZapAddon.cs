@@ -123,7 +123,7 @@ namespace Norvirex
             // Any app name starting with "make", in any case, gets the M tile; every other name
             // gets Z.
             bool m = name.ToLowerInvariant().StartsWith("make");
-            return Addon.letterTile(m ? "M" : "Z", Addon.C((uint)(m ? 0xFF6D00CC : 0xFFFF4F00)), 40, 16);
+            return Addon.letterTile(m ? "M" : "Z", Addon.C(m ? 0xFF6D00CC : 0xFFFF4F00), 40, 16);
         }
         /// <summary>
         /// A text ending in " | token", where the token has no space, translates only the part
@@ -150,9 +150,8 @@ namespace Norvirex
             };
             if (k.lastActionAt is { } la) { rows.Add(MRowLine.Make()); rows.Add(kv("מתי", G.mailWhen(la))); }
             var content = new Border { Padding = new Thickness(0, 14, 0, 0), Child = Addon.soft(rows.ToArray()) };
-            Control body = new MSheet(k.app, () => { open = null; sheets.Redraw(); }, content, 440, null,
+            return new MSheet(k.app, () => { open = null; sheets.Redraw(); }, content, 440, null,
                 new MBtn("ניתוק", MBtnKind.danger, busy: busy, act: true, action: () => disconnect(k)));
-            return body;
         }
         void disconnect(ZapConnection k)
         {

@@ -49,9 +49,8 @@ public static class RtChecks
 
     static string checkBank(RentalCheck k)
     {
-        var bits = new[] { bankShort(k.bank), I18n.t("סניף {0}").Replace("{0}", k.branch),
-            I18n.t("חשבון {0}").Replace("{0}", k.account) };
-        return string.Join(" · ", bits);
+        return string.Join(" · ", bankShort(k.bank), I18n.t("סניף {0}").Replace("{0}", k.branch),
+            I18n.t("חשבון {0}").Replace("{0}", k.account));
     }
 
     static IReadOnlyList<(string code, string label)> bankOpts =>
