@@ -714,10 +714,10 @@ public sealed class ImportModel : Observable
             {
                 var stepping = false;
                 var fails = 0;
-                var was = "";
+                var lastPrint = "";
                 // The stall clock starts with the loop, so a plan unchanged for 45 seconds is
                 // stepped even on the first rounds.
-                var sinceA = nowS;
+                var stallFrom = nowS;
                 while (!Cancel.isCancelled)
                 {
                     var a = auto;
@@ -739,9 +739,9 @@ public sealed class ImportModel : Observable
                         // in it restarts the 45-second stall clock. For example, "reading"
                         // becoming "committing", or a count going from 10 to 12, both count as a
                         // change.
-                        var seen = string.Join("|", next.items.Select(x => $"{x.status}{string.Join(",", x.counts.Select(c => $"{c.Key}:{c.Value}"))}{x.held}"));
-                        if (seen != was) { was = seen; sinceA = nowS; }
-                        else if (nowS - sinceA > 45) { stepping = true; sinceA = nowS; }
+                        var print = string.Join("|", next.items.Select(x => $"{x.status}{string.Join(",", x.counts.Select(c => $"{c.Key}:{c.Value}"))}{x.held}"));
+                        if (print != lastPrint) { lastPrint = print; stallFrom = nowS; }
+                        else if (nowS - stallFrom > 45) { stepping = true; stallFrom = nowS; }
                         fails = 0;
                     }
                     catch (ApiException e)

@@ -2671,9 +2671,9 @@ public sealed partial class LorvarexApi
     {
         // The cache key ignores the search text, so new text within the same filter reuses the
         // fetched rows.
-        var empty = filter with { q = "" };
+        var unsearched = filter with { q = "" };
         // The key is built against today's date, so a key made on another day does not match.
-        var key = empty.query(G.today());
+        var key = unsearched.query(G.today());
         // Every row in the range, before the search.
         List<BankTx> all;
         // The cache is used only when paging past the first page, or for a limit of 1 or less, and

@@ -52,7 +52,7 @@ public sealed class MBtn : Border {
 		this.action = action ?? (() => { });
 		// The white fill and shadow apply only to tall grey buttons on light themes; every other
 		// combination keeps its palette fill.
-		var gradient = tall && kind == MBtnKind.grey && !W.c.Dark;
+		var whiteFill = tall && kind == MBtnKind.grey && !W.c.Dark;
 		row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
 		row.HorizontalAlignment = HorizontalAlignment.Center;
 		row.VerticalAlignment = VerticalAlignment.Center;
@@ -64,7 +64,7 @@ public sealed class MBtn : Border {
 		Child = row;
 		// The resting fill is captured once, so hover and exit always return to this brush even if
 		// the palette changes later.
-		rest = gradient ? Brushes.White
+		rest = whiteFill ? Brushes.White
 				: kind switch { MBtnKind.blue => W.c.series1,
 			MBtnKind.grey => W.c.plane,
 			_ => Brushes.Transparent };
@@ -77,7 +77,7 @@ public sealed class MBtn : Border {
 			BorderThickness = new Avalonia.Thickness(1);
 		}
 
-		if (gradient)
+		if (whiteFill)
 			BoxShadow = Avalonia.Media.BoxShadows.Parse("0 1 2 0 #1A000000, 0 2 6 0 #14000000");
 		// Link buttons have no horizontal padding and no fixed height, so they sit inline with
 		// surrounding text.

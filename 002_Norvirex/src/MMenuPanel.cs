@@ -74,10 +74,10 @@ public sealed class MMenuPanel : Border
     }
     inner.Children.Add(Ui.Fill(grid));
     if (app.can("expenses.edit")) inner.Children.Add(Ui.Fill(dropZone()));
-    var alerts = (docs.docs?.ToList() ?? []);
+    var docList = (docs.docs?.ToList() ?? []);
     // At most three delivery alerts are shown, so the panel stays short however many documents
     // have alerts.
-    var ship = G.shipAlerts(alerts).Take(3).ToList();
+    var ship = G.shipAlerts(docList).Take(3).ToList();
     if (ship.Count > 0 || app.mailAlert is not null)
     {
       inner.Children.Add(Ui.T("התראות", 13.2, 600, W.c.ink2));

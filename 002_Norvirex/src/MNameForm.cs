@@ -356,7 +356,7 @@ namespace Norvirex
             });
         }
 
-        private Control restoreSheet(string back)
+        private Control restoreSheet(string brandId)
         {
             Grid row = SettingsMac.Columns("*,9,*",
                 new MBtn("החזרת השם", MBtnKind.blue, false, null, false, false, true, new Action(() =>
@@ -365,7 +365,7 @@ namespace Norvirex
                     {
                         try
                         {
-                            await app.api.restoreBrand(back); await app.reloadBusiness(); restoreId = null; showSheets();
+                            await app.api.restoreBrand(brandId); await app.reloadBusiness(); restoreId = null; showSheets();
                             app.toast("נשמר"); router.back();
                         }
                         catch (ApiException ex) { app.toast(ex.message); }

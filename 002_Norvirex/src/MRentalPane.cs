@@ -429,18 +429,18 @@ public sealed class MRentalPane : Decorator
 		// הפעולה לחודש הנוכחי
 		var acts = Ui.HS(8);
 		// הצ'ק של החודש לפי ה-id
-		var ack = act?.check is { } cr ? x.checks.FirstOrDefault(k => k.id == cr.id) : null;
+		var monthCheck = act?.check is { } cr ? x.checks.FirstOrDefault(k => k.id == cr.id) : null;
 		// The deposit button shows only while the month's check still waits. After a deposit with
 		// a draft receipt the next branch offers to issue it, and otherwise the general action
 		// below applies.
-		if (act != null && canEdit && ack != null && ack.status == "wait")
+		if (act != null && canEdit && monthCheck != null && monthCheck.status == "wait")
 		{
 			// הצ'ק של החודש ממתין להפקדה
 			acts.Children.Add(new MBtn(I18n.t("הצ׳ק של {0} הופקד").Replace("{0}", I18n.t(RentalWords.monthOnly(act.period))), MBtnKind.blue, true, null, false, false, false, () => Job.launch(async () =>
 			{
 				try
 				{
-					var (nr, doc2) = await app.api.depositCheck(ack.id);
+					var (nr, doc2) = await app.api.depositCheck(monthCheck.id);
 					app.rentals = null;
 					took(nr);
 					app.toast("הקבלה מוכנה. בודקים ומפיקים.");
@@ -455,7 +455,7 @@ public sealed class MRentalPane : Decorator
 				}
 			})));
 		}
-		else if (act != null && canEdit && ack != null && ack.status == "deposited" && ack.doc is { } ckd && ckd.status == "draft")
+		else if (act != null && canEdit && monthCheck != null && monthCheck.status == "deposited" && monthCheck.doc is { } ckd && ckd.status == "draft")
 		{
 			// הצ'ק הופקד: הקבלה מוכנה, מפיקים אותה בלחיצה
 			acts.Children.Add(new MBtn(I18n.t("הפקת {0} ל{1}").Replace("{0}", I18n.t(ckd.typeName)).Replace("{1}", I18n.t(RentalWords.monthOnly(act.period))), MBtnKind.blue, true, null, false, false, false, () => router.push(MScreen.doc(ckd.id))));
@@ -466,14 +466,14 @@ public sealed class MRentalPane : Decorator
 			// A draft is issued as it is. An issued document that is not a tax receipt gets a
 			// receipt next. Otherwise the wording follows the rental's document type, with any
 			// other type worded as an invoice.
-			var act2 = md is { status: "draft" }
+			var actLabel = md is { status: "draft" }
 				? I18n.t("הפקת {0} ל{1}").Replace("{0}", I18n.t(md.typeName)).Replace("{1}", per)
 				: md is { status: "issued" } && md.type != "tax_receipt"
 					? I18n.t("קבלה על {0}").Replace("{0}", per)
 					: x.type == "tax_receipt"
 						? I18n.t("חשבונית מס קבלה על {0}").Replace("{0}", per)
 						: x.type == "receipt" ? I18n.t("קבלה על {0}").Replace("{0}", per) : I18n.t("חשבונית על {0}").Replace("{0}", per);
-			acts.Children.Add(new MBtn(act2, MBtnKind.blue, true, null, false, false, false, () =>
+			acts.Children.Add(new MBtn(actLabel, MBtnKind.blue, true, null, false, false, false, () =>
 			{
 				if (md != null)
 				{
@@ -600,7 +600,7 @@ public sealed class MRentalPane : Decorator
 		{
 			return Ui.TV(I18n.t("החודש הראשון: {0}").Replace("{0}", G.heDate(x.countFrom.Length > 0 ? x.countFrom : x.startsOn)), 15.4, 400, W.c.inkMuted, 0).With(t => t.Margin = new(46, 18));
 		}
-		Control br = bki(Ui.T("חודש", 13, 400, W.c.inkMuted), Ui.T("שכר דירה", 13, 400, W.c.inkMuted), Ui.T("מסמך", 13, 400, W.c.inkMuted), Ui.T("מצב", 13, 400, W.c.inkMuted)).With(g => g.Height = 40);
+		Control br = tableRow(Ui.T("חודש", 13, 400, W.c.inkMuted), Ui.T("שכר דירה", 13, 400, W.c.inkMuted), Ui.T("מסמך", 13, 400, W.c.inkMuted), Ui.T("מצב", 13, 400, W.c.inkMuted)).With(g => g.Height = 40);
 		var col = new StackPanel();
 		col.Children.Add(br);
 		for (var i = 0; i < x.months.Count; i++)
@@ -630,7 +630,7 @@ public sealed class MRentalPane : Decorator
 			]);
 			// The year is the first four characters of the period; the Math.Min guard keeps a
 			// shorter period from throwing.
-			var row = bki(Ui.TV(mo.debt ? Rt.debtLine(x) : I18n.t(RentalWords.monthOnly(mo.period)) + " " + mo.period[..Math.Min(4, mo.period.Length)], 14.9, 600, null, 1), MAmount.Make(Rt.money(mo.amount), 14.9, 400), r, rStack).With(g => g.MinHeight = 54);
+			var row = tableRow(Ui.TV(mo.debt ? Rt.debtLine(x) : I18n.t(RentalWords.monthOnly(mo.period)) + " " + mo.period[..Math.Min(4, mo.period.Length)], 14.9, 600, null, 1), MAmount.Make(Rt.money(mo.amount), 14.9, 400), r, rStack).With(g => g.MinHeight = 54);
 			col.Children.Add(row);
 			if (RtChecks.chargeRows(x, mo, g =>
 			{
@@ -669,7 +669,7 @@ public sealed class MRentalPane : Decorator
 	}
 
 	/// <summary>שורת טבלה בארבעה טורים</summary>
-	internal static Grid bki(params Control[] cells)
+	internal static Grid tableRow(params Control[] cells)
 	{
 		// Fixed widths for month, amount and status, with the documents column taking the rest.
 		// Null cells are skipped, but their column stays empty, so positions keep their meaning.
@@ -759,14 +759,14 @@ public sealed class MRentalPane : Decorator
 		{
 			cards.Add(Rt.switchRow(I18n.t("תזכורת לשוכר כשהתשלום מאחר"), x.remind, canEdit && app.can("clients.edit"), v => Job.launch(() => setFlag(x, remind: v))));
 		}
-		var cards2 = new List<Control>
+		var fileRows = new List<Control>
 		{
 			MCardHead.Make(I18n.t("קבצים")),
 		};
 		// With edit rights, the attach button stands in place of the empty text.
 		if (x.files.Count == 0 && !canEdit)
 		{
-			cards2.Add(Ui.T("אין קבצים", 13.8, 400, W.c.inkMuted));
+			fileRows.Add(Ui.T("אין קבצים", 13.8, 400, W.c.inkMuted));
 		}
 		foreach (var f in x.files)
 		{
@@ -779,7 +779,7 @@ public sealed class MRentalPane : Decorator
 				rm = Ui.Button(new Border { Width = 26, Height = 26, CornerRadius = new(13), Background = W.c.plane, Child = Ui.Frame(Ui.Icon(Icons.Close, 12, W.c.critical)) }, () => Job.launch(() => removeFile(fx)));
 				ToolTip.SetTip(rm, I18n.t("הסרת הקובץ"));
 			}
-			cards2.Add(Ui.Fill(
+			fileRows.Add(Ui.Fill(
 				Ui.Row(8, children:
 				[
 					Ui.Icon(Icons.Docs, 17, Addon.C(0xFFE2557F)),
@@ -790,12 +790,12 @@ public sealed class MRentalPane : Decorator
 		}
 		if (canEdit)
 		{
-			cards2.Add(new MBtn("צירוף קובץ", MBtnKind.grey, true, Icons.Plus, false, false, false, () => Job.launch(() => addFile(x))).With(b => b.Margin = new(0, 6, 0, 0)));
+			fileRows.Add(new MBtn("צירוף קובץ", MBtnKind.grey, true, Icons.Plus, false, false, false, () => Job.launch(() => addFile(x))).With(b => b.Margin = new(0, 6, 0, 0)));
 		}
-		Control tail2 = null;
+		Control actions = null;
 		if (canEdit)
 		{
-			tail2 = Ui.HS(10, children:
+			actions = Ui.HS(10, children:
 			[
 				new MBtn("עריכת השכירות", MBtnKind.grey, false, null, false, false, false, () =>
 				{
@@ -811,8 +811,8 @@ public sealed class MRentalPane : Decorator
 					: new MBtn("החזרת השכירות", MBtnKind.grey, false, null, busy, false, false, () => Job.launch(() => end(x, true))),
 			]);
 		}
-		// tail2 is null without edit rights; the lease view skips null entries.
-		return new Control[] { MCard.Make(22, col.ToArray()), MCard.Make(22, cards.ToArray()), MCard.Make(22, cards2.ToArray()), tail2 };
+		// actions is null without edit rights; the lease view skips null entries.
+		return new Control[] { MCard.Make(22, col.ToArray()), MCard.Make(22, cards.ToArray()), MCard.Make(22, fileRows.ToArray()), actions };
 	}
 
 	/// <summary>מחיקת קובץ מהשכירות</summary>

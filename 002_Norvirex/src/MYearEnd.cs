@@ -294,7 +294,7 @@ public sealed class MYearEnd : Avalonia.Controls.Panel
             if (d.problems.Count > 0 && (d.branch.Length == 0 || d.kind == 0)) { settings = true; sheets.Redraw(); return; }
             if (d.problems.Count > 0) { app.toast(string.Join(". ", d.problems.Select(I18n.t))); return; }
             // A part-year stops here for the warning sheet; its "download anyway" goes through
-            // applyCarried.
+            // downloadAnyway.
             if (d.startsAt.Length > 0) { @partial = d; sheets.Redraw(); return; }
             download("6111", () => app.api.yearEnd6111(d.year));
         }));
@@ -365,7 +365,7 @@ public sealed class MYearEnd : Avalonia.Controls.Panel
     {
         if (@partial is { } p)
         {
-            var anyway = new MBtn("הורדה בכל זאת", MBtnKind.grey, onClick: applyCarried);
+            var anyway = new MBtn("הורדה בכל זאת", MBtnKind.grey, onClick: downloadAnyway);
             var cancel = new MBtn("ביטול", MBtnKind.ghost, onClick: () => { @partial = null; sheets.Redraw(); });
             var text = Ext.With(Ui.TV(I18n.t("קובץ 6111 יכלול רק את מה שב-Norvirex מ-{0}.").Replace("{0}", G.heDate(p.startsAt))
                 + " " + I18n.t("רואה החשבון צריך להוסיף את החודשים שלפני לפני ההגשה."), 15.4, 400,
@@ -432,7 +432,7 @@ public sealed class MYearEnd : Avalonia.Controls.Panel
         return new Panel();
     }
 
-    void applyCarried()
+    void downloadAnyway()
     {
         // Cleared before the download so the warning sheet closes; the year is kept in a local for
         // the request.

@@ -86,11 +86,11 @@ public static class RpDefs {
     /// metrics, and returns root for chaining.
     /// </summary>
     public static T macLines<T>(this T root) where T : Control {
-        static double line(FontFamily h, FontWeight w, double size) {
+        static double line(FontFamily family, FontWeight w, double size) {
             // Each of ascent, descent and gap is rounded on its own before adding, so the sum can
             // differ by a pixel from rounding the total.
             static double r(double v) => double.Round(v, MidpointRounding.AwayFromZero);
-            FontMetrics m = new Typeface(h, weight: w).GlyphTypeface.Metrics;
+            FontMetrics m = new Typeface(family, weight: w).GlyphTypeface.Metrics;
             double em = m.DesignEmHeight;
             // Metrics are in design units: an ascent of 1900 on a 2048 em at size 16 gives 14.84,
             // rounded to 15.

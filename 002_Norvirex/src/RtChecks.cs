@@ -63,7 +63,7 @@ public static class RtChecks
     public static Control pane(AppModel app, Rental x, bool canEdit, bool all, Action showAll,
         Action<RentalCheck> open, Action add)
     {
-        var open1 = x.checks.Where(k => k.status == "wait").ToList();
+        var waiting = x.checks.Where(k => k.status == "wait").ToList();
         var closed = x.checks.Where(k => k.status != "wait").ToList();
         Control fig(string label, int count, IBrush? ink) => Ui.VS(4, HorizontalAlignment.Left,
             Ui.T(label, 13.4, 400, W.c.inkMuted, 0, TextAlignment.Start),
@@ -76,25 +76,25 @@ public static class RtChecks
         {
             var figAll = fig("צ׳קים", x.checks.Count, W.c.ink1);
             var figDeposited = fig("הופקדו", x.checks.Count(k => k.status == "deposited"), W.c.iconInk);
-            var figWaiting = fig("ממתינים", open1.Count, W.c.ink1);
+            var figWaiting = fig("ממתינים", waiting.Count, W.c.ink1);
             Grid.SetColumn(figDeposited, 1); Grid.SetColumn(figWaiting, 2);
             col.Children.Add(MCard.Make(22,
                 new Grid { ColumnDefinitions = new("*,*,*"), Children = { figAll, figDeposited, figWaiting } }.Fill(),
-                Ui.TV(checkBank(open1.FirstOrDefault() ?? x.checks[0]), 13.4, 400, W.c.inkMuted, 0, TextAlignment.Start).With(t => t.Margin = new(0, 6, 0, 0))));
-            var wshow = all ? open1 : open1.Take(3).ToList();
-            var rshow = all ? closed : closed.Take(2).ToList();
-            int more = open1.Count - wshow.Count + closed.Count - rshow.Count;
+                Ui.TV(checkBank(waiting.FirstOrDefault() ?? x.checks[0]), 13.4, 400, W.c.inkMuted, 0, TextAlignment.Start).With(t => t.Margin = new(0, 6, 0, 0))));
+            var waitingShown = all ? waiting : waiting.Take(3).ToList();
+            var closedShown = all ? closed : closed.Take(2).ToList();
+            int more = waiting.Count - waitingShown.Count + closed.Count - closedShown.Count;
             var rows = new List<Control>();
-            var list = wshow.Select((k, i) => (k, first: i == 0)).Concat(rshow.Select(k => (k, first: false))).ToList();
+            var list = waitingShown.Select((k, i) => (k, first: i == 0)).Concat(closedShown.Select(k => (k, first: false))).ToList();
             for (int i = 0; i < list.Count; i++)
             {
                 var (k, first) = list[i];
                 if (i > 0) rows.Add(MRowLine.Make());
                 var row = new Grid { ColumnDefinitions = new("*,110,140"), MinHeight = 56, Margin = new(14, 0) };
-                var dot = string.Join(" · ", new[]{ G.heDate(k.date), k.doc is { } dd && dd.number?.Length > 0 ? I18n.t(dd.typeName) + " | " + dd.number : "" }.Where(s => s.Length > 0));
+                var subLine = string.Join(" · ", new[]{ G.heDate(k.date), k.doc is { } dd && dd.number?.Length > 0 ? I18n.t(dd.typeName) + " | " + dd.number : "" }.Where(s => s.Length > 0));
                 var copy = Ui.VS(2, HorizontalAlignment.Left,
                     Ui.TV(I18n.t("צ׳ק {0}").Replace("{0}", k.number) + (first ? " · " + I18n.t("הבא") : ""), 14.9, 600, null, 1, TextAlignment.Start),
-                    Ui.TV(dot, 13, 400, W.c.inkMuted, 1, TextAlignment.Start));
+                    Ui.TV(subLine, 13, 400, W.c.inkMuted, 1, TextAlignment.Start));
                 copy.VerticalAlignment = VerticalAlignment.Center;
                 var amt = MAmount.Make(Rt.money(k.amount), 14.9, 400).With(a => a.VerticalAlignment = VerticalAlignment.Center);
                 var chip = checkChip(k);

@@ -43,9 +43,9 @@ public static class SetImages
 	public static async Task<Bitmap?> pick(FilePickerFileType type)
 	{
 		// with no top window there is no picker, and the result is null as if cancelled
-		var top = WinFiles.top?.StorageProvider;
-		if (top is null) return null;
-		var files = await top.OpenFilePickerAsync(new FilePickerOpenOptions { AllowMultiple = false, FileTypeFilter = [type] });
+		var storage = WinFiles.top?.StorageProvider;
+		if (storage is null) return null;
+		var files = await storage.OpenFilePickerAsync(new FilePickerOpenOptions { AllowMultiple = false, FileTypeFilter = [type] });
 		if (files.Count == 0) return null;
 		try { await using var s = await files[0].OpenReadAsync(); return new Bitmap(s); }
 		catch { return null; }
@@ -148,8 +148,8 @@ public sealed class MBrandTile : Border
 		var business = app.business;
 		var b = business?.nameOf(brandId);
 		// the business' own logo stands in only when nothing is typed and no brand has this id
-		var current = typed is null && b == null && app.logo is { } own ? SetImages.bitmap(own.png) : null;
-		var picture = picked ?? (b != null ? logo : current);
+		var ownLogo = typed is null && b == null && app.logo is { } own ? SetImages.bitmap(own.png) : null;
+		var picture = picked ?? (b != null ? logo : ownLogo);
 		// brands count from 1 by position, a typed form takes the slot after the last brand, and
 		// the business itself 0
 		var idx = b != null ? indexOf(business, b.id) + 1 : typed != null ? (business?.names.Count ?? 0) + 1 : 0;
@@ -170,10 +170,10 @@ public sealed class MBrandTile : Border
 		if (grey) { ca = SetImages.grey(ca); cb = SetImages.grey(cb); }
 		// takes one whole text element, so a letter with its combining marks stays together
 		var firstLetter = txt.Length == 0 ? "" : StringInfo.GetNextTextElement(txt);
-		var at = new Panel { Background = new LinearGradientBrush { StartPoint = new RelativePoint(0.5, 0, RelativeUnit.Relative), EndPoint = new RelativePoint(0.5, 1, RelativeUnit.Relative),
+		var letterTile = new Panel { Background = new LinearGradientBrush { StartPoint = new RelativePoint(0.5, 0, RelativeUnit.Relative), EndPoint = new RelativePoint(0.5, 1, RelativeUnit.Relative),
 			GradientStops = { new GradientStop(ca, 0), new GradientStop(cb, 1) } } };
-		at.Children.Add(Ext.With(Ui.TV(firstLetter, size < 36 ? 14 : 18, 700, Brushes.White), t => { t.HorizontalAlignment = HorizontalAlignment.Center; t.VerticalAlignment = VerticalAlignment.Center; }));
-		Child = at;
+		letterTile.Children.Add(Ext.With(Ui.TV(firstLetter, size < 36 ? 14 : 18, 700, Brushes.White), t => { t.HorizontalAlignment = HorizontalAlignment.Center; t.VerticalAlignment = VerticalAlignment.Center; }));
+		Child = letterTile;
 	}
 
 	static readonly (uint a, uint b)[] brandTiles =

@@ -82,7 +82,7 @@ public static class Snapshot
     {
         // A nonzero return is the process exit code, so each failure stops the check at its first
         // broken step.
-        int fail(string by) { Console.WriteLine("FAIL: " + by); return 1; }
+        int fail(string why) { Console.WriteLine("FAIL: " + why); return 1; }
         CheckPace.wait();
         Startup.configure(true, "he", null);
         // real drawing: a renderer that silently paints nothing would hide bad visuals
