@@ -1669,7 +1669,7 @@ public sealed class AppModel : Observable
         var saves = unsaved.Values.ToList();
         if (saves.Count == 0) return;
         var done = new Deferred<bool>();
-        var work = Job.start(async () =>
+        Job.start(async () =>
         {
             foreach (var save in saves)
                 try { await save(); } catch { }
@@ -1678,8 +1678,7 @@ public sealed class AppModel : Observable
         var timer = Job.start(async () =>
         {
             try { await Coroutines.delay(SAVE_BEFORE_SWITCH_MS); } catch { return; }
-            // After 5 seconds the remaining saves are cancelled and the switch continues.
-            work.cancel();
+            // After 5 seconds the switch continues; the remaining saves go on in the background.
             done.complete(true);
         });
         await done.get();

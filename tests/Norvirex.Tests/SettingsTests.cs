@@ -34,7 +34,7 @@ public class SettingsTests(SignedIn s)
     });
 
     /// <summary>A business added through the menu opens in it; its tax number given again is answered as
-    /// the account's own business; the menu moves back to the first.</summary>
+    /// the account's own business; the menu moves back to the first, and a slow draft save still ends.</summary>
     [Fact]
     public async Task ABusinessAddedOpensInItAndTheMenuSwitchesBack()
     {
@@ -55,8 +55,13 @@ public class SettingsTests(SignedIn s)
         await s.act(s.app.openBusinesses);
         await s.until(() => s.app.businessMenuOpen);
         var row = await s.ui(() => G.businessMenu(s.app.businesses, s.app.business?.id).rows.OfType<BusinessMenuRow.biz>().Single(b => b.id == first));
+        // A draft save slower than the wait before the switch is not cut off by it: it ends after the switch.
+        var saved = false;
+        await s.act(() => s.app.holdUnsaved(row, async () => { await Coroutines.delay(6000); saved = true; }));
         await s.act(() => s.app.switchBusiness(row.id));
         await s.until(() => s.app.phase == Phase.ready && s.app.business?.id == first && !s.app.businessMenuOpen);
+        await s.until(() => saved);
+        await s.act(() => s.app.dropUnsaved(row));
     }
 
     [Fact]
