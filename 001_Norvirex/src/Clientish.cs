@@ -42,7 +42,7 @@ public sealed record BrandName {
         if (I18n.lang == "he" || removedUses.Count == 0 || removedUses.Any(u => u.Length == 0)) return removedNote;
         var parts = removedUses.Select(I18n.t).ToList();
         static string join(string tpl, string a, string b) => I18n.t(tpl).Replace("{0}", a).Replace("{1}", b);
-        string products = parts.Count == 1 ? parts[0] : join("שם שהוסר: {0} ו-{1}", parts.Skip(1).Take(parts.Count - 2).Aggregate(parts[0], (acc, x) => join("", acc, x)), parts[^1]);
+        string products = parts.Count == 1 ? parts[0] : join("שם שהוסר: {0} ו-{1}", parts.Skip(1).Take(parts.Count - 2).Aggregate(parts[0], (acc, x) => join("{0}, {1}", acc, x)), parts[^1]);
         string s = I18n.t("{0} ממשיכים להפיק בו").Replace("{0}", products);
         return !s.Any(c => c >= 'א' && c <= 'ת') ? s : removedNote;
     }
