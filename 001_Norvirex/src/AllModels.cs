@@ -102,6 +102,7 @@ public sealed class ExpensesModel : Observable
     public VList<Expense> expenses { get; private set; }
     public string error { get; private set; }
     public ExpenseTotals totals { get; private set; } = new(0, 0, 0, 0);
+    int generation;
     public ExpensesModel(AppModel app) => this.app = app;
     public void load(string period)
     {
@@ -121,14 +122,17 @@ public sealed class ExpensesModel : Observable
         if (app.api.peekV<(VList<Expense> Expenses, ExpenseTotals Totals)>(a => a.expenses(from, to)) is { } hit)
         { expenses = hit.Expenses; totals = hit.Totals; }
         notify();
+        var gen = ++generation;
         Job.launch(async () =>
         {
             try
             {
                 var d = await app.api.expenses(from, to);
+                // A reply for a range asked before the current one is dropped.
+                if (gen != generation) return;
                 expenses = d.items; totals = d.totals; notify();
             }
-            catch (ApiException e) { error = e.message; notify(); }
+            catch (ApiException e) { if (gen == generation) { error = e.message; notify(); } }
             catch { }
         });
     }
