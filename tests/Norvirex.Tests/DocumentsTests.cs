@@ -1,3 +1,5 @@
+using Avalonia.Controls;
+using Avalonia.VisualTree;
 using Norvirex;
 using Xunit;
 
@@ -157,5 +159,17 @@ public class DocumentsTests(SignedIn s)
         await s.until(() => r.editPay == 0);
         await s.ui(() => { r.editPayMethod("cash"); r.commitPay(); return 0; });
         Assert.Equal("יש להזין סכום", await s.ui(() => r.payError));
+    }
+
+    /// A draft's title and notes, saved and left, are in the editor's fields when the draft opens again.
+    [Fact]
+    public async Task ADraftOpenedAgainShowsTheTitleAndNotesItWasLeftWith()
+    {
+        var m = await draft((await await s.ui(() => s.api.clients())).First(c => c.isActive).id, "tax_invoice");
+        await s.ui(() => { m.updateTitle("עבודות גמר"); m.updateNotes("לתשלום עד סוף החודש"); return m.flush(); });
+        var page = await s.ui(() => { var p = new MEditor(m.docId, MRouter.shared.active); new Window { Content = p }.Show(); return p; });
+        await s.until(() => page.GetVisualDescendants().OfType<TextBox>().Select(t => t.Text).ToList() is var texts
+            && texts.Contains("עבודות גמר") && texts.Contains("לתשלום עד סוף החודש"));
+        await s.act(() => ((Window)TopLevel.GetTopLevel(page)!).Close());
     }
 }
